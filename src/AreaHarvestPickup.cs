@@ -41,6 +41,10 @@ internal static class AreaHarvestPickup
     /// objects alive.
     /// </summary>
     private static readonly List<WeakReference<ZNetView>> Views = new();
+    /// <summary>
+    /// These three ZDO keys are written by the spawning owner and read by every client, so the names
+    /// must stay the same on all peers.
+    /// </summary>
     private const string SourceKey = "mw_harvest_source";
     private const string PeerKey = "mw_harvest_peer";
     private const string TokenKey = "mw_harvest_token";
@@ -254,6 +258,7 @@ internal static class AreaHarvestPickup
         return item;
     }
 
+    // the mark survives sync from the owner, even before the ItemDrop is loaded
     private static void Observe(ItemDrop item)
     {
         // Only the tracked local player who is alive and not teleporting collects, and the queue

@@ -9,6 +9,8 @@ using System.Collections.Generic;
 
 namespace CyriBex.Farming;
 
+// Every fact that affects ownership is copied into `HarvestNode` by Unity
+// code at the boundary; the rule itself has no world, menu or ZDO calls.
 public static class AreaHarvestRules
 {
     /// <summary>

@@ -209,7 +209,7 @@ namespace CyriBex.Farming
                 || player.IsDead() || !player.TakeInput() || PlantingControls.Replant == null
                 || !PlantingControls.Replant.Value || piece == null) return;
             GridPlanting.PrepareReplant(player);
-            if (GridPlanting.Refusal(player, piece, request.Position, request.Position, false) != PlantingTool.Build.Evaluation.Accepted) return;
+            if (GridPlanting.Refusal(player, piece, request.Position, request.Position, false) != PlantRefusal.None) return;
             Vector3 origin = player.transform.position;
             // The first delegate retries Place. The second yields null once the deadline or
             // setting lapses, or the player dies, loses input, or moves more than one unit

@@ -30,7 +30,7 @@ namespace CyriBex.Farming
             if (s.Covered && (s.GroundOnly || s.CultivatedGroundOnly || s.VegetationGroundOnly)) return PlantRefusal.Covered;
             if (s.CultivatedGroundOnly && !s.Cultivated) return PlantRefusal.NeedCultivated;
             if (s.VegetationGroundOnly && NeedsDirt(s.AshlandsGround, s.VegetationMask)) return PlantRefusal.NeedDirt;
-            if (s.OnlyInBiome != Heightmap.Biome.None && (s.Biome & s.OnlyInBiome) == 0) return PlantRefusal.WrongBiome;
+            if (s.OnlyInBiome != (int)Heightmap.Biome.None && (s.Biome & s.OnlyInBiome) == 0) return PlantRefusal.WrongBiome;
             // Deep snow only counts with the player in the deep north and ground under the spot.
             if (!s.AllowedInDeepSnow && s.PlayerInDeepNorth && s.HasGround && s.SnowDepth > s.DeepSnowBuildHeight)
                 return PlantRefusal.DeepSnow;

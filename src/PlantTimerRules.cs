@@ -6,6 +6,11 @@ using System;
 
 namespace CyriBex.Farming
 {
+    /// <summary>
+    /// Pure rules under plant timing: the edible pickable prefab list and the timed-blob check.
+    /// Lives beside <see cref="WildPickableRules"/> (wild blob rules) and
+    /// <see cref="PlantTuningRules"/> (configured clamps).
+    /// </summary>
     public static class PlantTimerRules
     {
         // Whether the plant timer grows a pickable of this name.

@@ -5,6 +5,7 @@ using CyriBex.UI;
 using UnityEngine;
 using Ledger = CyriBex.Core.Ledger;
 using Setting = CyriBex.Core.Setting;
+using FarmingShortcutSetting = CyriBex.Core.ShortcutSetting;
 
 namespace CyriBex.Farming
 {

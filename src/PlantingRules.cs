@@ -1,220 +1,282 @@
-/*
- * Turns boxes into snap points for vine placement using plain float math. Callers feed collider
- * and renderer boxes through AppendBox, which moves each corner through a chain of LocalFrame
- * transforms into one shared space. Union then takes the extents of the collider corners, or of
- * the renderer corners when no collider corner is marked for use. Points turns those extents into
- * seven snap points, returns a fixed set when they are too thin, and returns nothing when the
- * piece already has its own snap points.
- */
-using System.Collections.Generic;
+namespace CyriBex.Farming;
 
-namespace CyriBex.Farming
+using System;
+
+public static class PlantingRules
 {
-    public struct SnapPoint
-    {
-        public readonly float X;
-        public readonly float Y;
-        public readonly float Z;
+    public const int TurnCells = 4;
 
-        public SnapPoint(float x, float y, float z)
-        {
-            X = x;
-            Y = y;
-            Z = z;
-        }
+    // The largest lean a spread plant gets, either way.
+    public const float TiltDegrees = 2.5f;
+
+    public static int Resize(int current, int delta)
+    { return PlantGrid.Clamp(current + delta); }
+
+    /// <summary>
+    /// Both must be positive, so a zero spacing never matches. 0.5 and 0.505 count as the same.
+    /// </summary>
+    public static bool SameSpacing(float a, float b)
+    { return a > 0f && b > 0f && Math.Abs(a - b) <= 0.01f; }
+
+    // The coordinate a placed plant takes: the nearest whole spacing from the origin.
+    public static float SnapAxis(float value, float origin, float spacing)
+    { return origin + (float)Math.Round((value - origin) / spacing, MidpointRounding.AwayFromZero) * spacing; }
+
+    // Puts a point back on the lattice laid out from the origin along the heading.
+    public static void Snap(float x, float z, float ox, float oz, float fx, float fz, float spacing,
+        out float sx, out float sz)
+    {
+        // Along is the cross-product offset and across the dot-product offset against the heading,
+        // and PlantGrid.World takes them in that order, as in SnapFree.
+        var along = (x - ox) * fz - (z - oz) * fx;
+        var across = (x - ox) * fx + (z - oz) * fz;
+        PlantGrid.World(ox, oz, fx, fz,
+            SnapAxis(along, 0f, spacing), SnapAxis(across, 0f, spacing), out sx, out sz);
     }
 
-    // Pure geometry behind the snap points, free of Unity types so the rule is
-    // unit-testable on its own. A piece that did not author any snap points
-    // generates them from its bounds.
-    public static class VineSnapRules
+    // Snaps to the nearest lattice cell, then takes whichever clear cell of it and its eight
+    // neighbours lies closest to the point. With none clear it stays on the snapped cell.
+    public static void SnapFree(float x, float z, float ox, float oz, float fx, float fz, float spacing,
+        float[] takenX, float[] takenZ, int taken, float clearance, out float sx, out float sz)
     {
-        /// <summary>
-        /// Returned for pieces that already have snap points, the same empty array on every such
-        /// call.
-        /// </summary>
-        private static readonly SnapPoint[] None = new SnapPoint[0];
-
-        /// <summary>
-        /// Used when bounds are missing or too thin: the origin and one point half a unit out along
-        /// each positive and negative axis, in the same order as the bounds-based points.
-        /// </summary>
-        private static readonly SnapPoint[] Fallback = new[]
+        // No heading means axis-aligned.
+        var magnitude = (float)Math.Sqrt((double)(fx * fx + fz * fz));
+        // Normalising keeps the neighbour steps exactly one spacing apart, and a near-zero heading
+        // falls back to +z.
+        if (magnitude < 1e-06f)
         {
-            new SnapPoint( 0f, 0f,  0f),
-            new SnapPoint( 0.5f, 0f, 0f),
-            new SnapPoint(-0.5f, 0f, 0f),
-            new SnapPoint( 0f, 0.5f, 0f),
-            new SnapPoint( 0f, -0.5f, 0f),
-            new SnapPoint( 0f, 0f,  0.5f),
-            new SnapPoint( 0f, 0f, -0.5f)
-        };
-
-        // A local space: scale multiplies first, then the rotation, then the offset.
-        public struct LocalFrame
+            fx = 0f;
+            fz = 1f;
+        }
+        else
         {
-            public readonly float X, Y, Z;
-            public readonly float Qx, Qy, Qz, Qw;
-            public readonly float Sx, Sy, Sz;
-
-            public LocalFrame(float x, float y, float z, float qx, float qy, float qz, float qw,
-                float sx, float sy, float sz)
-            {
-                X = x; Y = y; Z = z; Qx = qx; Qy = qy; Qz = qz; Qw = qw; Sx = sx; Sy = sy; Sz = sz;
-            }
+            fx /= magnitude;
+            fz /= magnitude;
         }
 
-        // One corner, plus whether it takes part in the bounds.
-        public struct SnapCorner
+        // Same lattice coordinates as Snap, kept as u and v so the neighbours can be stepped from
+        // them.
+        var u = SnapAxis((x - ox) * fz - (z - oz) * fx, 0f, spacing);
+        var v = SnapAxis((x - ox) * fx + (z - oz) * fz, 0f, spacing);
+        PlantGrid.World(ox, oz, fx, fz, u, v, out sx, out sz);
+
+        var best = float.MaxValue;
+        // The 0.001 slack lets a plant sitting exactly at the clearance count as clear despite
+        // rounding. Squared distances spare a square root.
+        var min = clearance - 0.001f;
+        for (var yy = -1; yy <= 1; yy++)
         {
-            public readonly bool Use;
-            public readonly float X, Y, Z;
-
-            public SnapCorner(bool use, float x, float y, float z)
+            for (var xx = -1; xx <= 1; xx++)
             {
-                Use = use;
-                X = x;
-                Y = y;
-                Z = z;
-            }
-        }
-
-        // Appends a box's eight corners, pushing each through every frame in order.
-        public static void AppendBox(List<SnapCorner> into, bool use, float cx, float cy, float cz,
-            float sx, float sy, float sz, IList<LocalFrame> frames)
-        {
-            // A null list receives nothing, and a null frames list leaves corners in the box's own
-            // space.
-            if (into == null)
-                return;
-
-            float hx = sx * 0.5f, hy = sy * 0.5f, hz = sz * 0.5f;
-            for (int i = 0; i < 8; i++)
-            {
-                // (-1,-1,-1)...(1,1,1) in x,y,z order.
-                float x = cx + ((i & 1) == 0 ? -hx : hx);
-                // Bit 0 picks the x side, bit 1 the y side and bit 2 the z side: with center
-                // (0,0,0) and size (2,4,6), i = 5 sets bits 0 and 2 and gives (1, -2, 3).
-                float y = cy + ((i & 2) == 0 ? -hy : hy);
-                float z = cz + ((i & 4) == 0 ? -hz : hz);
-
-                // frames[0] is applied first, so the innermost space goes first in the list, e.g.
-                // a collider's own frame before its parent's.
-                if (frames != null)
-                    for (int r = 0; r < frames.Count; r++)
-                        Transform(ref x, ref y, ref z, frames[r]);
-
-                into.Add(new SnapCorner(use, x, y, z));
-            }
-        }
-
-        /// <summary>
-        /// Finds the extents of the corners marked Use, and returns false with all six outputs left
-        /// at zero when the list is null or no corner is marked.
-        /// </summary>
-        private static bool Accumulate(IList<SnapCorner> corners,
-            out float minX, out float maxX, out float minY, out float maxY, out float minZ, out float maxZ)
-        {
-            minX = maxX = minY = maxY = minZ = maxZ = 0f;
-            bool any = false;
-            if (corners == null)
-                return false;
-
-            for (int i = 0; i < corners.Count; i++)
-            {
-                SnapCorner c = corners[i];
-                if (!c.Use)
-                    continue;
-
-                // The first used corner seeds both min and max so the zero defaults never leak in,
-                // e.g. corners at x = 3 and x = 5 give 3..5, not 0..5.
-                if (!any)
+                PlantGrid.World(ox, oz, fx, fz, u + yy * spacing, v + xx * spacing,
+                    out var cx, out var cz);
+                var clear = true;
+                for (var j = 0; j < taken && clear; j++)
                 {
-                    minX = maxX = c.X;
-                    minY = maxY = c.Y;
-                    minZ = maxZ = c.Z;
-                    any = true;
+                    var ex = takenX[j] - cx;
+                    var ez = takenZ[j] - cz;
+                    if (ex * ex + ez * ez < min * min)
+                    {
+                        clear = false;
+                    }
+                }
+
+                if (!clear)
+                {
                     continue;
                 }
 
-                if (c.X < minX) minX = c.X;
-                if (c.X > maxX) maxX = c.X;
-                if (c.Y < minY) minY = c.Y;
-                if (c.Y > maxY) maxY = c.Y;
-                if (c.Z < minZ) minZ = c.Z;
-                if (c.Z > maxZ) maxZ = c.Z;
+                var dx = cx - x;
+                var dz = cz - z;
+                var distance = dx * dx + dz * dz;
+                // Strict less-than keeps the first cell scanned on a tie, and a NaN distance never
+                // wins. sx and sz already hold the snapped cell, which stays when no cell is
+                // clear.
+                if (!(distance < best))
+                {
+                    continue;
+                }
+
+                best = distance;
+                sx = cx;
+                sz = cz;
+            }
+        }
+    }
+
+    // Aiming at the player's feet, or with no spacing, keeps the aim point and gives no heading.
+    // Otherwise the heading runs from the player to the aim, and the point lies one spacing along it.
+    public static bool FreeSnap(float aimX, float aimZ, float px, float pz, float spacing,
+        out float x, out float z, out float fx, out float fz)
+    {
+        var dx = aimX - px;
+        var dz = aimZ - pz;
+        var length = (float)Math.Sqrt((double)(dx * dx + dz * dz));
+        x = aimX;
+        z = aimZ;
+        fx = 0f;
+        fz = 1f;
+        // The negated test also turns away a NaN spacing.
+        if (length < 0.05f || !(spacing > 0f))
+        {
+            return false;
+        }
+
+        fx = dx / length;
+        fz = dz / length;
+        x = px + fx * spacing;
+        z = pz + fz * spacing;
+        return true;
+    }
+
+    // Of the four quarter-turns of the heading, the one whose block (at most TurnCells a side, the
+    // anchor cell left out) overlaps the fewest planted cells wins. Ties keep the earlier turn, so the
+    // given heading comes first.
+    public static void TurnAway(float ax, float az, float fx, float fz, int rows, int columns,
+        float spacing, float[] takenX, float[] takenZ, int taken, float clearance, out float hx, out float hz)
+    {
+        hx = fx;
+        hz = fz;
+
+        // Capping at TurnCells bounds the work at fifteen cells per turn, each checked against
+        // every planted position.
+        if (rows > TurnCells)
+        {
+            rows = TurnCells;
+        }
+
+        if (columns > TurnCells)
+        {
+            columns = TurnCells;
+        }
+
+        var least = int.MaxValue;
+        var min = clearance - 0.001f;
+        for (var turn = 0; turn < 4; turn++)
+        {
+            // Turns 1 and 3 rotate the heading a quarter each way, turn 2 reverses it, and turn 0
+            // keeps it.
+            var cx = turn == 0 ? fx : turn == 1 ? fz : turn == 2 ? -fx : -fz;
+            var cz = turn == 0 ? fz : turn == 1 ? -fx : turn == 2 ? -fz : fx;
+
+            var overlaps = 0;
+            for (var row = 0; row < rows; row++)
+            {
+                for (var col = 0; col < columns; col++)
+                {
+                    if (row == 0 && col == 0)
+                    {
+                        continue;
+                    }
+
+                    PlantGrid.World(ax, az, cx, cz, col * spacing, row * spacing, out var x, out var z);
+                    for (var j = 0; j < taken; j++)
+                    {
+                        var dx = takenX[j] - x;
+                        var dz = takenZ[j] - z;
+                        if (dx * dx + dz * dz < min * min)
+                        {
+                            overlaps++;
+                            // A cell counts once however many plants crowd it.
+                            break;
+                        }
+                    }
+                }
             }
 
-            return any;
-        }
-
-        // The collider corners when any of them are used, the renderer corners only when none are.
-        public static bool Union(IList<SnapCorner> colliders, IList<SnapCorner> renderers,
-            out float minX, out float maxX, out float minY, out float maxY, out float minZ, out float maxZ)
-        {
-            // Colliders win even with a single used corner; a collider list that is null, empty or
-            // wholly unused falls through to the renderers.
-            if (Accumulate(colliders, out minX, out maxX, out minY, out maxY, out minZ, out maxZ))
-                return true;
-            return Accumulate(renderers, out minX, out maxX, out minY, out maxY, out minZ, out maxZ);
-        }
-
-        // Whether the bounds have any extent along at least one axis.
-        public static bool UsableBounds(float minX, float maxX, float minY, float maxY, float minZ, float maxZ)
-        {
-            // An extent counts only when it exceeds 0.05 on some axis, so a flat square with no
-            // height still passes while a near-point does not.
-            return (maxX - minX) > 0.05f || (maxY - minY) > 0.05f || (maxZ - minZ) > 0.05f;
-        }
-
-        // Scale, rotate, offset.
-        public static void Transform(ref float x, ref float y, ref float z, LocalFrame frame)
-        {
-            x *= frame.Sx;
-            y *= frame.Sy;
-            z *= frame.Sz;
-
-            // v + w(q × v) + q × (q × v)
-            float cx = 2f * (frame.Qy * z - frame.Qz * y);
-            float cy = 2f * (frame.Qz * x - frame.Qx * z);
-            float cz = 2f * (frame.Qx * y - frame.Qy * x);
-
-            float ox = x + frame.Qw * cx + (frame.Qy * cz - frame.Qz * cy);
-            float oy = y + frame.Qw * cy + (frame.Qz * cx - frame.Qx * cz);
-            float oz = z + frame.Qw * cz + (frame.Qx * cy - frame.Qy * cx);
-
-            x = ox + frame.X;
-            y = oy + frame.Y;
-            z = oz + frame.Z;
-        }
-
-        // None when the piece already authored snap points, else the center and the six
-        // face centers of its bounds, or a fixed set when the bounds are not usable.
-        public static SnapPoint[] Points(bool sourceHasSnap, bool hasBounds,
-            float minX, float maxX, float minY, float maxY, float minZ, float maxZ)
-        {
-            if (sourceHasSnap)
-                return None;
-
-            if (!hasBounds || !UsableBounds(minX, maxX, minY, maxY, minZ, maxZ))
-                return Fallback;
-
-            // Example: bounds x 0..2, y 0..1, z -1..1 give the center (1, 0.5, 0) and the first
-            // face point (2, 0.5, 0).
-            float cx = (minX + maxX) * 0.5f;
-            float cy = (minY + maxY) * 0.5f;
-            float cz = (minZ + maxZ) * 0.5f;
-
-            return new[]
+            // Ties keep the earlier turn, and because least starts at int.MaxValue, turn 0 is
+            // always taken first.
+            if (overlaps >= least)
             {
-                new SnapPoint(cx, cy, cz),
-                new SnapPoint(maxX, cy, cz),
-                new SnapPoint(minX, cy, cz),
-                new SnapPoint(cx, maxY, cz),
-                new SnapPoint(cx, minY, cz),
-                new SnapPoint(cx, cy, maxZ),
-                new SnapPoint(cx, cy, minZ)
-            };
+                continue;
+            }
+
+            least = overlaps;
+            hx = cx;
+            hz = cz;
         }
+    }
+
+    // Alone when at least two spacings from the nearest plant.
+    public static bool Alone(float distance, float spacing)
+    { return !(distance < spacing * 2f); }
+
+    // Same plant, or the same spacing.
+    public static bool Snaps(bool sameKind, float spacing, float existingSpacing)
+    { return sameKind || SameSpacing(spacing, existingSpacing); }
+
+    public static bool Tilts(bool spread, bool onTheGround)
+    { return spread && onTheGround; }
+
+    // A lean within TiltDegrees either way per axis, the same each time for the same seed and cell.
+    public static float Tilt(int seed, int cell, int axis)
+    { return (Sample(seed, cell, 4 + axis) * 2f - 1f) * TiltDegrees; }
+
+    // One cell unless both the plan and the fitting count hold more; then the fitting count.
+    public static int CostCells(int planned, int fitting)
+    {
+        // A plan of 3 with 2 fitting costs 2, and a plan of 1 costs 1 whatever fits.
+        if (planned <= 1 || fitting <= 1)
+        {
+            return 1;
+        }
+
+        return fitting;
+    }
+
+    // Six percent of the spacing, capped at 0.15.
+    public static float Spread(float spacing)
+    { return Math.Min(0.15f, Math.Max(0f, spacing) * 0.06f); }
+
+    // Turns the new direction by whichever quarter-turn lies closest to the current heading. A
+    // direction too short to read keeps the heading.
+    public static void Heading(float fx, float fz, float dx, float dz, out float x, out float z)
+    {
+        var length = (float)Math.Sqrt((double)(dx * dx + dz * dz));
+        if (length < 0.0001f)
+        {
+            x = fx;
+            z = fz;
+            return;
+        }
+
+        dx /= length;
+        dz /= length;
+        var along = fx * dx + fz * dz;
+        var across = fx * dz - fz * dx;
+        // Ties at 45 degrees go to the direction itself. With heading (0,1), a drag along (1,0)
+        // has along 0 and across -1, so the result is (0,1) again.
+        if (Math.Abs(along) >= Math.Abs(across))
+        {
+            var sign = along < 0f ? -1f : 1f;
+            x = dx * sign;
+            z = dz * sign;
+        }
+        else
+        {
+            var sign = across < 0f ? -1f : 1f;
+            x = dz * sign;
+            z = -dx * sign;
+        }
+    }
+
+    /// <summary>
+    /// Leaves room for the spread on either side, so a minimum of 1 with spread gives 1 + 2 × 0.06
+    /// = 1.12.
+    /// </summary>
+    public static float CellSpacing(float minimum, bool spread)
+    { return minimum + (spread ? 2f * Spread(minimum) : 0f); }
+
+    // A hash of seed, cell and channel into [0, 1): the same inputs always give the same value.
+    public static float Sample(int seed, int cell, int channel)
+    {
+        // Multiplication binds tighter than ^, so each term is scaled before mixing, and the
+        // products wrap on overflow in the default unchecked context.
+        var v = seed ^ cell * 374761393 ^ channel * 668265263;
+        // The uint casts make the shifts logical, so the sign bit is not smeared in.
+        var h = (v ^ (int)((uint)v >> 13)) * 1274126177;
+        h ^= (int)((uint)h >> 16);
+        // Dividing by 2^32 maps the 32-bit hash onto the unit range.
+        return (uint)h / 4294967296f;
     }
 }

@@ -31,10 +31,14 @@ namespace CyriBex.Farming
             public Spot(float x, float z) { X = x; Z = z; }
         }
 
+        /// <summary>What one drained frame does with the next spot of a brush run.</summary>
         public enum Pace
         {
+            /// <summary>The spot's area is ready, edit it.</summary>
             Apply,
+            /// <summary>The area is still loading, ask again next frame.</summary>
             Wait,
+            /// <summary>The area never loaded in time, throw the rest away.</summary>
             Drop
         }
 
@@ -88,6 +92,11 @@ namespace CyriBex.Farming
             isSquare = square;
         }
 
+        /// <summary>
+        /// Centre to centre distance between adjacent spots. A square edit tiles at its full
+        /// <c>2 * radius</c> width; a round one at <c>1.4 * radius</c> so neighbouring circles
+        /// overlap. Never below half a metre; an unusable radius gives zero.
+        /// </summary>
         public static float Step(float radius, bool square)
         {
             if (float.IsNaN(radius) || float.IsInfinity(radius) || radius <= 0f) return 0f;
@@ -124,6 +133,11 @@ namespace CyriBex.Farming
             return spots;
         }
 
+        /// <summary>
+        /// The height a brushed spot is edited at. Level keeps every spot on the aimed height,
+        /// which is what levelling a patch means; every other task keeps the spot's own
+        /// terrain-relative height, so slopes come out as the ground they sit on.
+        /// </summary>
         public static float SpotHeight(bool level, float anchorY, float anchorGround, float spotGround) =>
             level ? anchorY : spotGround + (anchorY - anchorGround);
 
@@ -132,6 +146,7 @@ namespace CyriBex.Farming
         /// </summary>
         public static int ExtraSpots(int spots) => spots <= 1 ? 0 : spots - 1;
 
+        /// <summary>How many spots the stamina reserve lets the brush edit.</summary>
         public static int StaminaSpots(int spots, float stamina, float cost, float staminaRate)
         {
             if (spots < 1) return 0;
@@ -146,9 +161,14 @@ namespace CyriBex.Farming
             return affordable >= spots ? spots : affordable < 0 ? 0 : affordable;
         }
 
+        /// <summary>True when the reserve covers the whole plan, so the ghost keeps its colour.</summary>
         public static bool StaminaCovers(int spots, float stamina, float cost, float staminaRate) =>
             StaminaSpots(spots, stamina, cost, staminaRate) >= spots;
 
+        /// <summary>
+        /// How many spots the tool's durability lets the brush edit, rounded down. A tool that
+        /// ignores durability or an unusable wear never blocks.
+        /// </summary>
         public static int DurabilitySpots(bool useDurability, int spots, float durability, float wear)
         {
             if (spots < 1) return 0;
@@ -159,6 +179,7 @@ namespace CyriBex.Farming
             return affordable >= spots ? spots : affordable < 0 ? 0 : affordable;
         }
 
+        /// <summary>True while the tool can edit every spot of the plan before it breaks.</summary>
         public static bool DurabilityCovers(bool useDurability, int spots, float durability, float wear) =>
             DurabilitySpots(useDurability, spots, durability, wear) >= spots;
 
@@ -168,6 +189,7 @@ namespace CyriBex.Farming
         public static float ChargeExtraDurability(float durability, float wear, int extra) =>
             extra < 1 || !(wear > 0f) ? durability : durability - wear * extra;
 
+        /// <summary>True when the carried stacks cover the whole plan, the sum never overflowing.</summary>
         public static bool CanPay(int[] have, int[] perSpot, int spots)
         {
             if (perSpot == null || spots < 1) return true;

@@ -1,3 +1,11 @@
+/*
+ * Turns boxes into snap points for vine placement using plain float math. Callers feed collider
+ * and renderer boxes through AppendBox, which moves each corner through a chain of LocalFrame
+ * transforms into one shared space. Union then takes the extents of the collider corners, or of
+ * the renderer corners when no collider corner is marked for use. Points turns those extents into
+ * seven snap points, returns a fixed set when they are too thin, and returns nothing when the
+ * piece already has its own snap points.
+ */
 using System.Collections.Generic;
 
 namespace CyriBex.Farming

@@ -94,6 +94,12 @@ namespace CyriBex.Farming
             return grownFromPiece && vine && PlantTimerRules.Timed(prefab);
         }
 
+        /// <summary>True when a timed prefab was grown from a piece.</summary>
+        public static bool MarkGrownVine(bool grownFromPiece, string prefab)
+        {
+            return grownFromPiece && PlantTimerRules.Timed(prefab);
+        }
+
         // Whether a marked pickable that was not grown as a crop takes the planted regrow.
         public static bool TakesPlantedRegrow(bool marked, bool grownCrop)
         {

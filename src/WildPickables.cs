@@ -17,6 +17,9 @@ namespace CyriBex.Farming
         public readonly int Cost;
         public readonly bool Debris;
 
+        /// <summary>
+        /// Debris defaults to false. Cost is stored as given, with no range check.
+        /// </summary>
         public WildPlantSpec(string pickable, string item, int cost, bool debris = false)
         {
             Pickable = pickable;
@@ -53,6 +56,9 @@ namespace CyriBex.Farming
         private static readonly Dictionary<string, WildPlantSpec> Index =
             new Dictionary<string, WildPlantSpec>(StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>
+        /// Flora's initializer runs before this body, so Reset sees all eight entries.
+        /// </summary>
         static WildPlantTable()
         {
             // Field initializers run before this body, so Flora, Catalog and Index all exist when
@@ -63,6 +69,9 @@ namespace CyriBex.Farming
         // Flora first, then anything added through Register.
         public static IReadOnlyList<WildPlantSpec> All => Catalog;
 
+        /// <summary>
+        /// Rebuild the catalogue from the baked set alone.
+        /// </summary>
         public static void Reset()
         {
             Catalog.Clear();
@@ -84,6 +93,7 @@ namespace CyriBex.Farming
             Index[spec.Pickable] = spec;
         }
 
+        /// <summary>The registered entry with this native prefab name, or null.</summary>
         public static WildPlantSpec Find(string pickable)
         {
             if (string.IsNullOrEmpty(pickable))
