@@ -68,7 +68,11 @@ namespace CyriBex.Farming
                 Sent.Clear();
                 Grown.Clear();
                 _grownScene = null;
+                // ConditionalWeakTable has no Clear on .NET Framework 4.7.2, so the table is
+                // replaced instead.
                 Hints = new ConditionalWeakTable<Component, HoverHint>();
+                // Once the settings are null, On reads false, Radius falls back to 5 and Style
+                // parses null.
                 _on = null;
                 _radius = null;
                 _style = null;

@@ -195,6 +195,8 @@ namespace CyriBex.Farming
             if (perSpot == null || spots < 1) return true;
             if (have == null || have.Length != perSpot.Length) return false;
             for (int i = 0; i < perSpot.Length; i++)
+                // The product is taken as long. In int, 100,000,000 × 25 would wrap negative and
+                // pass the check. Entries with zero per spot are skipped.
                 if (perSpot[i] > 0 && (long)perSpot[i] * spots > have[i]) return false;
             return true;
         }
@@ -205,6 +207,7 @@ namespace CyriBex.Farming
         public static Pace Next(bool areaReady, float waitedSeconds)
         {
             if (areaReady) return Pace.Apply;
+            // Exactly 15 seconds already drops.
             return waitedSeconds < AreaWaitSeconds ? Pace.Wait : Pace.Drop;
         }
     }
