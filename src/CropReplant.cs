@@ -219,7 +219,7 @@ namespace CyriBex.Farming
                 return player == null || player != Player.m_localPlayer || player.IsDead() || !player.TakeInput()
                     || request.Finished || Time.time > request.Until || PlantingControls.Replant?.Value != true
                     || (player.transform.position - origin).sqrMagnitude > 1f ? null : new object[] { player, piece, request };
-            }) != SeedSupply.Outcome.Ready) return;
+            }) != SeedRules.Ready) return;
             Piece.Requirement[] requirements = piece.m_resources;
             if (requirements == null || requirements.Length == 0) return;
             int[] required = new int[requirements.Length];

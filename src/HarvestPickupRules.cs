@@ -20,7 +20,7 @@ namespace CyriBex.Farming
 
         public const int MaxDrops = 4096;
 
-        public bool Expect(T source, long peer, long token, float now)
+        public bool Expect(T source, long peer, long token, float now, AreaHarvestRules.Summary summary = null)
         {
             // Expiring first keeps stale requests from counting toward the cap or blocking a new
             // request for the same source.
@@ -30,7 +30,9 @@ namespace CyriBex.Farming
             {
                 return false;
             }
-            _requests.Add(source, new Request { Peer = peer, Token = token, Until = now + Window });
+            _requests.Add(source, new Request { Peer = peer, Token = token, Until = now + Window, Summary = summary });
+            // The summary settles no sooner than the last of its requests expires.
+            summary?.ExpectUntil(now + Window);
             return true;
         }
 
@@ -38,16 +40,19 @@ namespace CyriBex.Farming
         /// A claim does not consume the request, so a source can permit several drops, but each
         /// drop can be claimed only once while the claimed set lasts.
         /// </summary>
-        public bool Claim(T source, long peer, T drop, long token, float now)
+        public bool Claim(T source, long peer, T drop, long token, float now, string itemName = null, int stack = 0)
         {
             Request req;
-            return _requests.TryGetValue(source, out req)
+            bool claimed = _requests.TryGetValue(source, out req)
                 && peer != 0L
                 && peer == req.Peer
                 && now < req.Until
                 && token == req.Token
                 && _claimed.Count < MaxDrops
                 && _claimed.Add(drop);
+            // A claimed drop is credited to the summary of the request that permitted it.
+            if (claimed) req.Summary?.Confirm(itemName, stack);
+            return claimed;
         }
 
         public bool Take(T source, long peer, float now, out long token)
@@ -107,6 +112,7 @@ namespace CyriBex.Farming
             public long Peer;
             public long Token;
             public float Until;
+            public AreaHarvestRules.Summary Summary;
         }
     }
 }

@@ -17,6 +17,7 @@ namespace CyriBex.Farming
         static int _mask;
 
         internal static bool On { get { return _on != null && _on.Value; } }
+        internal static Setting<bool> EnabledSetting => _on;
 
         internal static void Init(SettingsPage page)
         {

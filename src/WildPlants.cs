@@ -61,6 +61,7 @@ namespace CyriBex.Farming
         }
 
         public static bool On { get { return _on != null && _on.Value; } }
+        internal static Setting<bool> EnabledSetting => _on;
         // Whether placed plants start picked.
         public static bool StartPicked { get { return _startPicked != null && _startPicked.Value; } }
         // Game minutes a planted plant takes to regrow.

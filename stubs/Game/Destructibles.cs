@@ -54,6 +54,7 @@ public class Destructible : MonoBehaviour, IDestructible
 public class WearNTear : MonoBehaviour, IDestructible
 {
     public float m_health = 100f;
+    public Heightmap.Biome m_requiredBiome;
     public ZNetView m_nview;
 
     public void Awake() { m_nview = GetComponent<ZNetView>(); }

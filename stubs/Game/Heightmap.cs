@@ -145,6 +145,24 @@ public class Heightmap : MonoBehaviour
         return local.x + radius >= -half && local.x - radius <= half && local.z + radius >= -half && local.z - radius <= half;
     }
 
+    /// <summary>The paint of the vertex nearest the point, clear where none was painted.</summary>
+    private Color PaintAt(Vector3 point)
+    {
+        TerrainComp compiler = TerrainComp.FindTerrainCompiler(transform.position);
+        WorldToVertex(point, out int x, out int y);
+        int i = Math.Max(0, Math.Min(m_width, y)) * (m_width + 1) + Math.Max(0, Math.Min(m_width, x));
+        return compiler == null || compiler.m_hmap != this || !compiler.m_initialized || !compiler.m_modifiedPaint[i]
+            ? default : compiler.m_paintMask[i];
+    }
+
+    public bool IsCultivated(Vector3 point) { return PaintAt(point).g > 0.5f; }
+
+    /// <summary>Grass grows where nothing was painted.</summary>
+    public float GetVegetationMask(Vector3 point) { Color paint = PaintAt(point); return paint.r + paint.g + paint.b > 0f ? 0f : 1f; }
+
+    /// <summary>The stand-in's ground has no snow.</summary>
+    public float GetCultivationMask(Vector3 point) { return 0f; }
+
     public Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)
     {
         if (waterAlwaysOcean && GetWorldHeight(point, out float height) && height < oceanLevel) return Biome.Ocean;

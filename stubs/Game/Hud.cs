@@ -81,6 +81,8 @@ public class InventoryGrid : MonoBehaviour
 {
     public Inventory m_inventory;
 
+    public Inventory GetInventory() { return m_inventory; }
+
     // Drops a dragged item on a slot of this grid: moves amount of it there from its inventory.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)

@@ -19,6 +19,7 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     public ZNetView m_nview;
     public bool m_picked;
     public int m_enabled = 1;
+    public bool m_defaultEnabled = true;
 
     /// <summary>1 when the pickable is switched on, 0 when not.</summary>
     public int GetEnabled => m_enabled;

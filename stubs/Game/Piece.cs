@@ -11,6 +11,7 @@ public class Piece : MonoBehaviour
     public class Requirement
     {
         public ItemDrop m_resItem;
+        public bool m_upgraderResource;
         public int m_amount = 1;
         public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
@@ -91,6 +92,10 @@ public class Piece : MonoBehaviour
     }
 
     public long GetCreator() { return m_creator; }
+
+    /// <summary>Marks a ghost red when its placement is invalid; the stand-in keeps the flag.</summary>
+    public bool m_invalidPlacementHighlight;
+    public void SetInvalidPlacementHeightlight(bool enabled) { m_invalidPlacementHighlight = enabled; }
 
     public bool IsPlacedByPlayer() { return GetCreator() != 0L; }
 

@@ -153,4 +153,5 @@ public class Plant : MonoBehaviour, Hoverable
 
 public class Vine : MonoBehaviour
 {
+    public BoxCollider m_supportCollider;
 }

@@ -48,6 +48,7 @@ public class Player : Humanoid
     public GameObject m_hovering;
 
     public long GetPlayerID() { return m_playerID; }
+    public ZDOID GetZDOID() { return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None; }
 
     public bool TakeInput() { return m_takeInput && !IsDead(); }
 

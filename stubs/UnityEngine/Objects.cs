@@ -160,6 +160,7 @@ namespace UnityEngine
 
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) { var list = new List<T>(); GetComponentsInChildren(includeInactive, list); return list.ToArray(); }
+        public void GetComponentsInChildren<T>(List<T> result) => GetComponentsInChildren(false, result);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
         {
             if (!includeInactive && !activeInHierarchy) return;
@@ -287,6 +288,7 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive) => _gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => _gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => _gameObject.GetComponentsInChildren<T>(includeInactive);
+        public void GetComponentsInChildren<T>(List<T> result) => _gameObject.GetComponentsInChildren(false, result);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => _gameObject.GetComponentsInChildren(includeInactive, result);
         public T GetComponentInParent<T>() => _gameObject.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => _gameObject.GetComponentInParent<T>(includeInactive);

@@ -28,6 +28,8 @@ namespace TMPro
         public bool enableAutoSizing;
         public TMP_FontAsset font;
         public void SetText(string sourceText) { text = sourceText; }
+        /// <summary>No font metrics here: each character is half the font size wide, one line high.</summary>
+        public Vector2 GetPreferredValues() { return new Vector2(m_text.Length * fontSize * 0.5f, fontSize); }
     }
 
     public class TextMeshProUGUI : TMP_Text { }
