@@ -1,0 +1,152 @@
+// The example host: does what BepInEx and the game do for the plug-in, and no more. It sets the
+// config folder, registers the core plug-in as loaded, sets up a small world (a local player with
+// a cultivator, a hoe and seeds; plant, pickable and beehive prefabs in ZNetScene), adds
+// FarmingPlugin to a GameObject so that Awake starts it, and destroys it as the game shuts down.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using CyriBex.Core;
+using CyriBex.Farming;
+using HarmonyLib;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace CyriBex.Farming.Example
+{
+    public static class ExampleHost
+    {
+        public const string CoreGuid = "miteren.cyribex.core";
+
+        public static GameObject PluginObject;
+        public static FarmingPlugin Plugin;
+        public static Player LocalPlayer;
+        static GameObject Prefabs;
+
+        /// <summary>Loads the plug-in as the loader does, with its config in configFolder.</summary>
+        public static FarmingPlugin Start(string configFolder)
+        {
+            Directory.CreateDirectory(configFolder);
+            Paths.ConfigPath = configFolder;
+            Chainloader.PluginInfos[CoreGuid] = new PluginInfo { Metadata = new BepInPlugin(CoreGuid, "CyriBex Core", "1.0.0") };
+            LocalPlayer = MakeWorld();
+            PluginObject = new GameObject("CyriBex.Farming");
+            Plugin = PluginObject.AddComponent<FarmingPlugin>();
+            return Plugin;
+        }
+
+        /// <summary>Shuts the plug-in down as the game does at exit: OnDisable, then OnDestroy.</summary>
+        public static void Stop()
+        {
+            if (PluginObject != null) Object.Destroy(PluginObject);
+            PluginObject = null;
+            Plugin = null;
+        }
+
+        /// <summary>The game's managers, item and plant prefabs, and the local player.</summary>
+        static Player MakeWorld()
+        {
+            new ZDOMan();
+            var main = new GameObject("_GameMain");
+            main.AddComponent<ZNet>();
+            main.AddComponent<ZNetScene>();
+            main.AddComponent<ZoneSystem>();
+            main.AddComponent<ObjectDB>();
+            main.AddComponent<Game>();
+            main.AddComponent<EnvMan>();
+
+            // Prefabs are templates kept under an inactive root, as mods keep theirs: they do not
+            // wake, and their copies do.
+            Prefabs = new GameObject("_Prefabs");
+            Prefabs.SetActive(false);
+            GameObject carrot = Item("Carrot", "$item_carrot", 50);
+            GameObject seeds = Item("CarrotSeeds", "$item_carrotseeds", 100);
+            GameObject honey = Item("Honey", "$item_honey", 50);
+            GameObject cultivator = Item("Cultivator", "$item_cultivator", 1);
+            GameObject hoe = Item("Hoe", "$item_hoe", 1);
+            GameObject stone = Item("Stone", "$item_stone", 50);
+
+            GameObject pickable = Prefab("Pickable_Carrot");
+            pickable.AddComponent<Pickable>().m_itemPrefab = carrot;
+            GameObject sapling = Prefab("sapling_carrot");
+            Piece crop = sapling.AddComponent<Piece>();
+            crop.m_name = "$piece_sapling_carrot";
+            crop.m_cultivatedGroundOnly = true;
+            crop.m_resources = new[] { new Piece.Requirement { m_resItem = seeds.GetComponent<ItemDrop>(), m_amount = 1 } };
+            Plant plant = sapling.AddComponent<Plant>();
+            plant.m_name = "$piece_sapling_carrot";
+            plant.m_needCultivatedGround = true;
+            plant.m_grownPrefabs = new[] { pickable };
+            GameObject hive = Prefab("Beehive");
+            hive.AddComponent<Beehive>().m_honeyItem = honey.GetComponent<ItemDrop>();
+
+            GameObject cultivatorTable = Prefab("_CultivatorPieceTable");
+            cultivatorTable.AddComponent<PieceTable>().m_pieces.Add(sapling);
+            cultivator.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = cultivatorTable.GetComponent<PieceTable>();
+            GameObject paths = Prefab("cultivate");
+            paths.AddComponent<Piece>().m_name = "$piece_cultivate";
+            GameObject hoeTable = Prefab("_HoePieceTable");
+            hoeTable.AddComponent<PieceTable>().m_pieces.Add(paths);
+            hoe.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hoeTable.GetComponent<PieceTable>();
+
+            foreach (GameObject prefab in new[] { carrot, seeds, honey, cultivator, hoe, stone, pickable, sapling, hive, paths })
+                ZNetScene.instance.AddPrefab(prefab);
+            ObjectDB.instance.m_items.AddRange(new[] { carrot, seeds, honey, cultivator, hoe, stone });
+
+            var body = new GameObject("Player");
+            body.AddComponent<ZNetView>();
+            Player player = body.AddComponent<Player>();
+            Player.m_localPlayer = player;
+            Inventory bag = player.GetInventory();
+            bag.AddItem(Stack(cultivator, 1));
+            bag.AddItem(Stack(hoe, 1));
+            bag.AddItem(Stack(seeds, 20));
+            bag.AddItem(Stack(stone, 10));
+            return player;
+        }
+
+        static GameObject Prefab(string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(Prefabs.transform, false);
+            go.AddComponent<ZNetView>();
+            return go;
+        }
+
+        static GameObject Item(string prefab, string name, int maxStack)
+        {
+            GameObject go = Prefab(prefab);
+            ItemDrop drop = go.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared.m_name = name;
+            drop.m_itemData.m_shared.m_maxStackSize = maxStack;
+            drop.m_itemData.m_shared.m_itemType = maxStack == 1 ? ItemDrop.ItemData.ItemType.Tool : ItemDrop.ItemData.ItemType.Material;
+            drop.m_itemData.m_dropPrefab = go;
+            return go;
+        }
+
+        static ItemDrop.ItemData Stack(GameObject prefab, int amount)
+        {
+            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_stack = amount;
+            return item;
+        }
+
+        /// <summary>What the example prints: settings by page, the patches in place and the config path.</summary>
+        public static IEnumerable<string> Report()
+        {
+            foreach (SettingsPage page in Settings.Pages)
+            {
+                yield return "Settings page " + page.PageKey + " (" + page.Title + "):";
+                foreach (Setting setting in page.Settings)
+                    yield return "  " + setting.Key + " = " + setting.Text;
+            }
+            yield return "Harmony patches:";
+            foreach (var original in Harmony.GetAllPatchedMethods().OrderBy(m => m.DeclaringType?.Name + "." + m.Name))
+                foreach (string owner in Harmony.GetPatchInfo(original).Owners.Distinct().OrderBy(o => o))
+                    yield return "  " + owner + " -> " + original.DeclaringType?.Name + "." + original.Name;
+            yield return "Config file: " + Plugin.Config.ConfigFilePath;
+        }
+    }
+}
