@@ -38,6 +38,7 @@ namespace CyriBex.Farming
             ObstacleClear.Init(page);
             PlantTuning.Init(page);
             PlantText.Init(page);
+            BuildControls.Init();
 
             // Runs after every feature has registered its settings, and drops only these listed
             // keys.

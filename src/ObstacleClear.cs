@@ -89,13 +89,14 @@ namespace CyriBex.Farming
                     }
                 }
             }
-            if (c == null || !Seen.Add(c)) return false;
+            if (c == null || Seen.Contains(c)) return false;
 
             var view = c.GetComponent<ZNetView>();
             // Distance is taken on X and Z only. The sphere can catch a collider whose root lies
-            // outside the circle, and this test refuses it.
+            // outside the circle, and this test refuses it. Only an obstacle within the circle is
+            // marked Seen, so a later spot whose circle holds it can still strike it.
             var flat = new Vector2(c.transform.position.x - spot.x, c.transform.position.z - spot.z);
-            if (flat.sqrMagnitude > radius * radius || view == null || !view.IsValid()) return false;
+            if (flat.sqrMagnitude > radius * radius || view == null || !view.IsValid() || !Seen.Add(c)) return false;
 
             if (!DebrisClearRules.IsObstacle(plainTree, c.GetComponentInParent<Piece>() != null,
                 view.IsOwner(), tier)) return false;
