@@ -67,9 +67,14 @@ namespace CyriBex.Farming.Example
             GameObject cultivator = Item("Cultivator", "$item_cultivator", 1);
             GameObject hoe = Item("Hoe", "$item_hoe", 1);
             GameObject stone = Item("Stone", "$item_stone", 50);
+            GameObject mushroom = Item("Mushroom", "$item_mushroom", 50);
 
             GameObject pickable = Prefab("Pickable_Carrot");
             pickable.AddComponent<Pickable>().m_itemPrefab = carrot;
+            pickable.AddComponent<SphereCollider>().radius = 0.5f;
+            GameObject wild = Prefab("Pickable_Mushroom");
+            wild.AddComponent<Pickable>().m_itemPrefab = mushroom;
+            wild.AddComponent<SphereCollider>().radius = 0.5f;
             GameObject sapling = Prefab("sapling_carrot");
             Piece crop = sapling.AddComponent<Piece>();
             crop.m_name = "$piece_sapling_carrot";
@@ -80,7 +85,9 @@ namespace CyriBex.Farming.Example
             plant.m_needCultivatedGround = true;
             plant.m_grownPrefabs = new[] { pickable };
             GameObject hive = Prefab("Beehive");
+            hive.AddComponent<Piece>().m_name = "$piece_beehive";
             hive.AddComponent<Beehive>().m_honeyItem = honey.GetComponent<ItemDrop>();
+            hive.AddComponent<BoxCollider>();
 
             GameObject cultivatorTable = Prefab("_CultivatorPieceTable");
             cultivatorTable.AddComponent<PieceTable>().m_pieces.Add(sapling);
@@ -91,9 +98,9 @@ namespace CyriBex.Farming.Example
             hoeTable.AddComponent<PieceTable>().m_pieces.Add(paths);
             hoe.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hoeTable.GetComponent<PieceTable>();
 
-            foreach (GameObject prefab in new[] { carrot, seeds, honey, cultivator, hoe, stone, pickable, sapling, hive, paths })
+            foreach (GameObject prefab in new[] { carrot, seeds, honey, cultivator, hoe, stone, mushroom, pickable, wild, sapling, hive, paths })
                 ZNetScene.instance.AddPrefab(prefab);
-            ObjectDB.instance.m_items.AddRange(new[] { carrot, seeds, honey, cultivator, hoe, stone });
+            ObjectDB.instance.m_items.AddRange(new[] { carrot, seeds, honey, cultivator, hoe, stone, mushroom });
 
             var body = new GameObject("Player");
             body.AddComponent<ZNetView>();

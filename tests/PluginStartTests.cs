@@ -51,4 +51,49 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
         // ItemDrop.Start's postfix queues it and Player.Update's postfix picks it up.
         Assert.Equal(1, player.GetInventory().CountItems("$item_carrot"));
     }
+
+    static GameObject Spawn(string prefab, Vector3 at) =>
+        UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
+
+    static void Frames(int count) { for (int frame = 0; frame < count; frame++) EngineLoop.Tick(); }
+
+    [Fact]
+    public void AltPickingACrop_HarvestsTheReadyCropsOfItsKindInTheRadiusOnly()
+    {
+        Player player = ExampleHost.LocalPlayer;
+        Vector3 at = new Vector3(200f, 0f, 0f);
+        player.transform.position = at;
+        Pickable source = Spawn("Pickable_Carrot", at + new Vector3(1f, 0f, 0f)).GetComponent<Pickable>();
+        Pickable near = Spawn("Pickable_Carrot", at + new Vector3(2f, 0f, 2f)).GetComponent<Pickable>();
+        Pickable unripe = Spawn("Pickable_Carrot", at + new Vector3(-2f, 0f, 1f)).GetComponent<Pickable>();
+        unripe.SetPicked(true);
+        Pickable otherKind = Spawn("Pickable_Mushroom", at + new Vector3(1f, 0f, -1f)).GetComponent<Pickable>();
+        Pickable far = Spawn("Pickable_Carrot", at + new Vector3(30f, 0f, 0f)).GetComponent<Pickable>();
+        int before = player.GetInventory().CountItems("$item_carrot");
+
+        Assert.True(source.Interact(player, false, true));
+        Frames(60);
+
+        Assert.True(source.GetPicked() && near.GetPicked());
+        Assert.False(otherKind.GetPicked() || far.GetPicked());
+        Assert.Equal(before + 2, player.GetInventory().CountItems("$item_carrot"));
+    }
+
+    [Fact]
+    public void AltExtractingAHive_EmptiesTheHivesAroundAndCollectsTheHoney()
+    {
+        Player player = ExampleHost.LocalPlayer;
+        Vector3 at = new Vector3(-200f, 0f, 0f);
+        player.transform.position = at;
+        Beehive first = Spawn("Beehive", at + new Vector3(1f, 0f, 0f)).GetComponent<Beehive>();
+        Beehive second = Spawn("Beehive", at + new Vector3(3f, 0f, 1f)).GetComponent<Beehive>();
+        first.m_nview.GetZDO().Set(ZDOVars.s_level, 2);
+        second.m_nview.GetZDO().Set(ZDOVars.s_level, 3);
+
+        first.Interact(player, false, true);
+        Frames(60);
+
+        Assert.Equal((0, 0), (first.GetHoneyLevel(), second.GetHoneyLevel()));
+        Assert.Equal(5, player.GetInventory().CountItems("$item_honey"));
+    }
 }
