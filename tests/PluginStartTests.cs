@@ -96,4 +96,39 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
         Assert.Equal((0, 0), (first.GetHoneyLevel(), second.GetHoneyLevel()));
         Assert.Equal(5, player.GetInventory().CountItems("$item_honey"));
     }
+
+    [Fact]
+    public void HoverOnARipeCrop_CountsWhatAnAreaHarvestWouldTakeAndAnUnripeOneKeepsTheGamesText()
+    {
+        Vector3 at = new Vector3(0f, 0f, 300f);
+        Pickable ripe = Spawn("Pickable_Carrot", at).GetComponent<Pickable>();
+        Spawn("Pickable_Carrot", at + new Vector3(1f, 0f, 1f));
+        Spawn("Pickable_Carrot", at + new Vector3(-1f, 0f, 2f));
+        Spawn("Pickable_Mushroom", at + new Vector3(0f, 0f, -1f));
+        Pickable unripe = Spawn("Pickable_Carrot", at + new Vector3(2f, 0f, 0f)).GetComponent<Pickable>();
+        unripe.SetPicked(true);
+
+        Assert.EndsWith("(3/51, 5 m)", ripe.GetHoverText());
+        Assert.DoesNotContain("/51", unripe.GetHoverText());
+    }
+
+    [Fact]
+    public void AreaHarvestDropThatWouldOverloadThePlayer_StaysOnTheGround()
+    {
+        Player player = ExampleHost.LocalPlayer;
+        Vector3 at = new Vector3(0f, 0f, -300f);
+        player.transform.position = at;
+        float carry = player.m_maxCarryWeight;
+        player.m_maxCarryWeight = player.GetInventory().GetTotalWeight();
+        try
+        {
+            int before = player.GetInventory().CountItems("$item_carrot");
+            Spawn("Pickable_Carrot", at + Vector3.right).GetComponent<Pickable>().Interact(player, false, true);
+            Frames(60);
+            Assert.Equal(before, player.GetInventory().CountItems("$item_carrot"));
+            Assert.Contains(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None),
+                drop => drop.m_itemData.m_shared.m_name == "$item_carrot" && Utils.DistanceXZ(drop.transform.position, at) < 2f);
+        }
+        finally { player.m_maxCarryWeight = carry; }
+    }
 }
