@@ -131,4 +131,14 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
         }
         finally { player.m_maxCarryWeight = carry; }
     }
+
+    [Fact]
+    public void HoverOnAGrowingPlant_ShowsTheGrowTimeLeftFromItsPlantedStamp()
+    {
+        Plant plant = Spawn("sapling_carrot", new Vector3(300f, 0f, 300f)).GetComponent<Plant>();
+        plant.m_growTime = plant.m_growTimeMax = 600f;
+        plant.m_nview.GetZDO().Set(ZDOVars.s_plantTime, ZNet.instance.GetTime().AddSeconds(-60).Ticks);
+        // The grow time is Plant.GetGrowTime's, as plant tuning gives it; a minute of it has passed.
+        Assert.EndsWith("\nReady in 2d 11h 59m", plant.GetHoverText());
+    }
 }
