@@ -141,4 +141,22 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
         // The grow time is Plant.GetGrowTime's, as plant tuning gives it; a minute of it has passed.
         Assert.EndsWith("\nReady in 2d 11h 59m", plant.GetHoverText());
     }
+
+    [Fact]
+    public void CrosshairOnADamagedTree_ShowsItsHealthAgainstItsFullHealth()
+    {
+        var tree = new GameObject("Beech1");
+        tree.AddComponent<ZNetView>();
+        tree.AddComponent<TreeBase>().m_health = 100f;
+        tree.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_health, 40f);
+        Hud hud = new GameObject("Hud").AddComponent<Hud>();
+        hud.m_hoverName = hud.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+        ExampleHost.LocalPlayer.m_hovering = tree;
+        try
+        {
+            hud.UpdateCrosshair(ExampleHost.LocalPlayer, 0f);
+            Assert.Equal("40 / 100", hud.m_hoverName.text);
+        }
+        finally { ExampleHost.LocalPlayer.m_hovering = null; }
+    }
 }
