@@ -91,6 +91,8 @@ namespace CyriBex.Farming.Example
 
             GameObject cultivatorTable = Prefab("_CultivatorPieceTable");
             cultivatorTable.AddComponent<PieceTable>().m_pieces.Add(sapling);
+            // The game's cultivator removes nothing by itself.
+            cultivatorTable.GetComponent<PieceTable>().m_canRemovePieces = false;
             cultivator.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = cultivatorTable.GetComponent<PieceTable>();
             GameObject paths = Prefab("cultivate");
             paths.AddComponent<Piece>().m_name = "$piece_cultivate";

@@ -159,4 +159,25 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
         }
         finally { ExampleHost.LocalPlayer.m_hovering = null; }
     }
+
+    [Fact]
+    public void RemovingAPlantedCropWithTheCultivator_ReturnsItsSeeds()
+    {
+        Player player = ExampleHost.LocalPlayer;
+        Vector3 at = new Vector3(300f, 0f, -300f);
+        player.transform.position = at;
+        GameObject crop = Spawn("sapling_carrot", at + Vector3.forward);
+        player.m_hovering = crop;
+        player.EquipItem(player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_cultivator"));
+        try
+        {
+            ZInput.Press("Remove");
+            player.UpdatePlacement(true, 0.02f);
+        }
+        finally { ZInput.Release("Remove"); ZInput.NextFrame(); player.m_hovering = null; player.m_rightItem = null; player.m_buildPieces = null; }
+
+        Assert.True(crop == null);
+        Assert.Contains(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None),
+            drop => drop.m_itemData.m_shared.m_name == "$item_carrotseeds" && Utils.DistanceXZ(drop.transform.position, at) < 2f);
+    }
 }
