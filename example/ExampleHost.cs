@@ -71,6 +71,9 @@ namespace CyriBex.Farming.Example
 
             GameObject pickable = Prefab("Pickable_Carrot");
             pickable.AddComponent<Pickable>().m_itemPrefab = carrot;
+            GameObject pickSound = new GameObject("sfx_pickable_pick");
+            pickSound.transform.SetParent(Prefabs.transform, false);
+            pickable.GetComponent<Pickable>().m_pickEffector.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = pickSound } };
             pickable.AddComponent<SphereCollider>().radius = 0.5f;
             GameObject wild = Prefab("Pickable_Mushroom");
             wild.AddComponent<Pickable>().m_itemPrefab = mushroom;
@@ -84,6 +87,7 @@ namespace CyriBex.Farming.Example
             plant.m_name = "$piece_sapling_carrot";
             plant.m_needCultivatedGround = true;
             plant.m_grownPrefabs = new[] { pickable };
+            sapling.AddComponent<BoxCollider>();
             GameObject hive = Prefab("Beehive");
             hive.AddComponent<Piece>().m_name = "$piece_beehive";
             hive.AddComponent<Beehive>().m_honeyItem = honey.GetComponent<ItemDrop>();
@@ -107,6 +111,10 @@ namespace CyriBex.Farming.Example
             var body = new GameObject("Player");
             body.AddComponent<ZNetView>();
             Player player = body.AddComponent<Player>();
+            player.m_eye = new GameObject("Eye").transform;
+            player.m_eye.SetParent(body.transform, false);
+            player.m_eye.localPosition = new Vector3(0f, 1.6f, 0f);
+            new GameObject("Main Camera").AddComponent<GameCamera>();
             Player.m_localPlayer = player;
             Inventory bag = player.GetInventory();
             bag.AddItem(Stack(cultivator, 1));

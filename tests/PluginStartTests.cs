@@ -180,4 +180,22 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
         Assert.Contains(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None),
             drop => drop.m_itemData.m_shared.m_name == "$item_carrotseeds" && Utils.DistanceXZ(drop.transform.position, at) < 2f);
     }
+
+    [Fact]
+    public void RemovingAPlantedCrop_PlaysItsGrownCropsPickEffectInsteadOfTheRemoveEffect()
+    {
+        Player player = ExampleHost.LocalPlayer;
+        Vector3 at = new Vector3(-300f, 0f, -300f);
+        player.transform.position = at;
+        GameObject crop = Spawn("sapling_carrot", at + Vector3.forward * 2f);
+        Transform camera = GameCamera.instance.transform;
+        camera.position = player.m_eye.position;
+        camera.rotation = Quaternion.LookRotation(crop.transform.position - camera.position);
+        player.m_hovering = crop;
+        try { Assert.True(player.RemovePiece()); }
+        finally { player.m_hovering = null; }
+
+        Assert.Contains(UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None),
+            effect => effect.name.StartsWith("sfx_pickable_pick") && Utils.DistanceXZ(effect.position, at) < 3f);
+    }
 }
