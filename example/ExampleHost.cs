@@ -100,6 +100,7 @@ namespace CyriBex.Farming.Example
             cultivator.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = cultivatorTable.GetComponent<PieceTable>();
             GameObject paths = Prefab("cultivate");
             paths.AddComponent<Piece>().m_name = "$piece_cultivate";
+            paths.AddComponent<TerrainOp>().m_settings.m_paintType = TerrainModifier.PaintType.Cultivate;
             GameObject hoeTable = Prefab("_HoePieceTable");
             hoeTable.AddComponent<PieceTable>().m_pieces.Add(paths);
             hoe.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hoeTable.GetComponent<PieceTable>();

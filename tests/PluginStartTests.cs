@@ -39,17 +39,17 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
     public void AltPickingACrop_RunsThePrefixTranspilerAndPostfixSoTheDropIsCollected()
     {
         Player player = ExampleHost.LocalPlayer;
-        GameObject crop = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Pickable_Carrot"),
-            player.transform.position + Vector3.forward, Quaternion.identity);
+        player.transform.position = new Vector3(0f, 0f, 600f);
+        int before = player.GetInventory().CountItems("$item_carrot");
+        GameObject crop = Spawn("Pickable_Carrot", player.transform.position + Vector3.forward);
         Assert.True(crop.GetComponent<Pickable>().Interact(player, false, true));
         ItemDrop drop = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
-            .FirstOrDefault(d => d.m_itemData.m_shared.m_name == "$item_carrot");
+            .Single(d => d.m_itemData.m_shared.m_name == "$item_carrot" && Utils.DistanceXZ(d.transform.position, crop.transform.position) < 0.1f);
         // The transpiled Pickable.Drop stamps the drop with the crop it came from.
-        Assert.NotNull(drop);
         Assert.Equal(crop.GetComponent<ZNetView>().GetZDO().m_uid, drop.GetComponent<ZNetView>().GetZDO().GetZDOID("mw_harvest_source"));
-        for (int frame = 0; frame < 40; frame++) EngineLoop.Tick();
+        Frames(40);
         // ItemDrop.Start's postfix queues it and Player.Update's postfix picks it up.
-        Assert.Equal(1, player.GetInventory().CountItems("$item_carrot"));
+        Assert.Equal(before + 1, player.GetInventory().CountItems("$item_carrot"));
     }
 
     static GameObject Spawn(string prefab, Vector3 at) =>
@@ -197,5 +197,31 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
 
         Assert.Contains(UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None),
             effect => effect.name.StartsWith("sfx_pickable_pick") && Utils.DistanceXZ(effect.position, at) < 3f);
+    }
+
+    [Fact]
+    public void CultivatingWithTheHoe_ClearsPickedRemainsAroundTheSpot()
+    {
+        Player player = ExampleHost.LocalPlayer;
+        Vector3 at = new Vector3(400f, 0f, 0f);
+        player.transform.position = at;
+        Pickable remains = Spawn("Pickable_Carrot", at + new Vector3(0.5f, 0f, 2f)).GetComponent<Pickable>();
+        remains.SetPicked(true);
+        Pickable standing = Spawn("Pickable_Carrot", at + new Vector3(-0.5f, 0f, 2f)).GetComponent<Pickable>();
+        ItemDrop.ItemData hoe = player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_hoe");
+        player.EquipItem(hoe);
+        Piece cultivate = hoe.m_shared.m_buildPieces.m_pieces[0].GetComponent<Piece>();
+        hoe.m_shared.m_buildPieces.SetSelectedPiece(cultivate);
+        player.m_aimValid = true;
+        player.m_aimPoint = at + Vector3.forward * 2f;
+        try
+        {
+            player.UpdatePlacement(false, 0.02f);
+            Assert.True(player.TryPlacePiece(cultivate));
+        }
+        finally { player.m_aimValid = false; player.m_rightItem = null; player.UpdatePlacement(false, 0.02f); }
+
+        Assert.True(remains == null);
+        Assert.False(standing == null);
     }
 }

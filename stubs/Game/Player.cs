@@ -191,7 +191,7 @@ public class Player : Humanoid
         }
     }
 
-    // Makes the ghost: an inert copy (no network object) of the selected piece.
+    // Makes the ghost: an inert copy (no network object, no terrain operation) of the selected piece.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetupPlacementGhost()
     {
@@ -200,10 +200,10 @@ public class Player : Humanoid
         m_placementGhostSource = selected;
         if (selected == null) return;
         if (selected.m_randomInitBuildRotation) m_placeRotation = Random.Range(0, 16);
-        bool was = ZNetView.m_forceDisableInit;
-        ZNetView.m_forceDisableInit = true;
+        bool was = ZNetView.m_forceDisableInit, opsWere = TerrainOp.m_forceDisableTerrainOps;
+        ZNetView.m_forceDisableInit = TerrainOp.m_forceDisableTerrainOps = true;
         try { m_placementGhost = Object.Instantiate(selected.gameObject); }
-        finally { ZNetView.m_forceDisableInit = was; }
+        finally { ZNetView.m_forceDisableInit = was; TerrainOp.m_forceDisableTerrainOps = opsWere; }
         m_placementGhost.name = selected.gameObject.name;
     }
 
