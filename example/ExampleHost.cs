@@ -102,12 +102,22 @@ namespace CyriBex.Farming.Example
             paths.AddComponent<Piece>().m_name = "$piece_cultivate";
             paths.AddComponent<TerrainOp>().m_settings.m_paintType = TerrainModifier.PaintType.Cultivate;
             GameObject hoeTable = Prefab("_HoePieceTable");
-            hoeTable.AddComponent<PieceTable>().m_pieces.Add(paths);
+            GameObject road = Prefab("mud_road");
+            road.AddComponent<Piece>().m_name = "$piece_mud_road";
+            TerrainOp.Settings level = road.AddComponent<TerrainOp>().m_settings;
+            level.m_level = true;
+            level.m_paintType = TerrainModifier.PaintType.Dirt;
+            hoeTable.AddComponent<PieceTable>().m_pieces.AddRange(new[] { paths, road });
+            GameObject compiler = Prefab("_TerrainCompiler");
+            compiler.AddComponent<TerrainComp>();
             hoe.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hoeTable.GetComponent<PieceTable>();
 
-            foreach (GameObject prefab in new[] { carrot, seeds, honey, cultivator, hoe, stone, mushroom, pickable, wild, sapling, hive, paths })
+            foreach (GameObject prefab in new[] { carrot, seeds, honey, cultivator, hoe, stone, mushroom, pickable, wild, sapling, hive, paths, road, compiler })
                 ZNetScene.instance.AddPrefab(prefab);
             ObjectDB.instance.m_items.AddRange(new[] { carrot, seeds, honey, cultivator, hoe, stone, mushroom });
+
+            // The zones loaded around the player make their terrain compilers from this prefab.
+            ZoneSystem.instance.m_terrainCompilerPrefab = compiler;
 
             var body = new GameObject("Player");
             body.AddComponent<ZNetView>();

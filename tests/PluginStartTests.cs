@@ -224,4 +224,43 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
         Assert.True(remains == null);
         Assert.False(standing == null);
     }
+
+    /// <summary>A hoe stroke of the named piece at the ground point (x, z), with the brush at the given size.</summary>
+    static Vector3 HoeStroke(string pieceName, float x, float z, float brush)
+    {
+        Player player = ExampleHost.LocalPlayer;
+        var size = (CyriBex.Core.Setting<float>)CyriBex.Core.Settings.Find("farming.terrain_brush_size");
+        float sizeWas = size.Value;
+        ItemDrop.ItemData hoe = player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_hoe");
+        Piece piece = hoe.m_shared.m_buildPieces.m_pieces.Select(go => go.GetComponent<Piece>()).First(p => p.name == pieceName);
+        player.transform.position = new Vector3(x, 0f, z - 2f);
+        Frames(2);
+        Heightmap.FindHeightmap(new Vector3(x, 0f, z)).GetWorldHeight(new Vector3(x, 0f, z), out float y);
+        Vector3 at = new Vector3(x, y, z);
+        player.transform.position = new Vector3(x, y, z - 2f);
+        player.EquipItem(hoe);
+        hoe.m_shared.m_buildPieces.SetSelectedPiece(piece);
+        player.m_aimValid = true;
+        player.m_aimPoint = at;
+        player.m_stamina = player.m_maxStamina;
+        size.Value = brush;
+        try
+        {
+            player.UpdatePlacement(false, 0.02f);
+            Assert.True(player.TryPlacePiece(piece));
+            Frames(20);
+        }
+        finally { size.Value = sizeWas; player.m_aimValid = false; player.m_rightItem = null; player.UpdatePlacement(false, 0.02f); }
+        return at;
+    }
+
+    [Fact]
+    public void LevellingStrokeWithABrushOfTwo_LevelsFourSpots()
+    {
+        Vector3 at = new Vector3(1000f, 0f, 1000f);
+        TerrainComp before = TerrainComp.FindTerrainCompiler(at);
+        int done = before == null ? 0 : before.m_operations;
+        HoeStroke("mud_road", at.x, at.z, 2f);
+        Assert.Equal(done + 4, TerrainComp.FindTerrainCompiler(at).m_operations);
+    }
 }

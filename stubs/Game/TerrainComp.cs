@@ -162,7 +162,7 @@ public class TerrainComp : MonoBehaviour
         var pkg = new ZPackage();
         pkg.Write(modifier.transform.position);
         modifier.m_settings.Serialize(pkg);
-        if (IsOwner()) RPC_ApplyOperation(ZDOMan.GetSessionID(), pkg);
+        if (IsOwner()) RPC_ApplyOperation(ZDOMan.GetSessionID(), new ZPackage(pkg.GetArray()));
         else m_nview.InvokeRPC("ApplyOperation", pkg);
     }
 
