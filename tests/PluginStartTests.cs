@@ -263,4 +263,19 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
         HoeStroke("mud_road", at.x, at.z, 2f);
         Assert.Equal(done + 4, TerrainComp.FindTerrainCompiler(at).m_operations);
     }
+
+    [Fact]
+    public void LevellingStroke_FellsATreeThatOnlyALaterSpotsCircleHolds()
+    {
+        // A brush of two lays spots 4 m apart; the tree stands 1 m from the far corner spot and
+        // 5 m from the anchor, yet its wide collider reaches the anchor's sweep as well.
+        var tree = new GameObject("Beech1");
+        tree.AddComponent<ZNetView>();
+        tree.AddComponent<TreeBase>();
+        tree.AddComponent<BoxCollider>().size = new Vector3(10f, 100f, 10f);
+        Vector3 anchor = new Vector3(1200f, 0f, 1200f);
+        tree.transform.position = anchor + new Vector3(4f, 30f, 3f);
+        HoeStroke("mud_road", anchor.x, anchor.z, 2f);
+        Assert.True(tree == null);
+    }
 }
