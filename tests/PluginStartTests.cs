@@ -226,7 +226,10 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
     }
 
     /// <summary>A hoe stroke of the named piece at the ground point (x, z), with the brush at the given size.</summary>
-    static Vector3 HoeStroke(string pieceName, float x, float z, float brush)
+    static Vector3 HoeStroke(string pieceName, float x, float z, float brush) => HoeStroke(pieceName, x, z, brush, out _);
+
+    /// <summary>The same, counting the brush previews the ghost shows before the stroke.</summary>
+    static Vector3 HoeStroke(string pieceName, float x, float z, float brush, out int previews)
     {
         Player player = ExampleHost.LocalPlayer;
         var size = (CyriBex.Core.Setting<float>)CyriBex.Core.Settings.Find("farming.terrain_brush_size");
@@ -247,6 +250,7 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
         try
         {
             player.UpdatePlacement(false, 0.02f);
+            previews = UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Count(t => t.name == pieceName + "(Clone)");
             Assert.True(player.TryPlacePiece(piece));
             Frames(20);
         }
@@ -255,12 +259,13 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
     }
 
     [Fact]
-    public void LevellingStrokeWithABrushOfTwo_LevelsFourSpots()
+    public void LevellingStrokeWithABrushOfTwo_ShowsThreePreviewsAndLevelsFourSpots()
     {
         Vector3 at = new Vector3(1000f, 0f, 1000f);
         TerrainComp before = TerrainComp.FindTerrainCompiler(at);
         int done = before == null ? 0 : before.m_operations;
-        HoeStroke("mud_road", at.x, at.z, 2f);
+        HoeStroke("mud_road", at.x, at.z, 2f, out int previews);
+        Assert.Equal(3, previews);
         Assert.Equal(done + 4, TerrainComp.FindTerrainCompiler(at).m_operations);
     }
 
@@ -277,5 +282,24 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
         tree.transform.position = anchor + new Vector3(4f, 30f, 3f);
         HoeStroke("mud_road", anchor.x, anchor.z, 2f);
         Assert.True(tree == null);
+    }
+
+    [Fact]
+    public void HoeBuildWindow_ControlsWriteTheBrushSettingsAndRedrawWhenTheyChange()
+    {
+        var size = (CyriBex.Core.Setting<float>)CyriBex.Core.Settings.Find("farming.terrain_brush_size");
+        var obstacles = (CyriBex.Core.Setting<bool>)CyriBex.Core.Settings.Find("farming.hoe_clears_obstacles");
+        CyriBex.UI.BuildWindowOptions window = CyriBex.UI.BuildWindowOptions.Open("$item_hoe");
+        try
+        {
+            Assert.True(window.Rows[0].GetComponentsInChildren<CyriBex.UI.KitSegmented>()[0].Choose(2));
+            Assert.Equal(3f, size.Value);
+            CyriBex.UI.KitToggle clear = window.Rows[0].GetComponentsInChildren<CyriBex.UI.KitToggle>()[0];
+            Assert.True(clear.Click());
+            Assert.False(obstacles.Value);
+            obstacles.Value = true;
+            Assert.True(clear.Value);
+        }
+        finally { size.Value = 1f; obstacles.Value = true; UnityEngine.Object.Destroy(window.Root.gameObject); }
     }
 }
