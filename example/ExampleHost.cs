@@ -31,9 +31,13 @@ namespace CyriBex.Farming.Example
             Directory.CreateDirectory(configFolder);
             Paths.ConfigPath = configFolder;
             Chainloader.PluginInfos[CoreGuid] = new PluginInfo { Metadata = new BepInPlugin(CoreGuid, "CyriBex Core", "1.0.0") };
-            LocalPlayer = MakeWorld();
+            // The loader starts plug-ins before the game loads its world.
             PluginObject = new GameObject("CyriBex.Farming");
             Plugin = PluginObject.AddComponent<FarmingPlugin>();
+            LocalPlayer = MakeWorld();
+            LocalPlayer.OnSpawned();
+            // The game's first frame: ZoneSystem.Start and the first updates.
+            EngineLoop.Tick();
             return Plugin;
         }
 

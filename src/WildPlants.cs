@@ -988,6 +988,7 @@ namespace CyriBex.Farming
                 ItemDrop.ItemData right = __instance.GetRightItem();
                 PieceTable table = right == null || right.m_shared == null ? null : right.m_shared.m_buildPieces;
                 __result = RemovalRules.ToolRemoves(true, table != null && table == WildPlants.Cultivator());
+                if (__result) CultivatorReturn.Accepted(piece, piece.GetComponent<ZNetView>(), piece.GetComponent<WearNTear>() != null);
             }
 
             // Refresh the recipe and piece lists once the local player spawns.

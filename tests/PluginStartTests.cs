@@ -302,4 +302,16 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
         }
         finally { size.Value = 1f; obstacles.Value = true; UnityEngine.Object.Destroy(window.Root.gameObject); }
     }
+
+    [Fact]
+    public void WildPickables_BecomeCultivatorPiecesUntilTheirGroupIsSwitchedOff()
+    {
+        PieceTable table = ObjectDB.instance.GetItemPrefab("Cultivator").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+        var group = (CyriBex.Core.Setting<bool>)CyriBex.Core.Settings.Find("farming.plant_group_mushrooms");
+        Assert.Contains(table.m_pieces, piece => piece.name == "Pickable_Mushroom" && piece.GetComponent<Piece>() != null);
+        group.Value = false;
+        try { Assert.DoesNotContain(table.m_pieces, piece => piece.name == "Pickable_Mushroom"); }
+        finally { group.Value = true; }
+        Assert.Contains(table.m_pieces, piece => piece.name == "Pickable_Mushroom");
+    }
 }
