@@ -314,4 +314,16 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
         finally { group.Value = true; }
         Assert.Contains(table.m_pieces, piece => piece.name == "Pickable_Mushroom");
     }
+
+    [Fact]
+    public void PlantNameList_RenamesTheWildPlantPieceAndClearingItRestoresTheItemsName()
+    {
+        var names = (CyriBex.Core.Setting<string>)CyriBex.Core.Settings.Find("farming.plant_names");
+        PieceTable table = ObjectDB.instance.GetItemPrefab("Cultivator").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+        Piece mushroom = table.m_pieces.First(piece => piece.name == "Pickable_Mushroom").GetComponent<Piece>();
+        names.Value = "Pickable_Mushroom=Forest cap";
+        try { Assert.Equal("Forest cap", Localization.instance.Localize(mushroom.m_name)); }
+        finally { names.Value = ""; }
+        Assert.Equal("$item_mushroom", mushroom.m_name);
+    }
 }
