@@ -188,7 +188,7 @@ namespace CyriBex.Farming
             _on = page.Toggle("plant_tuning", "Plant tuning", true,
                               SettingPolicy.ServerOwned);
 
-            // Stored as "Name:Value,Name:Value", edited from the in-game picker.
+            // Stored as "Name=Value,Name=Value", edited from the in-game picker.
             _cost     = page.Text("plant_costs",   "Per-plant costs", "",
                                   SettingPolicy.ServerOwned, true);
             _yield    = page.Text("plant_yields",  "Per-plant yields", "",
@@ -200,7 +200,7 @@ namespace CyriBex.Farming
             _grow     = page.Text("plant_grow_time", "Per-plant grow time", "",
                                   SettingPolicy.ServerOwned, true);
 
-            // "Name:Biome|Biome,..." holds where each plant may grow, "Name:bool,..."
+            // "Name=Biome|Biome,..." holds where each plant may grow, "Name=bool,..."
             // which plants need cultivated ground, sunlight and grow space.
             _biomeList  = page.Text("plant_biomes", "Per-plant biomes", "",
                                     SettingPolicy.ServerOwned, true);

@@ -326,4 +326,22 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
         finally { names.Value = ""; }
         Assert.Equal("$item_mushroom", mushroom.m_name);
     }
+
+    [Fact]
+    public void PlantYieldList_AppliesAtOnceAndSwitchingTuningOffRestoresThePrefab()
+    {
+        var yields = (CyriBex.Core.Setting<string>)CyriBex.Core.Settings.Find("farming.plant_yields");
+        var tuning = (CyriBex.Core.Setting<bool>)CyriBex.Core.Settings.Find("farming.plant_tuning");
+        Pickable carrot = ZNetScene.instance.GetPrefab("Pickable_Carrot").GetComponent<Pickable>();
+        int own = carrot.m_amount;
+        yields.Value = "sapling_carrot=3";
+        try
+        {
+            Assert.Equal(3, carrot.m_amount);
+            tuning.Value = false;
+            Assert.Equal(own, carrot.m_amount);
+        }
+        finally { tuning.Value = true; yields.Value = ""; }
+        Assert.Equal(own, carrot.m_amount);
+    }
 }
