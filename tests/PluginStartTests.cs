@@ -344,4 +344,22 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
         finally { tuning.Value = true; yields.Value = ""; }
         Assert.Equal(own, carrot.m_amount);
     }
+
+    [Fact]
+    public void PlantPickerButton_OpensThePickerWhoseYieldSwitchWritesTheSelectedPlantsEntry()
+    {
+        var yields = (CyriBex.Core.Setting<string>)CyriBex.Core.Settings.Find("farming.plant_yields");
+        Assert.True(((CyriBex.Core.ButtonSetting)CyriBex.Core.Settings.Find("farming.plant_picker")).Press());
+        try
+        {
+            Assert.True(PlantPicker.IsOpen);
+            UnityEngine.Object.FindObjectsByType<CyriBex.UI.KitRow>(FindObjectsSortMode.None).First(row => row.Label.Contains("sapling_carrot")).Click();
+            Transform line = UnityEngine.Object.FindObjectsByType<TMPro.TextMeshProUGUI>(FindObjectsSortMode.None)
+                .First(text => text.text == "Harvest yield").transform.parent;
+            Assert.True(line.GetComponentsInChildren<CyriBex.UI.KitToggle>()[0].Click());
+            Assert.StartsWith("sapling_carrot=", yields.Value);
+        }
+        finally { PlantPicker.Close(); yields.Value = ""; }
+        Assert.False(PlantPicker.IsOpen);
+    }
 }

@@ -337,6 +337,8 @@ namespace CyriBex.UI
         public static KitButton Button(Transform parent, string label, Action click, bool primary = true)
         {
             var b = KitControl.Make<KitButton>(parent, "Button");
+            // A button is sized by its layout element, which callers adjust.
+            b.gameObject.AddComponent<LayoutElement>();
             b.Label = label;
             b.OnClick = click;
             Label(b.transform, "Label", label);
