@@ -362,4 +362,40 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
         finally { PlantPicker.Close(); yields.Value = ""; }
         Assert.False(PlantPicker.IsOpen);
     }
+
+    [Fact]
+    public void PlantedWildPlant_IsPlacedWithTheCultivatorAndRemovedByItOnly()
+    {
+        Player player = ExampleHost.LocalPlayer;
+        var grid = (CyriBex.Core.Setting<bool>)CyriBex.Core.Settings.Find("farming.plant_grid");
+        ItemDrop.ItemData cultivator = player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_cultivator");
+        PieceTable table = cultivator.m_shared.m_buildPieces;
+        Piece mushroom = table.m_pieces.First(piece => piece.name == "Pickable_Mushroom").GetComponent<Piece>();
+        player.transform.position = new Vector3(1400f, 0f, 1400f);
+        Frames(2);
+        Heightmap.FindHeightmap(new Vector3(1400f, 0f, 1402f)).GetWorldHeight(new Vector3(1400f, 0f, 1402f), out float y);
+        player.transform.position = new Vector3(1400f, y, 1400f);
+        player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Mushroom").GetComponent<ItemDrop>().m_itemData.Clone());
+        player.EquipItem(cultivator);
+        table.SetSelectedPiece(mushroom);
+        player.m_aimValid = true;
+        player.m_aimPoint = new Vector3(1400f, y, 1402f);
+        grid.Value = false;
+        try
+        {
+            player.UpdatePlacement(false, 0.02f);
+            Assert.True(player.TryPlacePiece(mushroom));
+            player.m_aimValid = false;
+            player.UpdatePlacement(false, 0.02f);
+            Pickable planted = UnityEngine.Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None)
+                .Single(pick => pick.GetComponent<WildPlant>() != null && Utils.DistanceXZ(pick.transform.position, player.m_aimPoint) < 0.1f);
+            player.m_hovering = planted.gameObject;
+            player.EquipItem(player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_hoe"));
+            Assert.False(player.RemovePiece());
+            player.EquipItem(cultivator);
+            Assert.True(player.RemovePiece());
+            Assert.True(planted == null);
+        }
+        finally { player.m_hovering = null; player.m_aimValid = false; player.m_rightItem = null; player.UpdatePlacement(false, 0.02f); grid.Value = true; }
+    }
 }

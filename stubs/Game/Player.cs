@@ -264,6 +264,8 @@ public class Player : Humanoid
     {
         GameObject go = Object.Instantiate(piece.gameObject, pos, rot);
         go.name = piece.gameObject.name;
+        // A placed piece is live in the world even when its prefab is a kept-inactive template.
+        if (!go.activeSelf) go.SetActive(true);
         Piece placed = go.GetComponent<Piece>();
         if (placed != null) placed.SetCreator(GetPlayerID());
         piece.m_placeEffect.Create(pos, rot, go.transform);
