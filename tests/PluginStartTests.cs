@@ -202,47 +202,40 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
     [Fact]
     public void CultivatingWithTheHoe_ClearsPickedRemainsAroundTheSpot()
     {
-        Player player = ExampleHost.LocalPlayer;
-        Vector3 at = new Vector3(400f, 0f, 0f);
-        player.transform.position = at;
-        Pickable remains = Spawn("Pickable_Carrot", at + new Vector3(0.5f, 0f, 2f)).GetComponent<Pickable>();
+        Vector3 at = Ground(400f, 2f);
+        Pickable remains = Spawn("Pickable_Carrot", at + new Vector3(0.5f, 0f, 0f)).GetComponent<Pickable>();
         remains.SetPicked(true);
-        Pickable standing = Spawn("Pickable_Carrot", at + new Vector3(-0.5f, 0f, 2f)).GetComponent<Pickable>();
-        ItemDrop.ItemData hoe = player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_hoe");
-        player.EquipItem(hoe);
-        Piece cultivate = hoe.m_shared.m_buildPieces.m_pieces[0].GetComponent<Piece>();
-        hoe.m_shared.m_buildPieces.SetSelectedPiece(cultivate);
-        player.m_aimValid = true;
-        player.m_aimPoint = at + Vector3.forward * 2f;
-        try
-        {
-            player.UpdatePlacement(false, 0.02f);
-            Assert.True(player.TryPlacePiece(cultivate));
-        }
-        finally { player.m_aimValid = false; player.m_rightItem = null; player.UpdatePlacement(false, 0.02f); }
+        Pickable standing = Spawn("Pickable_Carrot", at + new Vector3(-0.5f, 0f, 0f)).GetComponent<Pickable>();
+        Place("$item_hoe", "cultivate", at, 1f);
 
         Assert.True(remains == null);
         Assert.False(standing == null);
     }
 
-    /// <summary>A hoe stroke of the named piece at the ground point (x, z), with the brush at the given size.</summary>
-    static Vector3 HoeStroke(string pieceName, float x, float z, float brush) => HoeStroke(pieceName, x, z, brush, out _);
+    /// <summary>The ground point at (x, z), with the player standing 2 m short of it and its zone loaded.</summary>
+    static Vector3 Ground(float x, float z)
+    {
+        Player player = ExampleHost.LocalPlayer;
+        player.transform.position = new Vector3(x, 0f, z - 2f);
+        Frames(2);
+        Heightmap.FindHeightmap(new Vector3(x, 0f, z)).GetWorldHeight(new Vector3(x, 0f, z), out float y);
+        player.transform.position = new Vector3(x, y, z - 2f);
+        return new Vector3(x, y, z);
+    }
 
-    /// <summary>The same, counting the brush previews the ghost shows before the stroke.</summary>
-    static Vector3 HoeStroke(string pieceName, float x, float z, float brush, out int previews)
+    /// <summary>Places the named piece of the tool's table at the point, with the terrain brush at the given size.</summary>
+    static void Place(string toolName, string pieceName, Vector3 at, float brush) => Place(toolName, pieceName, at, brush, out _);
+
+    /// <summary>The same, counting the brush previews the ghost shows before the placement.</summary>
+    static void Place(string toolName, string pieceName, Vector3 at, float brush, out int previews)
     {
         Player player = ExampleHost.LocalPlayer;
         var size = (CyriBex.Core.Setting<float>)CyriBex.Core.Settings.Find("farming.terrain_brush_size");
         float sizeWas = size.Value;
-        ItemDrop.ItemData hoe = player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_hoe");
-        Piece piece = hoe.m_shared.m_buildPieces.m_pieces.Select(go => go.GetComponent<Piece>()).First(p => p.name == pieceName);
-        player.transform.position = new Vector3(x, 0f, z - 2f);
-        Frames(2);
-        Heightmap.FindHeightmap(new Vector3(x, 0f, z)).GetWorldHeight(new Vector3(x, 0f, z), out float y);
-        Vector3 at = new Vector3(x, y, z);
-        player.transform.position = new Vector3(x, y, z - 2f);
-        player.EquipItem(hoe);
-        hoe.m_shared.m_buildPieces.SetSelectedPiece(piece);
+        ItemDrop.ItemData tool = player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == toolName);
+        Piece piece = tool.m_shared.m_buildPieces.m_pieces.Select(go => go.GetComponent<Piece>()).First(p => p.name == pieceName);
+        player.EquipItem(tool);
+        tool.m_shared.m_buildPieces.SetSelectedPiece(piece);
         player.m_aimValid = true;
         player.m_aimPoint = at;
         player.m_stamina = player.m_maxStamina;
@@ -255,16 +248,15 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
             Frames(20);
         }
         finally { size.Value = sizeWas; player.m_aimValid = false; player.m_rightItem = null; player.UpdatePlacement(false, 0.02f); }
-        return at;
     }
 
     [Fact]
     public void LevellingStrokeWithABrushOfTwo_ShowsThreePreviewsAndLevelsFourSpots()
     {
-        Vector3 at = new Vector3(1000f, 0f, 1000f);
+        Vector3 at = Ground(1000f, 1000f);
         TerrainComp before = TerrainComp.FindTerrainCompiler(at);
         int done = before == null ? 0 : before.m_operations;
-        HoeStroke("mud_road", at.x, at.z, 2f, out int previews);
+        Place("$item_hoe", "mud_road", at, 2f, out int previews);
         Assert.Equal(3, previews);
         Assert.Equal(done + 4, TerrainComp.FindTerrainCompiler(at).m_operations);
     }
@@ -278,9 +270,9 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
         tree.AddComponent<ZNetView>();
         tree.AddComponent<TreeBase>();
         tree.AddComponent<BoxCollider>().size = new Vector3(10f, 100f, 10f);
-        Vector3 anchor = new Vector3(1200f, 0f, 1200f);
-        tree.transform.position = anchor + new Vector3(4f, 30f, 3f);
-        HoeStroke("mud_road", anchor.x, anchor.z, 2f);
+        Vector3 anchor = Ground(1200f, 1200f);
+        tree.transform.position = anchor + new Vector3(4f, 0f, 3f);
+        Place("$item_hoe", "mud_road", anchor, 2f);
         Assert.True(tree == null);
     }
 
@@ -368,34 +360,21 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
     {
         Player player = ExampleHost.LocalPlayer;
         var grid = (CyriBex.Core.Setting<bool>)CyriBex.Core.Settings.Find("farming.plant_grid");
-        ItemDrop.ItemData cultivator = player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_cultivator");
-        PieceTable table = cultivator.m_shared.m_buildPieces;
-        Piece mushroom = table.m_pieces.First(piece => piece.name == "Pickable_Mushroom").GetComponent<Piece>();
-        player.transform.position = new Vector3(1400f, 0f, 1400f);
-        Frames(2);
-        Heightmap.FindHeightmap(new Vector3(1400f, 0f, 1402f)).GetWorldHeight(new Vector3(1400f, 0f, 1402f), out float y);
-        player.transform.position = new Vector3(1400f, y, 1400f);
+        Vector3 at = Ground(1400f, 1402f);
         player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Mushroom").GetComponent<ItemDrop>().m_itemData.Clone());
-        player.EquipItem(cultivator);
-        table.SetSelectedPiece(mushroom);
-        player.m_aimValid = true;
-        player.m_aimPoint = new Vector3(1400f, y, 1402f);
         grid.Value = false;
         try
         {
-            player.UpdatePlacement(false, 0.02f);
-            Assert.True(player.TryPlacePiece(mushroom));
-            player.m_aimValid = false;
-            player.UpdatePlacement(false, 0.02f);
+            Place("$item_cultivator", "Pickable_Mushroom", at, 1f);
             Pickable planted = UnityEngine.Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None)
-                .Single(pick => pick.GetComponent<WildPlant>() != null && Utils.DistanceXZ(pick.transform.position, player.m_aimPoint) < 0.1f);
+                .Single(pick => pick.GetComponent<WildPlant>() != null && Utils.DistanceXZ(pick.transform.position, at) < 0.1f);
             player.m_hovering = planted.gameObject;
             player.EquipItem(player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_hoe"));
             Assert.False(player.RemovePiece());
-            player.EquipItem(cultivator);
+            player.EquipItem(player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_cultivator"));
             Assert.True(player.RemovePiece());
             Assert.True(planted == null);
         }
-        finally { player.m_hovering = null; player.m_aimValid = false; player.m_rightItem = null; player.UpdatePlacement(false, 0.02f); grid.Value = true; }
+        finally { player.m_hovering = null; player.m_rightItem = null; grid.Value = true; }
     }
 }
