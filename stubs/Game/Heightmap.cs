@@ -117,9 +117,13 @@ public class Heightmap : MonoBehaviour
     public float GetHeight(int x, int y)
     {
         if (m_heights == null) return 0f;
-        x = Math.Max(0, Math.Min(m_width, x));
-        y = Math.Max(0, Math.Min(m_width, y));
-        return m_heights[y * (m_width + 1) + x];
+        return m_heights[VertexIndex(x, y)];
+    }
+
+    /// <summary>The array index of a vertex, clamped onto the tile.</summary>
+    private int VertexIndex(int x, int y)
+    {
+        return Math.Max(0, Math.Min(m_width, y)) * (m_width + 1) + Math.Max(0, Math.Min(m_width, x));
     }
 
     /// <summary>The surface height at the point, interpolated between the four nearest vertices.</summary>
@@ -150,7 +154,7 @@ public class Heightmap : MonoBehaviour
     {
         TerrainComp compiler = TerrainComp.FindTerrainCompiler(transform.position);
         WorldToVertex(point, out int x, out int y);
-        int i = Math.Max(0, Math.Min(m_width, y)) * (m_width + 1) + Math.Max(0, Math.Min(m_width, x));
+        int i = VertexIndex(x, y);
         return compiler == null || compiler.m_hmap != this || !compiler.m_initialized || !compiler.m_modifiedPaint[i]
             ? default : compiler.m_paintMask[i];
     }
