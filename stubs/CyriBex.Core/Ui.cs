@@ -140,21 +140,29 @@ namespace CyriBex.UI
         }
     }
 
-    public class KitSegmented : KitControl
+    /// <summary>A control that holds one of a fixed number of choices.</summary>
+    public abstract class KitChoice : KitControl
     {
-        public string[] Labels = new string[0];
         private int _index;
         public Action<int> OnChanged;
 
-        public int Index { get => _index; set => _index = Math.Max(0, Math.Min(Labels.Length - 1, value)); }
+        protected abstract int Count { get; }
+
+        public int Index { get => _index; set => _index = Math.Max(0, Math.Min(Count - 1, value)); }
 
         public bool Choose(int index)
         {
-            if (!Usable || index < 0 || index >= Labels.Length) return false;
+            if (!Usable || index < 0 || index >= Count) return false;
             _index = index;
             OnChanged?.Invoke(index);
             return true;
         }
+    }
+
+    public class KitSegmented : KitChoice
+    {
+        public string[] Labels = new string[0];
+        protected override int Count => Labels.Length;
     }
 
     public class KitButton : KitControl
@@ -174,21 +182,10 @@ namespace CyriBex.UI
         }
     }
 
-    public class KitDropdown : KitControl
+    public class KitDropdown : KitChoice
     {
         public string[] Options = new string[0];
-        private int _index;
-        public Action<int> OnChanged;
-
-        public int Index { get => _index; set => _index = Math.Max(0, Math.Min(Options.Length - 1, value)); }
-
-        public bool Choose(int index)
-        {
-            if (!Usable || index < 0 || index >= Options.Length) return false;
-            _index = index;
-            OnChanged?.Invoke(index);
-            return true;
-        }
+        protected override int Count => Options.Length;
     }
 
     public class KitTextField : KitControl
