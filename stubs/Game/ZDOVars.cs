@@ -9,7 +9,6 @@ public static class ZDOVars
     public static readonly int s_enabled = "enabled".GetStableHashCode();
     public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_level = "level".GetStableHashCode();
-    public static readonly int s_scaleHash = "scale".GetStableHashCode();
     public static readonly int s_picked = "picked".GetStableHashCode();
     public static readonly int s_pickedTime = "picked_time".GetStableHashCode();
     public static readonly int s_plantTime = "plantTime".GetStableHashCode();

@@ -38,11 +38,7 @@ public class ZNetView : MonoBehaviour
     public string GetPrefabName() { return ZNetScene.PrefabName(gameObject.name); }
     public ZDO GetZDO() { return m_zdo; }
 
-    public void SetLocalScale(Vector3 scale)
-    {
-        transform.localScale = scale;
-        if (IsValid() && m_syncInitialScale) m_zdo.Set(ZDOVars.s_scaleHash, scale);
-    }
+    public void SetLocalScale(Vector3 scale) { transform.localScale = scale; }
     public bool IsValid() { return m_zdo != null && m_zdo.IsValid(); }
     public bool IsOwner() { return IsValid() && m_zdo.IsOwner(); }
     public bool HasOwner() { return IsValid() && m_zdo.HasOwner(); }
