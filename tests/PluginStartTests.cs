@@ -17,10 +17,13 @@ public sealed class StartedPlugin : IDisposable
     public void Dispose() { ExampleHost.Stop(); }
 }
 
-public class PluginStartTests : IClassFixture<StartedPlugin>
+/// <summary>Every test class that drives the started plug-in shares the one world.</summary>
+[CollectionDefinition("Started plug-in")]
+public class StartedPluginCollection : ICollectionFixture<StartedPlugin> { }
+
+[Collection("Started plug-in")]
+public class PluginStartTests
 {
-    readonly StartedPlugin _host;
-    public PluginStartTests(StartedPlugin host) { _host = host; }
 
     [Fact]
     public void Start_WritesEveryFeaturesSettingsAndPatchesTheGame()
@@ -52,10 +55,10 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
         Assert.Equal(before + 1, player.GetInventory().CountItems("$item_carrot"));
     }
 
-    static GameObject Spawn(string prefab, Vector3 at) =>
+    internal static GameObject Spawn(string prefab, Vector3 at) =>
         UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
 
-    static void Frames(int count) { for (int frame = 0; frame < count; frame++) EngineLoop.Tick(); }
+    internal static void Frames(int count) { for (int frame = 0; frame < count; frame++) EngineLoop.Tick(); }
 
     [Fact]
     public void AltPickingACrop_HarvestsTheReadyCropsOfItsKindInTheRadiusOnly()
@@ -213,7 +216,7 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
     }
 
     /// <summary>The ground point at (x, z), with the player standing 2 m short of it and its zone loaded.</summary>
-    static Vector3 Ground(float x, float z)
+    internal static Vector3 Ground(float x, float z)
     {
         Player player = ExampleHost.LocalPlayer;
         player.transform.position = new Vector3(x, 0f, z - 2f);
@@ -224,10 +227,10 @@ public class PluginStartTests : IClassFixture<StartedPlugin>
     }
 
     /// <summary>Places the named piece of the tool's table at the point, with the terrain brush at the given size.</summary>
-    static void Place(string toolName, string pieceName, Vector3 at, float brush) => Place(toolName, pieceName, at, brush, out _);
+    internal static void Place(string toolName, string pieceName, Vector3 at, float brush) => Place(toolName, pieceName, at, brush, out _);
 
     /// <summary>The same, counting the brush previews the ghost shows before the placement.</summary>
-    static void Place(string toolName, string pieceName, Vector3 at, float brush, out int previews)
+    internal static void Place(string toolName, string pieceName, Vector3 at, float brush, out int previews)
     {
         Player player = ExampleHost.LocalPlayer;
         var size = (CyriBex.Core.Setting<float>)CyriBex.Core.Settings.Find("farming.terrain_brush_size");
