@@ -991,6 +991,21 @@ namespace CyriBex.Farming
                 if (__result) CultivatorReturn.Accepted(piece, piece.GetComponent<ZNetView>(), piece.GetComponent<WearNTear>() != null);
             }
 
+            // A placed wild plant is marked as planted; with plant_regrow a timed one starts picked
+            // and is marked placed small.
+            [HarmonyPatch(typeof(Piece), nameof(Piece.SetCreator))]
+            [HarmonyPostfix]
+            private static void Planted(Piece __instance)
+            {
+                Pickable pick = __instance.GetComponent<Pickable>();
+                ZNetView view = __instance.GetComponent<ZNetView>();
+                if (pick == null || __instance.GetComponent<WildPlant>() == null || view == null || !view.IsValid()) return;
+                Mark(view.GetZDO());
+                if (!WildPickableRules.PickedOnPlacement(StartPicked, WildReloadRules.PrefabOf(pick.name))) return;
+                MarkSmall(view.GetZDO());
+                pick.SetPicked(true);
+            }
+
             // Refresh the recipe and piece lists once the local player spawns.
             [HarmonyPatch(typeof(Player), nameof(Player.OnSpawned))]
             [HarmonyPostfix]
