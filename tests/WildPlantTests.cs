@@ -39,6 +39,11 @@ public class WildPlantTests
         {
             Pickable planted = PlantMushroom(2100f, -2100f);
             Assert.True(planted.GetPicked());
+            // Reloaded from its ZDO, as the zone system makes it again, it is the planted wild plant still.
+            ZDO zdo = planted.GetComponent<ZNetView>().GetZDO();
+            Object.Destroy(planted.gameObject);
+            planted = ZNetScene.instance.CreateObject(zdo).GetComponent<Pickable>();
+            Assert.NotNull(planted.GetComponent<WildPlant>());
             Minutes(9);
             Assert.True(planted.GetPicked());
             Minutes(2);
