@@ -106,7 +106,7 @@ public class WildPlantTests
     }
 
     [Fact]
-    public void WildPickableRules_TimedPlantsTakeThePlantedMinutesAndStartPicked()
+    public void WildPickableRules_TimedPlantsTakeThePlantedMinutesAndStartPickedAndMarkedCopiesReload()
     {
         Assert.True(WildPickableRules.NeedsRegrow(float.NaN));
         Assert.False(WildPickableRules.NeedsRegrow(30f));
@@ -119,7 +119,11 @@ public class WildPlantTests
         Assert.True(WildPickableRules.PickedOnPlacement(true, "pickable_dandelion"));
         Assert.False(WildPickableRules.PickedOnPlacement(true, "Pickable_Stone"));
         Assert.False(WildPickableRules.PickedOnPlacement(false, "Pickable_Mushroom"));
+        Assert.True(WildPickableRules.ReleaseSavedStone("pickable_stone", true, 0f, false));
+        Assert.False(WildPickableRules.ReleaseSavedStone("Pickable_Stone", true, 0f, true));
         Assert.Equal("RaspberryBush", WildReloadRules.PrefabOf("RaspberryBush (Clone)"));
+        Assert.True(WildReloadRules.NeedsPiece(1, false));
+        Assert.False(WildReloadRules.NeedsWildPlant(0, false));
     }
 
     [Fact]
