@@ -31,6 +31,9 @@ namespace CyriBex.Farming.Example
             Directory.CreateDirectory(configFolder);
             Paths.ConfigPath = configFolder;
             Chainloader.PluginInfos[CoreGuid] = new PluginInfo { Metadata = new BepInPlugin(CoreGuid, "CyriBex Core", "1.0.0") };
+            // BepInEx reads its shortcuts from Unity's key input.
+            BepInEx.Configuration.KeyboardShortcut.KeyHeld = Input.GetKey;
+            BepInEx.Configuration.KeyboardShortcut.KeyDown = Input.GetKeyDown;
             // The loader starts plug-ins before the game loads its world.
             PluginObject = new GameObject("CyriBex.Farming");
             Plugin = PluginObject.AddComponent<FarmingPlugin>();

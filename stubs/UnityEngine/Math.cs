@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: vectors, quaternions, colours, bounds, Mathf, Random, Time, Debug, KeyCode and LayerMask.
+// Stand-in for the Unity engine: vectors, quaternions, colours, bounds, Mathf, Random, Time, Debug, KeyCode, Input and LayerMask.
 using System;
 using System.Collections.Generic;
 
@@ -436,5 +436,19 @@ namespace UnityEngine
         Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
         JoystickButton0 = 330, JoystickButton1, JoystickButton2, JoystickButton3, JoystickButton4, JoystickButton5,
         JoystickButton6, JoystickButton7, JoystickButton8, JoystickButton9, JoystickButton10, JoystickButton11,
+    }
+
+    /// <summary>The legacy key input: keys held as the host presses and releases them; a pressed key reads as down during the next frame.</summary>
+    public static class Input
+    {
+        static readonly Dictionary<KeyCode, int> Held = new Dictionary<KeyCode, int>();
+
+        public static void Press(KeyCode key) { if (!Held.ContainsKey(key)) Held[key] = Time.frameCount + 1; }
+
+        public static void Release(KeyCode key) { Held.Remove(key); }
+
+        public static bool GetKey(KeyCode key) { return Held.ContainsKey(key); }
+
+        public static bool GetKeyDown(KeyCode key) { return Held.TryGetValue(key, out int frame) && frame == Time.frameCount; }
     }
 }
