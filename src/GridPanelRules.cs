@@ -20,8 +20,8 @@ namespace CyriBex.Farming
         public static float PivotY(GridPanelSpot spot, float bottomY, float topY, float scale)
         {
             // Offsets are in window units. Multiplying by scale turns them into world units: with
-            // scale 2, Above puts the pivot 32 over the bottom.
-            return spot == GridPanelSpot.Inside ? topY + 8f * scale : bottomY + Inset * scale;
+            // scale 2, Inside puts the pivot 32 over the bottom.
+            return spot == GridPanelSpot.Above ? topY + 8f * scale : bottomY + Inset * scale;
         }
     }
 }

@@ -65,4 +65,51 @@ public class GridKeysAndHarvestTests
         }
         finally { rows.Value = rowsWas; grid.Value = true; }
     }
+
+    static RectTransform Rect(string name, Transform parent, Vector2 size, Vector2 at)
+    {
+        var rect = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+        rect.SetParent(parent, false);
+        rect.sizeDelta = size;
+        rect.anchoredPosition = at;
+        return rect;
+    }
+
+    [Fact]
+    public void BuildMenuGridControls_WriteTheSettingsFollowThemAndSitBelowThePieceButtons()
+    {
+        var grid = Find<Setting<bool>>("plant_grid");
+        var columns = Find<Setting<float>>("plant_columns");
+        var spacing = Find<Setting<float>>("plant_spacing");
+        float columnsWas = columns.Value;
+        BuildUi ui = new GameObject("BuildHud", typeof(RectTransform)).AddComponent<BuildUi>();
+        try
+        {
+            Planting(Ground(-2300f, 2400f), delegate
+            {
+                ui.m_pieceView = Rect("Pieces", ui.transform, new Vector2(400f, 600f), Vector2.zero);
+                ui.m_pieceButtonsContainer = Rect("Buttons", ui.m_pieceView, Vector2.zero, Vector2.zero);
+                Rect("Button", ui.m_pieceButtonsContainer, new Vector2(100f, 100f), new Vector2(0f, 200f));
+                ui.OpenBuildMenu();
+                Assert.True(ui.GetComponentInChildren<KitToggle>().Click());
+                Assert.False(grid.Value);
+                Assert.True(ui.GetComponentsInChildren<KitStepper>()[1].Step(-1));
+                Assert.Equal(columnsWas - 1f, columns.Value);
+                Assert.True(ui.GetComponentInChildren<KitSlider>().Drag(1.5f));
+                Assert.Equal(1.5f, spacing.Value);
+                grid.Value = true;
+                Assert.True(ui.GetComponentInChildren<KitToggle>().Value);
+                // Laid out 60 high, the panel fits below the button (bottom 150) and sits 16 over
+                // the window's bottom, and again when the window grows.
+                var panel = (RectTransform)ui.GetComponentInChildren<KitPanel>().transform;
+                panel.sizeDelta = new Vector2(580f, 60f);
+                Frames(3);
+                Assert.Equal(-284f, panel.position.y, 3);
+                ui.m_pieceView.sizeDelta = new Vector2(400f, 640f);
+                Frames(3);
+                Assert.Equal(-304f, panel.position.y, 3);
+            });
+        }
+        finally { grid.Value = true; columns.Value = columnsWas; spacing.Value = 0f; Object.Destroy(ui.gameObject); }
+    }
 }
