@@ -93,6 +93,7 @@ namespace CyriBex.Farming.Example
             Plant plant = sapling.AddComponent<Plant>();
             plant.m_name = "$piece_sapling_carrot";
             plant.m_needCultivatedGround = true;
+            plant.m_biome = Heightmap.Biome.Meadows;
             plant.m_grownPrefabs = new[] { pickable };
             sapling.AddComponent<BoxCollider>();
             GameObject hive = Prefab("Beehive");

@@ -112,4 +112,31 @@ public class GridKeysAndHarvestTests
         }
         finally { grid.Value = true; columns.Value = columnsWas; spacing.Value = 0f; Object.Destroy(ui.gameObject); }
     }
+
+    static int Seeds() => ExampleHost.LocalPlayer.GetInventory().CountItems("$item_carrotseeds");
+
+    /// <summary>A carrot planted on hoed ground at the point and grown by the game's Plant.Grow.</summary>
+    static Pickable Grown(Vector3 at)
+    {
+        Place("$item_hoe", "cultivate", at, 1f);
+        return Spawn("sapling_carrot", at).GetComponent<Plant>().Grow().GetComponent<Pickable>();
+    }
+
+    [Fact]
+    public void PickingAGrownPlantedCrop_WithReplantOn_PlantsItAgainPaidWithASeed()
+    {
+        var replant = Find<Setting<bool>>("plant_replant");
+        Vector3 at = Ground(-2300f, 2200f);
+        Pickable crop = Grown(at);
+        int seeds = Seeds();
+        replant.Value = true;
+        try
+        {
+            Assert.True(crop.Interact(ExampleHost.LocalPlayer, false, false));
+            Frames(10);
+        }
+        finally { replant.Value = false; }
+        Assert.Contains(Object.FindObjectsByType<Plant>(FindObjectsSortMode.None), plant => Utils.DistanceXZ(plant.transform.position, at) < 0.01f);
+        Assert.Equal(seeds - 1, Seeds());
+    }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the game's Pickable: a harvestable world object that drops its item once and
-// regrows after m_respawnTimeMinutes. Picked state and picked time live in the object's ZDO.
+// regrows after m_respawnTimeMinutes; one with no respawn time and nothing to hide is removed after
+// the pick. Picked state and picked time live in the object's ZDO.
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -77,7 +78,11 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
         int total = amount + bonus;
         for (int i = 0; i < total; i++) Drop(m_itemPrefab, i, 1);
         m_nview.InvokeRPC(ZNetView.Everybody, "RPC_SetPicked", true);
+        // One that neither regrows nor hides is taken away after this frame, as the engine destroys.
+        if (!(m_respawnTimeMinutes > 0f) && m_hideWhenPicked == null) Invoke(nameof(Remove), 0f);
     }
+
+    void Remove() { if (m_nview != null) m_nview.Destroy(); }
 
     public void RPC_SetPicked(long sender, bool picked) { SetPicked(picked); }
 
