@@ -139,4 +139,35 @@ public class GridKeysAndHarvestTests
         Assert.Contains(Object.FindObjectsByType<Plant>(FindObjectsSortMode.None), plant => Utils.DistanceXZ(plant.transform.position, at) < 0.01f);
         Assert.Equal(seeds - 1, Seeds());
     }
+
+    [Fact]
+    public void GrowingCrops_TurnGiantOnlyWithAChanceAndAGiantOnePickedDropsThreeTimesItsYield()
+    {
+        var chance = Find<Setting<float>>("giant_crop_chance");
+        float chanceWas = chance.Value;
+        Vector3 at = Ground(-2500f, 2500f);
+        // Sixty crops grown at each bound: none turns giant at 0 %, and at 25 % all but one in
+        // some ten million draws hold a giant.
+        Pickable[] GrowRow(float percent, float z)
+        {
+            chance.Value = percent;
+            return Enumerable.Range(0, 60).Select(i => Spawn("sapling_carrot", at + new Vector3(i, 0f, z))
+                .GetComponent<Plant>().Grow().GetComponent<Pickable>()).ToArray();
+        }
+        try
+        {
+            Assert.All(GrowRow(0f, 0f), crop => Assert.Equal(1f, crop.transform.localScale.y));
+            Pickable giant = GrowRow(GiantCropRules.MaxPercent, 2f).First(crop => crop.transform.localScale.y > 1f);
+            // Unloaded and loaded again from its ZDO, it wakes giant.
+            Object.Destroy(giant.gameObject);
+            giant = ZNetScene.instance.CreateObject(giant.m_nview.GetZDO()).GetComponent<Pickable>();
+            Assert.Equal(1.4f, giant.transform.localScale.y, 3);
+            Vector3 spot = giant.transform.position;
+            Assert.True(giant.Interact(ExampleHost.LocalPlayer, false, false));
+            Assert.Equal(3, Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
+                .Where(drop => drop.m_itemData.m_shared.m_name == "$item_carrot" && Utils.DistanceXZ(drop.transform.position, spot) < 0.01f)
+                .Sum(drop => drop.m_itemData.m_stack));
+        }
+        finally { chance.Value = chanceWas; }
+    }
 }
