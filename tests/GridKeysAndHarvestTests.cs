@@ -37,6 +37,8 @@ public class GridKeysAndHarvestTests
     {
         var rows = Find<Setting<float>>("plant_rows");
         var grid = Find<Setting<bool>>("plant_grid");
+        var spread = Find<Setting<bool>>("plant_spread");
+        var replant = Find<Setting<bool>>("plant_replant");
         float rowsWas = rows.Value;
         try
         {
@@ -56,6 +58,9 @@ public class GridKeysAndHarvestTests
                     Assert.False(ZInput.GetButton("JoyDPadUp"));
                 }
                 finally { Input.Release(KeyCode.JoystickButton4); Input.Release(KeyCode.UpArrow); ZInput.Release("JoyDPadUp"); ZInput.NextFrame(); }
+                // Shift+F6 toggles the spread alone, not the replant on F6 as well.
+                Key(KeyCode.LeftShift, KeyCode.F6);
+                Assert.True(spread.Value && !replant.Value);
                 Key(KeyCode.F4);
                 Assert.False(grid.Value);
                 Key(KeyCode.F4);
@@ -63,7 +68,7 @@ public class GridKeysAndHarvestTests
                 Assert.Contains(KeyHints.Current()[0], row => row[0] == "RightControl+Up/RightControl+Down" && row[1] == "Rows");
             });
         }
-        finally { rows.Value = rowsWas; grid.Value = true; }
+        finally { rows.Value = rowsWas; grid.Value = true; spread.Value = false; replant.Value = false; }
     }
 
     static RectTransform Rect(string name, Transform parent, Vector2 size, Vector2 at)

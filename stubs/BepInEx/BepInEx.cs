@@ -476,8 +476,18 @@ namespace BepInEx.Configuration
         public KeyCode MainKey => _keys != null && _keys.Length > 0 ? _keys[0] : KeyCode.None;
         public IEnumerable<KeyCode> Modifiers => _keys == null ? Enumerable.Empty<KeyCode>() : _keys.Skip(1);
 
-        public bool IsDown() => MainKey != KeyCode.None && KeyDown(MainKey) && Modifiers.All(KeyHeld);
-        public bool IsPressed() => MainKey != KeyCode.None && KeyHeld(MainKey) && Modifiers.All(KeyHeld);
+        public bool IsDown() => MainKey != KeyCode.None && KeyDown(MainKey) && ModifiersAlone();
+        public bool IsPressed() => MainKey != KeyCode.None && KeyHeld(MainKey) && ModifiersAlone();
+
+        /// <summary>Every modifier held and no key outside the combo, so F6 stays quiet while Shift+F6 is pressed.</summary>
+        private bool ModifiersAlone()
+        {
+            KeyCode main = MainKey;
+            var modifiers = Modifiers.ToList();
+            return AllKeys.All(key => key == main || KeyHeld(key) == modifiers.Contains(key));
+        }
+
+        private static readonly KeyCode[] AllKeys = (KeyCode[])Enum.GetValues(typeof(KeyCode));
         public bool IsUp() => MainKey != KeyCode.None && !KeyHeld(MainKey);
 
         public string Serialize() => string.Join(" + ", (_keys ?? new KeyCode[0]).Select(k => k.ToString()));
