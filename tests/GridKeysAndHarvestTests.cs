@@ -176,3 +176,57 @@ public class GridKeysAndHarvestTests
         finally { chance.Value = chanceWas; }
     }
 }
+
+public class GridKeysAndHarvestRulesTests
+{
+    [Fact]
+    public void PlantingKeys_ActOnlyWhilePlantingUnfencedStayInTheGridAndTheirHintsPairRowsAndColumns()
+    {
+        Assert.True(FarmingKeyRules.Active(true, true, true, false, false));
+        Assert.False(FarmingKeyRules.Active(true, true, true, true, false));
+        Assert.False(FarmingKeyRules.Active(true, true, true, false, true));
+        Assert.Equal((10, 1), (PlantingRules.Resize(10, 1), PlantingRules.Resize(1, -1)));
+        Assert.Equal("A B Up/Down", PlantingHintRules.Pair("A B UpArrow", "A B DownArrow"));
+        // With rows up unbound, the row keeps rows down under its own action's name.
+        var rows = PlantingHintRules.Rows(id => id == "farming.plant_rows_down_key" ? "DownArrow" : "");
+        Assert.Equal(new[] { "Down", "Fewer rows" }, Assert.Single(rows[0]));
+    }
+
+    [Fact]
+    public void GridPanel_GoesInsideOnlyWithRoomForItAndItsMarginsElseAboveTheWindow()
+    {
+        Assert.Equal(GridPanelSpot.Inside, GridPanelRules.Spot(92f, 60f));
+        Assert.Equal(GridPanelSpot.Above, GridPanelRules.Spot(91f, 60f));
+        Assert.Equal(GridPanelSpot.Above, GridPanelRules.Spot(500f, float.NaN));
+        Assert.Equal(316f, GridPanelRules.PivotY(GridPanelSpot.Above, -300f, 300f, 2f));
+    }
+
+    [Fact]
+    public void Replant_TakesTheSelectedCropOnlyInItsStyleAndPlantsOnlyWhenTheSeedsWerePaid()
+    {
+        Assert.Equal("seed", ReplantRules.Crop(ReplantRules.UsesSelected("selected crop"), "crop", "seed"));
+        Assert.Equal("crop", ReplantRules.Crop(ReplantRules.UsesSelected(ReplantRules.HarvestedName), "crop", "seed"));
+        Assert.Equal("crop", ReplantRules.Crop(true, "crop", null));
+        Assert.False(ReplantRules.Selectable(true, false, true, true));
+        int held = 1, planted = 0;
+        // Short of seeds nothing is taken; a payment that took less than asked plants nothing.
+        Assert.False(ReplantRules.Pay(new[] { 2 }, i => held, () => held = 0, () => planted++));
+        Assert.Equal(1, held);
+        held = 5;
+        Assert.False(ReplantRules.Pay(new[] { 2 }, i => held, () => held -= 1, () => planted++));
+        Assert.True(ReplantRules.Pay(new[] { 2 }, i => held, () => held -= 2, () => planted++));
+        Assert.Equal(1, planted);
+        Assert.False(ReplantRules.Ready(1f, 5f, 7, 7));
+        Assert.True(ReplantRules.Ready(5f, 5f, 8, 7));
+    }
+
+    [Fact]
+    public void GiantCrop_RollsStrictlyUnderACappedChanceOnlyForPickOnceCropsAndTriplesTheYield()
+    {
+        Assert.True(GiantCropRules.Rolls(30f, 0.249f));
+        Assert.False(GiantCropRules.Rolls(30f, 0.25f));
+        Assert.False(GiantCropRules.Rolls(float.NaN, 0f));
+        Assert.False(GiantCropRules.IsCrop(10f, false) || GiantCropRules.IsCrop(0f, true));
+        Assert.Equal((4, 0), (GiantCropRules.ExtraDrops(2), GiantCropRules.ExtraDrops(0)));
+    }
+}
