@@ -17,7 +17,8 @@ public class Player : Humanoid
     public long m_playerID = s_nextID++;
     public Transform m_eye;
     public float m_maxPlaceDistance = 5f;
-    public int m_placeRayMask = ~0;
+    // Everything but the ghost layer, so the placement rays pass through ghosts.
+    public int m_placeRayMask = ~(1 << LayerMask.NameToLayer("ghost"));
     public int m_removeRayMask = ~0;
     public int m_interactMask = ~0;
     public bool m_noPlacementCost;
@@ -191,7 +192,7 @@ public class Player : Humanoid
         }
     }
 
-    // Makes the ghost: an inert copy (no network object, no terrain operation) of the selected piece.
+    // Makes the ghost: an inert copy (no network object, no terrain operation) of the selected piece, on the ghost layer.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetupPlacementGhost()
     {
@@ -205,6 +206,7 @@ public class Player : Humanoid
         try { m_placementGhost = Object.Instantiate(selected.gameObject); }
         finally { ZNetView.m_forceDisableInit = was; TerrainOp.m_forceDisableTerrainOps = opsWere; }
         m_placementGhost.name = selected.gameObject.name;
+        foreach (Transform part in m_placementGhost.GetComponentsInChildren<Transform>(true)) part.gameObject.layer = LayerMask.NameToLayer("ghost");
     }
 
     // Puts the ghost at the aim point and works out whether the piece may be placed there.

@@ -183,7 +183,7 @@ namespace UnityEngine
             return n;
         }
 
-        /// <summary>All hits along the ray within maxDistance, nearest first.</summary>
+        /// <summary>All hits along the ray within maxDistance, nearest first; as in Unity, a collider the ray starts inside is not hit.</summary>
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
@@ -193,7 +193,7 @@ namespace UnityEngine
             foreach (Collider c in Candidates(layerMask, queryTriggerInteraction))
             {
                 Bounds b = c.bounds;
-                if (!b.IntersectRay(ray, out float distance) || distance > maxDistance) continue;
+                if (b.Contains(origin) || !b.IntersectRay(ray, out float distance) || distance > maxDistance) continue;
                 Vector3 point = ray.GetPoint(distance);
                 hits.Add(new RaycastHit { point = point, distance = distance, collider = c, normal = Normal(b, point, ray.direction) });
             }

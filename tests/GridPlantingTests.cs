@@ -1,0 +1,72 @@
+using System.Linq;
+using CyriBex.Core;
+using CyriBex.Farming;
+using CyriBex.Farming.Example;
+using UnityEngine;
+using Xunit;
+using static PluginStartTests;
+
+[Collection("Started plug-in")]
+public class GridPlantingTests
+{
+    static Setting<T> Find<T>(string key) => (Setting<T>)Settings.Find("farming." + key);
+
+    static int Seeds() => ExampleHost.LocalPlayer.GetInventory().CountItems("$item_carrotseeds");
+
+    /// <summary>Hoes the ground of a square of points 2 m apart, from (x, z) on, count to a side.</summary>
+    static void Hoe(float x, float z, int count)
+    {
+        for (int i = 0; i < count; i++)
+            for (int j = 0; j < count; j++) Place("$item_hoe", "cultivate", Ground(x + 2f * i, z + 2f * j), 1f);
+    }
+
+    /// <summary>The planted carrots (live network objects) within the radius of the point.</summary>
+    static Plant[] Planted(Vector3 at, float radius) => Object.FindObjectsByType<Plant>(FindObjectsSortMode.None)
+        .Where(plant => plant.m_nview != null && plant.m_nview.IsValid() && Utils.DistanceXZ(plant.transform.position, at) < radius).ToArray();
+
+    /// <summary>Plants carrots with the cultivator at the point, with stamina for a whole grid and seeds to spare.</summary>
+    static void Plant(Vector3 at)
+    {
+        Player player = ExampleHost.LocalPlayer;
+        ItemDrop.ItemData seeds = ObjectDB.instance.GetItemPrefab("CarrotSeeds").GetComponent<ItemDrop>().m_itemData.Clone();
+        seeds.m_stack = 30 - Seeds();
+        if (seeds.m_stack > 0) player.GetInventory().AddItem(seeds);
+        float stamina = player.m_maxStamina;
+        player.m_maxStamina = 1000f;
+        try { Place("$item_cultivator", "sapling_carrot", at, 1f); }
+        finally { player.m_maxStamina = stamina; }
+    }
+
+    [Fact]
+    public void CultivatorClick_PlantsTheWholeGridSpacedAsSetAndPaysASeedACellThatFits()
+    {
+        Hoe(2100f, 2100f, 4);
+        Hud hud = new GameObject("Hud").AddComponent<Hud>();
+        var row = new GameObject("Requirement");
+        row.AddComponent<TMPro.TextMeshProUGUI>();
+        hud.m_requirementItems = new[] { row.transform };
+        try
+        {
+            Vector3 at = Ground(2100f, 2100f);
+            Player player = ExampleHost.LocalPlayer;
+            ItemDrop.ItemData cultivator = player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_cultivator");
+            player.EquipItem(cultivator);
+            cultivator.m_shared.m_buildPieces.SetSelectedPiece(cultivator.m_shared.m_buildPieces.m_pieces[0].GetComponent<Piece>());
+            player.m_aimValid = true;
+            player.m_aimPoint = at;
+            player.UpdatePlacement(false, 0.02f);
+            hud.SetupPieceInfo(player.GetSelectedPiece());
+            // The piece info shows what the whole grid costs: a seed for each cell that fits.
+            Assert.StartsWith("$item_carrotseeds 24/", row.GetComponent<TMPro.TextMeshProUGUI>().text);
+            int seeds = 30;
+            Plant(at);
+            // The 5 x 5 grid at the carrot's 2 m spacing: the far corner is not hoed and is refused.
+            Plant[] planted = Planted(at + new Vector3(4f, 0f, 4f), 7f);
+            Assert.Equal(24, planted.Length);
+            Assert.All(planted, plant => Assert.Equal(0f, Mathf.Repeat(plant.transform.position.x - at.x + 0.01f, 2f), 1));
+            Assert.DoesNotContain(planted, plant => Utils.DistanceXZ(plant.transform.position, at + new Vector3(8f, 0f, 8f)) < 0.5f);
+            Assert.Equal(seeds - 24, Seeds());
+        }
+        finally { Object.Destroy(hud.gameObject); Object.Destroy(row); }
+    }
+}
