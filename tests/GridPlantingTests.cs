@@ -69,4 +69,40 @@ public class GridPlantingTests
         }
         finally { Object.Destroy(hud.gameObject); Object.Destroy(row); }
     }
+
+    [Fact]
+    public void SnapSpreadAndRotation_PutTheCropOnTheWorldGridBesideItsNeighbourOrScatterAndTurnIt()
+    {
+        var rows = Find<float>("plant_rows");
+        var columns = Find<float>("plant_columns");
+        var world = Find<bool>("plant_world_grid");
+        var spread = Find<bool>("plant_spread");
+        var turn = Find<bool>("plant_rotation");
+        Hoe(2300f, 2300f, 3);
+        rows.Value = columns.Value = 1f;
+        world.Value = true;
+        turn.Value = false;
+        try
+        {
+            // Aimed off the 2 m world grid, the crop lands on it, unturned.
+            Plant(Ground(2300.7f, 2300.6f));
+            Plant first = Assert.Single(Planted(new Vector3(2300f, 0f, 2300f), 1.5f));
+            Assert.Equal((2300f, 2300f), (first.transform.position.x, first.transform.position.z));
+            Assert.Equal(Quaternion.identity, first.transform.rotation);
+            // Off the world grid, beside a crop it snaps to the neighbouring cell of that crop's grid.
+            world.Value = false;
+            Plant(Ground(2302.4f, 2299.5f));
+            Assert.Single(Planted(new Vector3(2302f, 0f, 2300f), 0.01f));
+            // Scattered and turned, it leaves the grid point by no more than the spread allows.
+            Vector3 lone = Ground(2310f, 2310f);
+            Place("$item_hoe", "cultivate", lone, 1f);
+            spread.Value = turn.Value = true;
+            Plant(lone);
+            Plant scattered = Assert.Single(Planted(lone, 1.5f));
+            float off = Utils.DistanceXZ(scattered.transform.position, lone);
+            Assert.InRange(off, 0.001f, PlantingRules.Spread(2f));
+            Assert.NotEqual(Quaternion.identity, scattered.transform.rotation);
+        }
+        finally { rows.Value = columns.Value = 5f; world.Value = spread.Value = false; turn.Value = true; }
+    }
 }

@@ -23,6 +23,13 @@ public class GameCamera : MonoBehaviour
     public static GameCamera instance;
 
     public void Awake() { instance = this; }
+
+    /// <summary>Follows the local player: the camera sits at the player's eye after each frame's moves.</summary>
+    public void LateUpdate()
+    {
+        Player player = Player.m_localPlayer;
+        if (player != null && player.m_eye != null) transform.position = player.m_eye.position;
+    }
 }
 
 public class TextViewer : MonoBehaviour
