@@ -54,7 +54,12 @@ public class GridPlantingTests
             cultivator.m_shared.m_buildPieces.SetSelectedPiece(cultivator.m_shared.m_buildPieces.m_pieces[0].GetComponent<Piece>());
             player.m_aimValid = true;
             player.m_aimPoint = at;
-            player.UpdatePlacement(false, 0.02f);
+            // Frame by frame the ghost grows a copy for every cell of the grid.
+            for (int frame = 0; frame < 5; frame++) player.UpdatePlacement(false, 0.02f);
+            // The ghost shows every cell of the grid, with the anchor ring and the row and column lines.
+            Assert.Equal(24, Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Count(ghost => ghost.name == "FarmingGhost" && Utils.DistanceXZ(ghost.position, at) < 12f));
+            Assert.Equal(new[] { "Anchor", "Columns", "Rows" }, Object.FindObjectsByType<LineRenderer>(FindObjectsSortMode.None)
+                .Where(line => line.transform.parent.name == "CyriBex_FarmingGridLines" && line.positionCount > 1).Select(line => line.name).OrderBy(name => name));
             hud.SetupPieceInfo(player.GetSelectedPiece());
             // The piece info shows what the whole grid costs: a seed for each cell that fits.
             Assert.StartsWith("$item_carrotseeds 24/", row.GetComponent<TMPro.TextMeshProUGUI>().text);
