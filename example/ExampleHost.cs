@@ -60,6 +60,8 @@ namespace CyriBex.Farming.Example
             main.AddComponent<ObjectDB>();
             main.AddComponent<Game>();
             main.AddComponent<EnvMan>();
+            // The host loads the world's saved objects; a new world has none.
+            ZDOMan.instance.LoadSave();
 
             // Prefabs are templates kept under an inactive root, as mods keep theirs: they do not
             // wake, and their copies do.
@@ -107,7 +109,9 @@ namespace CyriBex.Farming.Example
             paths.AddComponent<TerrainOp>().m_settings.m_paintType = TerrainModifier.PaintType.Cultivate;
             GameObject hoeTable = Prefab("_HoePieceTable");
             GameObject road = Prefab("mud_road");
-            road.AddComponent<Piece>().m_name = "$piece_mud_road";
+            Piece levelling = road.AddComponent<Piece>();
+            levelling.m_name = "$piece_levelground";
+            levelling.m_resources = new[] { new Piece.Requirement { m_resItem = stone.GetComponent<ItemDrop>(), m_amount = 1 } };
             TerrainOp.Settings level = road.AddComponent<TerrainOp>().m_settings;
             level.m_level = true;
             level.m_paintType = TerrainModifier.PaintType.Dirt;
@@ -129,6 +133,8 @@ namespace CyriBex.Farming.Example
             player.m_eye = new GameObject("Eye").transform;
             player.m_eye.SetParent(body.transform, false);
             player.m_eye.localPosition = new Vector3(0f, 1.6f, 0f);
+            // The player's body is also the "Player" prefab the host reads place distance and eye height from.
+            ZNetScene.instance.AddPrefab(body);
             new GameObject("Main Camera").AddComponent<GameCamera>();
             Player.m_localPlayer = player;
             Inventory bag = player.GetInventory();

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
 using UnityEngine;
 
 namespace CyriBex.Core
@@ -284,13 +285,22 @@ namespace CyriBex.Core
         }
 
         public static readonly List<Reader> Readers = new List<Reader>();
+        private static Harmony _hooks;
 
         public static void Register(Reader reader)
         {
             Readers.RemoveAll(r => r.Prefix == reader.Prefix);
             Readers.Add(reader);
             Ledger.Add("world save receipts " + reader.Prefix, delegate { Readers.Remove(reader); });
+            if (_hooks != null) return;
+            // The host's world save and load run the readers.
+            _hooks = new Harmony("miteren.cyribex.core.world_save_receipts");
+            _hooks.Patch(AccessTools.Method(typeof(ZNet), nameof(ZNet.SaveWorld)), postfix: new HarmonyMethod(typeof(WorldSaveReceipts), nameof(WorldSaved)));
+            _hooks.Patch(AccessTools.Method(typeof(ZDOMan), nameof(ZDOMan.LoadSave)), postfix: new HarmonyMethod(typeof(WorldSaveReceipts), nameof(WorldLoaded)));
         }
+
+        private static void WorldSaved(ZNet __instance) { if (__instance.IsServer()) Save(false); }
+        private static void WorldLoaded(ZDOMan __instance) { Load(__instance.m_objectsByID.Values.ToList()); }
 
         /// <summary>Runs every reader over loaded objects (host entry point).</summary>
         public static List<GraveCommitRules.Delivery> Load(IEnumerable<ZDO> zdos)
@@ -304,12 +314,19 @@ namespace CyriBex.Core
             return all;
         }
 
-        /// <summary>Collects what each reader delivers for a save, then commits it (host entry point).</summary>
+        /// <summary>
+        /// Collects what each reader delivers for a save, its own list and what it reads from each
+        /// saved object, then commits it (host entry point).
+        /// </summary>
         public static void Save(bool shutdown)
         {
+            List<ZDO> saved = ZDOMan.instance?.m_saveData ?? new List<ZDO>();
             foreach (Reader r in Readers)
             {
                 var deliveries = r.Preparing?.Invoke(shutdown)?.ToList() ?? new List<GraveCommitRules.Delivery>();
+                if (r.Saved != null)
+                    foreach (ZDO zdo in saved.Where(zdo => r.Eligible == null || r.Eligible(zdo)))
+                        deliveries.AddRange(r.Saved(zdo.m_uid, zdo.m_prefab, zdo.m_byteArrays.ToList()));
                 r.Committed?.Invoke(deliveries);
             }
         }

@@ -53,13 +53,15 @@ public class Humanoid : Character
 
     public ItemDrop.ItemData GetRightItem() { return m_rightItem; }
 
-    // Puts the item in the right hand; it must be in the inventory.
+    // Puts the item in the right hand; it must be in the inventory. Its prefab's hash goes into the ZDO.
     public bool EquipItem(ItemDrop.ItemData item)
     {
         if (item == null || !m_inventory.ContainsItem(item)) return false;
         if (m_rightItem != null) m_rightItem.m_equipped = false;
         m_rightItem = item;
         item.m_equipped = true;
+        if (m_nview != null && m_nview.GetZDO() != null && item.m_dropPrefab != null)
+            m_nview.GetZDO().Set(ZDOVars.s_rightItem, item.m_dropPrefab.name.GetStableHashCode());
         return true;
     }
 

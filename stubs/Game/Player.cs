@@ -101,6 +101,7 @@ public class Player : Humanoid
     public void OnSpawned(bool spawnValkyrie = false)
     {
         m_localPlayer = this;
+        if (m_nview != null && m_nview.GetZDO() != null) m_nview.GetZDO().Set(ZDOVars.s_playerID, m_playerID);
         UpdateKnownRecipesList();
         UpdateAvailablePiecesList();
     }
@@ -161,6 +162,8 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
+        // The owner keeps its ZDO at the body's position, as the game's transform sync does.
+        if (m_nview != null && m_nview.IsOwner()) m_nview.GetZDO().SetPosition(transform.position);
         if (this != m_localPlayer) return;
         UpdatePlacement(TakeInput(), Time.deltaTime);
     }
