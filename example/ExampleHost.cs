@@ -141,7 +141,7 @@ namespace CyriBex.Farming.Example
             bag.AddItem(Stack(cultivator, 1));
             bag.AddItem(Stack(hoe, 1));
             bag.AddItem(Stack(seeds, 20));
-            bag.AddItem(Stack(stone, 10));
+            bag.AddItem(Stack(stone, 50));
             return player;
         }
 
