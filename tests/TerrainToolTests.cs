@@ -84,4 +84,47 @@ public class TerrainToolTests
         }
         finally { Done(); }
     }
+
+    /// <summary>The host's world save, made while this process plays the client, then the client's next checks.</summary>
+    static void SaveWorldAndWait()
+    {
+        ZNet.instance.m_isServer = true;
+        ZNet.instance.SaveWorld(false);
+        ZNet.instance.m_isServer = false;
+        for (int tick = 0; tick < 10; tick++) EngineLoop.Tick(0.5f);
+    }
+
+    [Fact]
+    public void ClientStroke_GoesToTheHostThroughTheLinkHoldsItsStoneUntilTheSavedReceiptAndUndoesThroughTheHost()
+    {
+        Vector3 at = Ground(-2100f, -2100f);
+        Frames(1);
+        ZNet net = ZNet.instance;
+        var atHost = new ZNetPeer(new ZLoopbackSocket("client.example"), false) { m_uid = 7, m_characterID = Me.GetZDOID() };
+        var atClient = new ZNetPeer(new ZLoopbackSocket("host.example"), true) { m_uid = 8 };
+        ZNetPeer.Link(atHost, atClient);
+        int stone = Stone;
+        int receipts = "miteren.cyribex.terrain.receipts.v1".GetStableHashCode();
+        try
+        {
+            net.OnNewConnection(atHost);
+            net.m_isServer = false;
+            net.OnNewConnection(atClient);
+            Mode.Value = "Lower";
+            Stroke(at.x, at.z);
+            ItemDrop.ItemData held = Me.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_stone");
+            // The host applied the edit; the stone stays in the bag, held for the debt.
+            Assert.False(Me.DropItem(Me.GetInventory(), held, held.m_stack));
+            Assert.Equal((at.y - 0.5f, stone, stone - 1), (Height(at.x, at.z), Stone, Me.GetInventory().CountItems("$item_stone")));
+            SaveWorldAndWait();
+            // The saved world keeps the receipt, so the host bills the debt and the client pays it.
+            Assert.Contains(ZDOMan.instance.m_saveData, zdo => zdo.GetByteArray(receipts) != null);
+            Assert.Equal(stone - 1, Stone);
+            // Once the host has the payment's acknowledgement, the undo returns the paid stone.
+            Assert.True(Undo.Press());
+            SaveWorldAndWait();
+            Assert.Equal((at.y, stone), (Height(at.x, at.z), Stone));
+        }
+        finally { net.m_isServer = true; net.Disconnect(atHost); net.Disconnect(atClient); Done(); }
+    }
 }
