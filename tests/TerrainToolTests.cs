@@ -127,4 +127,80 @@ public class TerrainToolTests
         }
         finally { net.m_isServer = true; net.Disconnect(atHost); net.Disconnect(atClient); Done(); }
     }
+
+    [Fact]
+    public void HostStroke_IsChargedInStoneAndRefusedWhenTheBagHasNone()
+    {
+        Vector3 at = Ground(-2450f, -2450f);
+        int stone = Stone;
+        var taken = new System.Collections.Generic.List<ItemDrop.ItemData>();
+        try
+        {
+            Mode.Value = "Lower";
+            Stroke(at.x, at.z);
+            Assert.Equal((at.y - 0.5f, stone - 1), (Height(at.x, at.z), Stone));
+            taken.AddRange(Me.GetInventory().GetAllItems().Where(item => item.m_shared.m_name == "$item_stone"));
+            Me.GetInventory().GetAllItems().RemoveAll(taken.Contains);
+            Stroke(at.x, at.z);
+            Assert.Equal(at.y - 0.5f, Height(at.x, at.z));
+        }
+        finally { Me.GetInventory().GetAllItems().AddRange(taken); Done(); }
+    }
+
+    [Fact]
+    public void RampRules_KeepTheRunWithinTwoToTwelveMetresAtHalfSlopeAndTheHeightOnTheStrip()
+    {
+        Assert.True(TerrainToolRules.ValidRamp(6f, 8f, 5f));
+        Assert.False(TerrainToolRules.ValidRamp(6f, 8f, 5.1f));
+        Assert.False(TerrainToolRules.ValidRamp(1f, 1f, 0f));
+        Assert.False(TerrainToolRules.ValidRamp(12f, 1f, 0f));
+        Assert.True(TerrainToolRules.TryRampHeight(10f, 0f, 5f, 1f, 0f, 4f, 1f, out float height));
+        Assert.Equal(2f, height);
+        Assert.False(TerrainToolRules.TryRampHeight(10f, 0f, 5f, 1.5f, 0f, 4f, 1f, out _));
+        Assert.False(TerrainToolRules.TryRampHeight(10f, 0f, 11f, 0f, 0f, 4f, 1f, out _));
+        Assert.Equal((true, -8f), (TerrainToolRules.WithinNativeDepth(-8f), TerrainToolRules.ClampDelta(-11f)));
+    }
+
+    [Fact]
+    public void EditRules_ReportRefusalsInOrderCountWorkUnitsAndUndoOnlyAnUnchangedVersion()
+    {
+        Assert.Equal(TerrainToolRules.Refusal.Authority, TerrainToolRules.Validate(false, 0, 0, false, false));
+        Assert.Equal(TerrainToolRules.Refusal.Limit, TerrainToolRules.Validate(true, 385, 1, false, false));
+        Assert.Equal(TerrainToolRules.Refusal.Limit, TerrainToolRules.Validate(true, 10, 5, true, true));
+        Assert.Equal(TerrainToolRules.Refusal.Protected, TerrainToolRules.Validate(true, 10, 1, false, false));
+        Assert.Equal(TerrainToolRules.Refusal.Cost, TerrainToolRules.Validate(true, 10, 1, true, false));
+        Assert.Equal((1, 2, 24), (TerrainToolRules.WorkUnits(16), TerrainToolRules.WorkUnits(17), TerrainToolRules.WorkUnits(384)));
+        var edited = new TerrainToolRules.Version(4, 1, 2);
+        Assert.True(TerrainToolRules.CanUndo(true, true, true, edited, new TerrainToolRules.Version(4, 1, 2)));
+        Assert.False(TerrainToolRules.CanUndo(true, true, true, edited, new TerrainToolRules.Version(4, 2, 2)));
+        Assert.True(TerrainToolRules.SameTerrain(edited, new TerrainToolRules.Version(4, 2, 2)));
+        Assert.False(TerrainToolRules.SameTerrain(edited, new TerrainToolRules.Version(5, 1, 2)));
+        var empty = TerrainToolRules.Controls("$piece_levelground", "Ramp", true, 0);
+        Assert.Equal((true, 3, false), (empty.Level, empty.SelectedMode, empty.Undo));
+        Assert.Equal(5, TerrainToolRules.Controls("$piece_levelground", "Ramp", true, 7).Operations);
+    }
+
+    [Fact]
+    public void PaymentRules_WriteSortedReceiptsMatchWhatWasPaidAndRefundOnlyARefusedEditOrASavedUndo()
+    {
+        var bill = new System.Collections.Generic.Dictionary<string, int>();
+        Assert.True(TerrainPaymentRules.AddCost(bill, "Wood", 2, 3));
+        Assert.True(TerrainPaymentRules.AddCost(bill, "Stone", 1, 2));
+        Assert.False(TerrainPaymentRules.AddCost(bill, "Stone", 1, 25));
+        Assert.Equal("0;5:Stone:2;4:Wood:6;", TerrainPaymentRules.Receipt(0, bill));
+        Assert.True(TerrainPaymentRules.CanUndo("0;4:Wood:5;", new[] { ("Wood", 2), ("Wood", 3) }));
+        Assert.False(TerrainPaymentRules.CanUndo("0;4:Wood:5;", new[] { ("Wood", 4) }));
+        Assert.False(TerrainPaymentRules.Matches("", ""));
+        Assert.True(TerrainPaymentRules.CanSettle(true, TerrainPaymentRules.Outcome.UndoneSaved));
+        Assert.False(TerrainPaymentRules.CanSettle(false, TerrainPaymentRules.Outcome.Undone));
+        Assert.False(TerrainPaymentRules.Final(TerrainPaymentRules.Outcome.Applied));
+        Assert.True(TerrainPaymentRules.RefundEdit(TerrainPaymentRules.Outcome.Refused));
+        Assert.False(TerrainPaymentRules.RefundEdit(TerrainPaymentRules.Outcome.AppliedSaved));
+        Assert.False(TerrainPaymentRules.RefundUndo(TerrainPaymentRules.Outcome.Undone));
+        Assert.Equal(TerrainPaymentRules.Outcome.Refused, TerrainPaymentRules.MissingReceipt(true, false, false));
+        Assert.Equal(TerrainPaymentRules.Outcome.Unknown, TerrainPaymentRules.MissingReceipt(true, false, true));
+        var ticket = System.Guid.NewGuid();
+        Assert.True(TerrainPaymentRules.CanCommit(ticket, ticket, true, 10f, 10f));
+        Assert.False(TerrainPaymentRules.CanCommit(ticket, ticket, true, 10.1f, 10f));
+    }
 }
