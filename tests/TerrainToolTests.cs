@@ -94,22 +94,34 @@ public class TerrainToolTests
         for (int tick = 0; tick < 10; tick++) EngineLoop.Tick(0.5f);
     }
 
-    [Fact]
-    public void ClientStroke_GoesToTheHostThroughTheLinkHoldsItsStoneUntilTheSavedReceiptAndUndoesThroughTheHost()
+    /// <summary>Plays the client of a host in this same process: a linked pair of peers, ZNet no longer the server.</summary>
+    static void AsClient(System.Action play)
     {
-        Vector3 at = Ground(-2100f, -2100f);
-        Frames(1);
         ZNet net = ZNet.instance;
         var atHost = new ZNetPeer(new ZLoopbackSocket("client.example"), false) { m_uid = 7, m_characterID = Me.GetZDOID() };
         var atClient = new ZNetPeer(new ZLoopbackSocket("host.example"), true) { m_uid = 8 };
         ZNetPeer.Link(atHost, atClient);
-        int stone = Stone;
-        int receipts = "miteren.cyribex.terrain.receipts.v1".GetStableHashCode();
         try
         {
             net.OnNewConnection(atHost);
             net.m_isServer = false;
             net.OnNewConnection(atClient);
+            // The host takes one quote from a player in 0.75 s.
+            EngineLoop.Tick(1f);
+            play();
+        }
+        finally { net.m_isServer = true; net.Disconnect(atHost); net.Disconnect(atClient); Done(); }
+    }
+
+    [Fact]
+    public void ClientStroke_GoesToTheHostThroughTheLinkHoldsItsStoneUntilTheSavedReceiptAndUndoesThroughTheHost()
+    {
+        Vector3 at = Ground(-2100f, -2100f);
+        Frames(1);
+        int stone = Stone;
+        int receipts = "miteren.cyribex.terrain.receipts.v1".GetStableHashCode();
+        AsClient(() =>
+        {
             Mode.Value = "Lower";
             Stroke(at.x, at.z);
             ItemDrop.ItemData held = Me.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_stone");
@@ -124,8 +136,36 @@ public class TerrainToolTests
             Assert.True(Undo.Press());
             SaveWorldAndWait();
             Assert.Equal((at.y, stone), (Height(at.x, at.z), Stone));
+        });
+    }
+
+    [Fact]
+    public void ClientModes_LowerRampAndResetThroughTheHostWhenBuildingIsFree()
+    {
+        Vector3 at = Ground(-2100f, -2400f);
+        Frames(1);
+        float x = at.x, z = at.z, generated = Heightmap.s_baseHeight(x + 3f, z);
+        int stone = Stone;
+        ZoneSystem.instance.SetGlobalKey(GlobalKeys.NoBuildCost);
+        try
+        {
+            AsClient(() =>
+            {
+                Mode.Value = "Lower";
+                Stroke(x + 3f, z);
+                Assert.Equal(generated - 0.5f, Height(x + 3f, z), 3);
+                EngineLoop.Tick(1f);
+                Mode.Value = "Ramp";
+                Stroke(x - 3f, z);
+                Stroke(x + 3f, z);
+                Assert.Equal((Height(x - 3f, z) + Height(x + 3f, z)) / 2f, Height(x, z), 2);
+                EngineLoop.Tick(1f);
+                Mode.Value = "Reset";
+                Stroke(x + 3f, z);
+                Assert.Equal((generated, stone), (Height(x + 3f, z), Stone));
+            });
         }
-        finally { net.m_isServer = true; net.Disconnect(atHost); net.Disconnect(atClient); Done(); }
+        finally { ZoneSystem.instance.RemoveGlobalKey(GlobalKeys.NoBuildCost); }
     }
 
     [Fact]
