@@ -78,11 +78,15 @@ public class TerrainToolTests
             Mode.Value = "Lower";
             Stroke(at.x, at.z);
             Assert.Equal((at.y - 0.5f, stone - 1), (Height(at.x, at.z), Stone));
+            // A dead player cannot start an edit, so the button is off.
+            Me.m_health = 0f;
+            Assert.False(Undo.Press());
+            Me.m_health = 100f;
             Assert.True(Undo.Press());
             Frames(2);
             Assert.Equal((at.y, stone), (Height(at.x, at.z), Stone));
         }
-        finally { Done(); }
+        finally { Me.m_health = 100f; Done(); }
     }
 
     /// <summary>The host's world save, made while this process plays the client, then the client's next checks.</summary>
