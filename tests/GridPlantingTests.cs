@@ -38,13 +38,16 @@ public class GridPlantingTests
     }
 
     [Fact]
-    public void CultivatorClick_PlantsTheWholeGridSpacedAsSetAndPaysASeedACellThatFits()
+    public void CultivatorClick_PlantsTheWholeGridSpacedAsSetPaidASeedACellAndTellsWhyTheAnchorIsRefused()
     {
         Hoe(2100f, 2100f, 4);
         Hud hud = new GameObject("Hud").AddComponent<Hud>();
         var row = new GameObject("Requirement");
         row.AddComponent<TMPro.TextMeshProUGUI>();
         hud.m_requirementItems = new[] { row.transform };
+        var roof = new GameObject("Roof");
+        roof.AddComponent<BoxCollider>();
+        roof.transform.position = Vector3.down * 1000f;
         try
         {
             Vector3 at = Ground(2100f, 2100f);
@@ -71,8 +74,20 @@ public class GridPlantingTests
             Assert.All(planted, plant => Assert.Equal(0f, Mathf.Repeat(plant.transform.position.x - at.x + 0.01f, 2f), 1));
             Assert.DoesNotContain(planted, plant => Utils.DistanceXZ(plant.transform.position, at + new Vector3(8f, 0f, 8f)) < 0.5f);
             Assert.Equal(seeds - 24, Seeds());
+            // Under a roof the anchor is refused and the player is told why.
+            Vector3 roofed = Ground(2120f, 2100f);
+            Place("$item_hoe", "cultivate", roofed, 1f);
+            roof.transform.position = roofed + Vector3.up * 3f;
+            if (MessageHud.instance == null) new GameObject("MessageHud").AddComponent<MessageHud>();
+            player.EquipItem(cultivator);
+            player.m_aimValid = true;
+            player.m_aimPoint = roofed;
+            player.UpdatePlacement(false, 0.02f);
+            Assert.False(player.TryPlacePiece(player.GetSelectedPiece()));
+            Assert.Equal("Center: $piece_plant_nosun", MessageHud.instance.m_messages.Last());
+            Assert.Empty(Planted(roofed, 1f));
         }
-        finally { Object.Destroy(hud.gameObject); Object.Destroy(row); }
+        finally { Object.Destroy(hud.gameObject); Object.Destroy(row); Object.Destroy(roof); ExampleHost.LocalPlayer.m_rightItem = null; ExampleHost.LocalPlayer.m_aimValid = false; }
     }
 
     [Fact]
