@@ -12,19 +12,6 @@ public class GridKeysAndHarvestTests
 {
     static T Find<T>(string key) => (T)(object)Settings.Find("farming." + key);
 
-    /// <summary>Holds the cultivator with the carrot selected, aiming at the point, for the action; then puts it away.</summary>
-    static void Planting(Vector3 at, System.Action action)
-    {
-        Player player = ExampleHost.LocalPlayer;
-        ItemDrop.ItemData tool = player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_cultivator");
-        player.EquipItem(tool);
-        tool.m_shared.m_buildPieces.SetSelectedPiece(tool.m_shared.m_buildPieces.m_pieces[0].GetComponent<Piece>());
-        player.m_aimValid = true;
-        player.m_aimPoint = at;
-        try { Frames(1); action(); }
-        finally { player.m_aimValid = false; player.m_rightItem = null; Frames(1); }
-    }
-
     static void Key(params KeyCode[] keys)
     {
         foreach (KeyCode key in keys) Input.Press(key);

@@ -52,20 +52,17 @@ public class GridPlantingTests
         {
             Vector3 at = Ground(2100f, 2100f);
             Player player = ExampleHost.LocalPlayer;
-            ItemDrop.ItemData cultivator = player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_cultivator");
-            player.EquipItem(cultivator);
-            cultivator.m_shared.m_buildPieces.SetSelectedPiece(cultivator.m_shared.m_buildPieces.m_pieces[0].GetComponent<Piece>());
-            player.m_aimValid = true;
-            player.m_aimPoint = at;
-            // Frame by frame the ghost grows a copy for every cell of the grid.
-            for (int frame = 0; frame < 5; frame++) player.UpdatePlacement(false, 0.02f);
-            // The ghost shows every cell of the grid, with the anchor ring and the row and column lines.
-            Assert.Equal(24, Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Count(ghost => ghost.name == "FarmingGhost" && Utils.DistanceXZ(ghost.position, at) < 12f));
-            Assert.Equal(new[] { "Anchor", "Columns", "Rows" }, Object.FindObjectsByType<LineRenderer>(FindObjectsSortMode.None)
-                .Where(line => line.transform.parent.name == "CyriBex_FarmingGridLines" && line.positionCount > 1).Select(line => line.name).OrderBy(name => name));
-            hud.SetupPieceInfo(player.GetSelectedPiece());
-            // The piece info shows what the whole grid costs: a seed for each cell that fits.
-            Assert.StartsWith("$item_carrotseeds 24/", row.GetComponent<TMPro.TextMeshProUGUI>().text);
+            Planting(at, () =>
+            {
+                // Frame by frame the ghost grows a copy for every cell of the grid, with the anchor
+                // ring and the row and column lines.
+                Frames(4);
+                Assert.Equal(24, Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Count(ghost => ghost.name == "FarmingGhost" && Utils.DistanceXZ(ghost.position, at) < 12f));
+                Assert.Equal(new[] { "Anchor", "Columns", "Rows" }, Object.FindObjectsByType<LineRenderer>(FindObjectsSortMode.None)
+                    .Where(line => line.transform.parent.name == "CyriBex_FarmingGridLines" && line.positionCount > 1).Select(line => line.name).OrderBy(name => name));
+                // The piece info shows what the whole grid costs: a seed for each cell that fits.
+                Assert.StartsWith("$item_carrotseeds 24/", row.GetComponent<TMPro.TextMeshProUGUI>().text);
+            });
             int seeds = 30;
             Plant(at);
             // The 5 x 5 grid at the carrot's 2 m spacing: the far corner is not hoed and is refused.
@@ -79,15 +76,11 @@ public class GridPlantingTests
             Place("$item_hoe", "cultivate", roofed, 1f);
             roof.transform.position = roofed + Vector3.up * 3f;
             if (MessageHud.instance == null) new GameObject("MessageHud").AddComponent<MessageHud>();
-            player.EquipItem(cultivator);
-            player.m_aimValid = true;
-            player.m_aimPoint = roofed;
-            player.UpdatePlacement(false, 0.02f);
-            Assert.False(player.TryPlacePiece(player.GetSelectedPiece()));
+            Planting(roofed, () => Assert.False(player.TryPlacePiece(player.GetSelectedPiece())));
             Assert.Equal("Center: $piece_plant_nosun", MessageHud.instance.m_messages.Last());
             Assert.Empty(Planted(roofed, 1f));
         }
-        finally { Object.Destroy(hud.gameObject); Object.Destroy(row); Object.Destroy(roof); ExampleHost.LocalPlayer.m_rightItem = null; ExampleHost.LocalPlayer.m_aimValid = false; }
+        finally { Object.Destroy(hud.gameObject); Object.Destroy(row); Object.Destroy(roof); }
     }
 
     [Fact]

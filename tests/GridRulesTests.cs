@@ -1,3 +1,4 @@
+using System.Linq;
 using CyriBex.Farming;
 using Xunit;
 
@@ -81,5 +82,15 @@ public class GridRulesTests
         Assert.Equal(0f, z, 3);
         Assert.True(PlantingRules.SameSpacing(0.5f, 0.505f));
         Assert.False(PlantingRules.SameSpacing(0f, 0f));
+    }
+
+    [Fact]
+    public void VineSnapPoints_SitAtTheBoxCentreAndFacesFallBackForAThinBoxAndGiveWayToOwnPoints()
+    {
+        SnapPoint[] points = VineSnapRules.Points(false, true, -1f, 1f, 0f, 2f, -0.1f, 0.1f);
+        Assert.Equal(new[] { (0f, 1f, 0f), (1f, 1f, 0f), (-1f, 1f, 0f), (0f, 2f, 0f), (0f, 0f, 0f), (0f, 1f, 0.1f), (0f, 1f, -0.1f) },
+            points.Select(p => (p.X, p.Y, p.Z)));
+        Assert.Equal(0.5f, VineSnapRules.Points(false, true, 0f, 0.04f, 0f, 0.04f, 0f, 0.04f)[1].X);
+        Assert.Empty(VineSnapRules.Points(true, true, -1f, 1f, 0f, 2f, -0.1f, 0.1f));
     }
 }

@@ -226,6 +226,19 @@ public class PluginStartTests
         return new Vector3(x, y, z);
     }
 
+    /// <summary>Holds the cultivator with the carrot selected, aiming at the point, for the action; then puts it away.</summary>
+    internal static void Planting(Vector3 at, System.Action action)
+    {
+        Player player = ExampleHost.LocalPlayer;
+        ItemDrop.ItemData tool = player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_cultivator");
+        player.EquipItem(tool);
+        tool.m_shared.m_buildPieces.SetSelectedPiece(tool.m_shared.m_buildPieces.m_pieces[0].GetComponent<Piece>());
+        player.m_aimValid = true;
+        player.m_aimPoint = at;
+        try { Frames(1); action(); }
+        finally { player.m_aimValid = false; player.m_rightItem = null; Frames(1); }
+    }
+
     /// <summary>Places the named piece of the tool's table at the point, with the terrain brush at the given size.</summary>
     internal static void Place(string toolName, string pieceName, Vector3 at, float brush) => Place(toolName, pieceName, at, brush, out _);
 
