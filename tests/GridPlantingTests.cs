@@ -24,13 +24,20 @@ public class GridPlantingTests
     static Plant[] Planted(Vector3 at, float radius) => Object.FindObjectsByType<Plant>(FindObjectsSortMode.None)
         .Where(plant => plant.m_nview != null && plant.m_nview.IsValid() && Utils.DistanceXZ(plant.transform.position, at) < radius).ToArray();
 
+    /// <summary>Adds or takes carrot seeds until the bag holds the count.</summary>
+    static void SeedsTo(int count)
+    {
+        Inventory bag = ExampleHost.LocalPlayer.GetInventory();
+        ItemDrop.ItemData seeds = ObjectDB.instance.GetItemPrefab("CarrotSeeds").GetComponent<ItemDrop>().m_itemData.Clone();
+        seeds.m_stack = count - Seeds();
+        if (seeds.m_stack > 0) bag.AddItem(seeds); else bag.RemoveItem("$item_carrotseeds", -seeds.m_stack);
+    }
+
     /// <summary>Plants carrots with the cultivator at the point, with stamina for a whole grid and seeds to spare.</summary>
     static void Plant(Vector3 at)
     {
         Player player = ExampleHost.LocalPlayer;
-        ItemDrop.ItemData seeds = ObjectDB.instance.GetItemPrefab("CarrotSeeds").GetComponent<ItemDrop>().m_itemData.Clone();
-        seeds.m_stack = 30 - Seeds();
-        if (seeds.m_stack > 0) player.GetInventory().AddItem(seeds);
+        SeedsTo(30);
         float stamina = player.m_maxStamina;
         player.m_maxStamina = 1000f;
         try { Place("$item_cultivator", "sapling_carrot", at, 1f); }
@@ -63,6 +70,9 @@ public class GridPlantingTests
                 // The piece info shows what the whole grid costs: a seed for each cell that fits.
                 Assert.StartsWith("$item_carrotseeds 24/", row.GetComponent<TMPro.TextMeshProUGUI>().text);
             });
+            // A frame after the cultivator is put away, the copies and the lines are gone.
+            Assert.DoesNotContain(Object.FindObjectsByType<Transform>(FindObjectsSortMode.None), ghost => ghost.name == "FarmingGhost");
+            Assert.DoesNotContain(Object.FindObjectsByType<LineRenderer>(FindObjectsSortMode.None), line => line.transform.parent.name == "CyriBex_FarmingGridLines");
             int seeds = 30;
             Plant(at);
             // The 5 x 5 grid at the carrot's 2 m spacing: the far corner is not hoed and is refused.
@@ -81,6 +91,33 @@ public class GridPlantingTests
             Assert.Empty(Planted(roofed, 1f));
         }
         finally { Object.Destroy(hud.gameObject); Object.Destroy(row); Object.Destroy(roof); }
+    }
+
+    [Fact]
+    public void GridClick_PlantsEveryCellShownPayableAsTheAnchorIsPaidAfterTheClick()
+    {
+        Player player = ExampleHost.LocalPlayer;
+        var rows = Find<float>("plant_rows");
+        var columns = Find<float>("plant_columns");
+        Hoe(2500f, 2100f, 3);
+        Hoe(2520f, 2100f, 3);
+        rows.Value = 2f;
+        columns.Value = 3f;
+        float stamina = player.m_maxStamina;
+        try
+        {
+            // Exactly six seeds for the six cells, stamina to spare: all six are planted.
+            SeedsTo(6);
+            player.m_maxStamina = 1000f;
+            Place("$item_cultivator", "sapling_carrot", Ground(2500f, 2100f), 1f);
+            Assert.Equal((6, 0), (Planted(new Vector3(2502f, 0f, 2102f), 4f).Length, Seeds()));
+            // Seeds to spare, stamina for five crops: five are planted.
+            SeedsTo(30);
+            player.m_maxStamina = 5f * player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_cultivator").m_shared.m_attack.m_attackStamina;
+            Place("$item_cultivator", "sapling_carrot", Ground(2520f, 2100f), 1f);
+            Assert.Equal(5, Planted(new Vector3(2522f, 0f, 2102f), 4f).Length);
+        }
+        finally { rows.Value = columns.Value = 5f; player.m_maxStamina = stamina; }
     }
 
     [Fact]

@@ -58,6 +58,14 @@ public class PluginStartTests
     internal static GameObject Spawn(string prefab, Vector3 at) =>
         UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
 
+    /// <summary>Picked remains as the world holds them: loaded from a ZDO saved picked.</summary>
+    internal static Pickable Remains(string prefab, Vector3 at)
+    {
+        ZDO zdo = ZDOMan.instance.CreateNewZDO(at, prefab.GetStableHashCode());
+        zdo.Set(ZDOVars.s_picked, true);
+        return ZNetScene.instance.CreateObject(zdo).GetComponent<Pickable>();
+    }
+
     internal static void Frames(int count) { for (int frame = 0; frame < count; frame++) EngineLoop.Tick(); }
 
     [Fact]
@@ -68,8 +76,7 @@ public class PluginStartTests
         player.transform.position = at;
         Pickable source = Spawn("Pickable_Carrot", at + new Vector3(1f, 0f, 0f)).GetComponent<Pickable>();
         Pickable near = Spawn("Pickable_Carrot", at + new Vector3(2f, 0f, 2f)).GetComponent<Pickable>();
-        Pickable unripe = Spawn("Pickable_Carrot", at + new Vector3(-2f, 0f, 1f)).GetComponent<Pickable>();
-        unripe.SetPicked(true);
+        Pickable unripe = Remains("Pickable_Carrot", at + new Vector3(-2f, 0f, 1f));
         Pickable otherKind = Spawn("Pickable_Mushroom", at + new Vector3(1f, 0f, -1f)).GetComponent<Pickable>();
         Pickable far = Spawn("Pickable_Carrot", at + new Vector3(30f, 0f, 0f)).GetComponent<Pickable>();
         int before = player.GetInventory().CountItems("$item_carrot");
@@ -108,8 +115,7 @@ public class PluginStartTests
         Spawn("Pickable_Carrot", at + new Vector3(1f, 0f, 1f));
         Spawn("Pickable_Carrot", at + new Vector3(-1f, 0f, 2f));
         Spawn("Pickable_Mushroom", at + new Vector3(0f, 0f, -1f));
-        Pickable unripe = Spawn("Pickable_Carrot", at + new Vector3(2f, 0f, 0f)).GetComponent<Pickable>();
-        unripe.SetPicked(true);
+        Pickable unripe = Remains("Pickable_Carrot", at + new Vector3(2f, 0f, 0f));
 
         Assert.EndsWith("(3/51, 5 m)", ripe.GetHoverText());
         Assert.DoesNotContain("/51", unripe.GetHoverText());
@@ -164,24 +170,47 @@ public class PluginStartTests
     }
 
     [Fact]
-    public void RemovingAPlantedCropWithTheCultivator_ReturnsItsSeeds()
+    public void RemovingCropsWithTheCultivator_DropsWhatTheirHoverShowsOneAfterAnotherWithPickupsBetween()
     {
         Player player = ExampleHost.LocalPlayer;
         Vector3 at = new Vector3(300f, 0f, -300f);
         player.transform.position = at;
-        GameObject crop = Spawn("sapling_carrot", at + Vector3.forward);
-        player.m_hovering = crop;
         player.EquipItem(player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_cultivator"));
         try
         {
-            ZInput.Press("Remove");
-            player.UpdatePlacement(true, 0.02f);
+            // Nobody placed it: of its six seeds a third comes back.
+            Assert.Equal((2, 2), RemoveCrop(at + Vector3.forward * 2f, 6, false));
+            ItemDrop seeds = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
+                .Single(drop => drop.m_itemData.m_shared.m_name == "$item_carrotseeds" && Utils.DistanceXZ(drop.transform.position, at + Vector3.forward * 2f) < 0.1f);
+            Assert.True(player.Pickup(seeds.gameObject, true, false));
+            // Once that refund is picked up, the next crop's still drops.
+            Assert.Equal((3, 3), RemoveCrop(at + Vector3.right * 6f, 3, true));
+            // Under the free-build key nothing comes back.
+            ZoneSystem.instance.SetGlobalKey(GlobalKeys.NoBuildCost);
+            try { Assert.Equal((0, 0), RemoveCrop(at + Vector3.left * 6f, 3, true)); }
+            finally { ZoneSystem.instance.RemoveGlobalKey(GlobalKeys.NoBuildCost); }
         }
-        finally { ZInput.Release("Remove"); ZInput.NextFrame(); player.m_hovering = null; player.m_rightItem = null; player.m_buildPieces = null; }
+        finally { player.m_hovering = null; player.m_rightItem = null; player.m_buildPieces = null; }
+    }
 
+    /// <summary>Removes a carrot sapling of the given cost with the held cultivator: the return its hover shows, and the seeds dropped.</summary>
+    static (int Shown, int Dropped) RemoveCrop(Vector3 at, int cost, bool placedByPlayer)
+    {
+        Player player = ExampleHost.LocalPlayer;
+        GameObject crop = Spawn("sapling_carrot", at);
+        crop.GetComponent<Piece>().m_resources[0].m_amount = cost;
+        if (placedByPlayer) crop.GetComponent<Piece>().SetCreator(player.GetPlayerID());
+        player.m_hovering = crop;
+        player.UpdatePlacement(false, 0.02f);
+        string hover = crop.GetComponent<Plant>().GetHoverText();
+        int shown = int.Parse(hover.Substring(hover.IndexOf("Return: ") + 8).Split(' ')[0]);
+        ZInput.Press("Remove");
+        try { player.UpdatePlacement(true, 0.02f); }
+        finally { ZInput.Release("Remove"); ZInput.NextFrame(); }
         Assert.True(crop == null);
-        Assert.Contains(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None),
-            drop => drop.m_itemData.m_shared.m_name == "$item_carrotseeds" && Utils.DistanceXZ(drop.transform.position, at) < 2f);
+        return (shown, UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
+            .Where(drop => drop.m_itemData.m_shared.m_name == "$item_carrotseeds" && Utils.DistanceXZ(drop.transform.position, at) < 0.1f)
+            .Sum(drop => drop.m_itemData.m_stack));
     }
 
     [Fact]
@@ -206,9 +235,10 @@ public class PluginStartTests
     public void CultivatingWithTheHoe_ClearsPickedRemainsAroundTheSpot()
     {
         Vector3 at = Ground(400f, 2f);
-        Pickable remains = Spawn("Pickable_Carrot", at + new Vector3(0.5f, 0f, 0f)).GetComponent<Pickable>();
-        remains.SetPicked(true);
+        Pickable remains = Remains("Pickable_Carrot", at + new Vector3(0.5f, 0f, 0f));
         Pickable standing = Spawn("Pickable_Carrot", at + new Vector3(-0.5f, 0f, 0f)).GetComponent<Pickable>();
+        Frames(2);
+        Assert.False(remains == null);
         Place("$item_hoe", "cultivate", at, 1f);
 
         Assert.True(remains == null);
@@ -260,21 +290,37 @@ public class PluginStartTests
         {
             player.UpdatePlacement(false, 0.02f);
             previews = UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Count(t => t.name == pieceName + "(Clone)");
-            Assert.True(player.TryPlacePiece(piece));
+            Click(player);
             Frames(20);
         }
         finally { size.Value = sizeWas; player.m_aimValid = false; player.m_rightItem = null; player.UpdatePlacement(false, 0.02f); }
     }
 
-    [Fact]
-    public void LevellingStrokeWithABrushOfTwo_ShowsThreePreviewsAndLevelsFourSpots()
+    /// <summary>One attack click in build mode, as the game's UpdatePlacement reads it: it places and then pays.</summary>
+    internal static void Click(Player player)
     {
+        ZInput.Press("Attack");
+        try { player.UpdatePlacement(true, 0.02f); }
+        finally { ZInput.Release("Attack"); ZInput.NextFrame(); }
+    }
+
+    [Fact]
+    public void LevellingStrokeWithABrushOfThree_ShowsEightPreviewsAndLaysAllNineSpotsOnStaminaForNine()
+    {
+        Player player = ExampleHost.LocalPlayer;
         Vector3 at = Ground(1000f, 1000f);
         TerrainComp before = TerrainComp.FindTerrainCompiler(at);
         int done = before == null ? 0 : before.m_operations;
-        Place("$item_hoe", "mud_road", at, 2f, out int previews);
-        Assert.Equal(3, previews);
-        Assert.Equal(done + 4, TerrainComp.FindTerrainCompiler(at).m_operations);
+        float stamina = player.m_maxStamina;
+        // Stamina for exactly nine spots: the anchor's share is charged after the stroke.
+        player.m_maxStamina = 9f * player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_hoe").m_shared.m_attack.m_attackStamina;
+        try
+        {
+            Place("$item_hoe", "mud_road", at, 3f, out int previews);
+            Assert.Equal(8, previews);
+        }
+        finally { player.m_maxStamina = stamina; }
+        Assert.Equal((done + 9, 0f), (TerrainComp.FindTerrainCompiler(at).m_operations, player.m_stamina));
     }
 
     [Fact]

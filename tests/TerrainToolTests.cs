@@ -25,7 +25,7 @@ public class TerrainToolTests
         Me.m_aimPoint = new Vector3(x, Height(x, z) + lift, z);
         Me.m_stamina = Me.m_maxStamina;
         Me.UpdatePlacement(false, 0.02f);
-        Me.TryPlacePiece(level);
+        Click(Me);
         Frames(2);
     }
 

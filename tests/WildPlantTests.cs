@@ -31,7 +31,7 @@ public class WildPlantTests
     }
 
     [Fact]
-    public void PlantedWildPlant_StartsPickedAndRegrowsAfterThePlantedRegrowMinutes()
+    public void PlantedWildPlant_StartsPickedAndRegrowsAfterThePlantedRegrowMinutesAfterEveryPick()
     {
         float was = Setting<float>("planted_regrow_minutes");
         Set("planted_regrow_minutes", 10f);
@@ -47,6 +47,12 @@ public class WildPlantTests
             Minutes(9);
             Assert.True(planted.GetPicked());
             Minutes(2);
+            Assert.False(planted.GetPicked());
+            // Picked again, it stays in the world, picked, and regrows once more.
+            Assert.True(planted.Interact(ExampleHost.LocalPlayer, false, false));
+            EngineLoop.Tick();
+            Assert.True(planted != null && planted.GetPicked());
+            Minutes(11);
             Assert.False(planted.GetPicked());
         }
         finally { Set("planted_regrow_minutes", was); }

@@ -74,7 +74,9 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     {
         m_nview = GetComponent<ZNetView>();
         m_spawnTime = Time.time;
-        m_itemData.m_dropPrefab = gameObject;
+        // The item drops as its own prefab again, not as this copy.
+        GameObject prefab = ObjectDB.instance == null ? null : ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject));
+        m_itemData.m_dropPrefab = prefab != null ? prefab : gameObject;
         if (m_nview != null && m_nview.GetZDO() != null) Load();
     }
 

@@ -1,6 +1,6 @@
 // Stand-in for the game's Pickable: a harvestable world object that drops its item once and
-// regrows after m_respawnTimeMinutes; one with no respawn time and nothing to hide is removed after
-// the pick. Picked state and picked time live in the object's ZDO.
+// regrows after m_respawnTimeMinutes; SetPicked removes one with no respawn time and nothing to
+// hide. Picked state and picked time live in the object's ZDO; one loaded picked from it stays.
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -78,8 +78,6 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
         int total = amount + bonus;
         for (int i = 0; i < total; i++) Drop(m_itemPrefab, i, 1);
         m_nview.InvokeRPC(ZNetView.Everybody, "RPC_SetPicked", true);
-        // One that neither regrows nor hides is taken away after this frame, as the engine destroys.
-        if (!(m_respawnTimeMinutes > 0f) && m_hideWhenPicked == null) Invoke(nameof(Remove), 0f);
     }
 
     void Remove() { if (m_nview != null) m_nview.Destroy(); }
@@ -105,6 +103,8 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
         ZDO zdo = m_nview.GetZDO();
         zdo.Set(ZDOVars.s_picked, picked);
         if (picked) zdo.Set(ZDOVars.s_pickedTime, ZNet.instance.GetTime().Ticks);
+        // One that neither regrows nor hides is taken away after this frame, as the engine destroys.
+        if (picked && !(m_respawnTimeMinutes > 0f) && m_hideWhenPicked == null) Invoke(nameof(Remove), 0f);
     }
 
     /// <summary>True once the picked time lies m_respawnTimeMinutes or more in the past.</summary>

@@ -102,14 +102,17 @@ public class Piece : MonoBehaviour
     // Under this global key placing costs nothing.
     public GlobalKeys FreeBuildKey() { return GlobalKeys.NoBuildCost; }
 
-    // Drops every recoverable requirement as items where the piece stands.
+    // Drops every recoverable requirement as items where the piece stands: a piece no player placed
+    // gives back a third (at least one), and under its free-build key nothing.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DropResources(HitData hitData = null)
     {
+        if (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(FreeBuildKey())) return;
         foreach (Requirement req in m_resources)
         {
             if (req == null || req.m_resItem == null || !req.m_recover || req.m_amount <= 0) continue;
-            ItemDrop.DropItem(req.m_resItem.m_itemData, req.m_amount, transform.position + Vector3.up * 0.5f, Quaternion.identity);
+            int amount = IsPlacedByPlayer() ? req.m_amount : Mathf.Max(1, req.m_amount / 3);
+            ItemDrop.DropItem(req.m_resItem.m_itemData, amount, transform.position + Vector3.up * 0.5f, Quaternion.identity);
         }
     }
 }

@@ -179,6 +179,8 @@ public class Player : Humanoid
         if (!InPlaceMode())
         {
             if (m_placementGhost != null) { Object.Destroy(m_placementGhost); m_placementGhost = null; m_placementGhostSource = null; }
+            // The ghost update runs out of place mode too, so what follows the ghost sees it gone.
+            UpdatePlacementGhost(false);
             return;
         }
         if (GetSelectedPiece() != m_placementGhostSource || (m_placementGhost == null && m_placementGhostSource != null)) SetupPlacementGhost();
@@ -187,7 +189,7 @@ public class Player : Humanoid
         if (ZInput.GetButtonDown("Attack"))
         {
             Piece piece = GetSelectedPiece();
-            if (piece != null && TryPlacePiece(piece)) m_lastToolUseTime = Time.time;
+            if (piece != null && TryPlacePiece(piece)) ChargePlacement(piece);
         }
         else if (ZInput.GetButtonDown("Remove") && m_buildPieces.m_canRemovePieces)
         {
@@ -247,23 +249,36 @@ public class Player : Humanoid
 
     public void SetPlacementGhostValid(bool valid) { m_placementGhostValid = valid; }
 
-    // Places the piece at the ghost when the spot is valid and the cost can be paid, then pays it.
+    // A placed piece is paid once TryPlacePiece returns: its cost (unless building is free), the
+    // build stamina and the tool's wear.
+    void ChargePlacement(Piece piece)
+    {
+        m_lastToolUseTime = Time.time;
+        if (!FreeToBuild(piece)) ConsumeResources(piece.m_resources, 0, -1, 1);
+        UseStamina(GetBuildStamina());
+        ItemDrop.ItemData tool = GetBuildTool();
+        if (tool != null && tool.m_shared.m_useDurability)
+            tool.m_durability = Mathf.Max(0f, tool.m_durability - GetPlaceDurability(tool) * Game.m_durabilityRate);
+    }
+
+    bool FreeToBuild(Piece piece) =>
+        m_noPlacementCost || (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(piece.FreeBuildKey()));
+
+    // Places the piece at the ghost when the spot is valid and the cost can be paid; UpdatePlacement pays it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TryPlacePiece(Piece piece)
     {
         UpdatePlacementGhost(true);
         if (piece == null || m_placementGhost == null) return false;
         if (m_placementStatus != PlacementStatus.Valid) { Message(MessageHud.MessageType.Center, "$msg_invalidplacement"); return false; }
-        bool free = m_noPlacementCost || (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(piece.FreeBuildKey()));
-        if (!free && !HaveRequirements(piece, RequirementMode.CanBuild)) { Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); return false; }
+        if (!FreeToBuild(piece) && !HaveRequirements(piece, RequirementMode.CanBuild)) { Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); return false; }
         bool cheated = (m_inventory.ItemCheated(piece.m_resources, 0, true) || NoCostCheat()) && !PlayerProfile.s_bypassCheatChecks;
         PlacePiece(piece, m_placementGhost.transform.position, m_placementGhost.transform.rotation, true, cheated);
-        if (!free) ConsumeResources(piece.m_resources, 0, -1, 1);
         return true;
     }
 
     // Spawns the piece prefab (its ZNetView registers it with the world), marks the creator and
-    // plays the place effect; an attack also costs stamina and tool wear.
+    // plays the place effect.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool cheated = false)
     {
@@ -275,11 +290,6 @@ public class Player : Humanoid
         if (placed != null) placed.SetCreator(GetPlayerID());
         piece.m_placeEffect.Create(pos, rot, go.transform);
         if (piece.m_randomInitBuildRotation) m_placeRotation = Random.Range(0, 16);
-        if (!doAttack) return;
-        UseStamina(GetBuildStamina());
-        ItemDrop.ItemData tool = GetBuildTool();
-        if (tool != null && tool.m_shared.m_useDurability)
-            tool.m_durability = Mathf.Max(0f, tool.m_durability - GetPlaceDurability(tool) * Game.m_durabilityRate);
     }
 
     // Removes the hovered piece when allowed: its resources drop, then it is destroyed.

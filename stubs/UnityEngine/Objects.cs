@@ -515,7 +515,8 @@ namespace UnityEngine
 
         static readonly Type[] EngineBases = { typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour), typeof(Transform) };
 
-        /// <summary>Copies the instance fields of from into to; references into the copied hierarchy go to their copies.</summary>
+        /// <summary>Copies the instance fields of from into to; references into the copied hierarchy go to their copies,
+        /// and a public field's plain-class value (or array or list) is copied as Unity serializes it.</summary>
         internal static void CopyFields(Component from, Component to, Dictionary<Object, Object> map)
         {
             if (from is Behaviour b) ((Behaviour)to)._enabled = b._enabled;
@@ -532,9 +533,41 @@ namespace UnityEngine
                 {
                     object value = f.GetValue(from);
                     if (value is Object o && map.TryGetValue(o, out Object mapped)) value = mapped;
+                    else if (f.IsPublic) value = Serialized(value, map, 0);
                     f.SetValue(to, value);
                 }
             }
+        }
+
+        static readonly MethodInfo ShallowCopy = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        /// <summary>A serialized value for the copy: each copy owns its plain-class objects, arrays and lists (Unity goes
+        /// ten levels deep); references into the copied hierarchy go to their copies; engine objects, strings and
+        /// System types stay as they are.</summary>
+        static object Serialized(object value, Dictionary<Object, Object> map, int depth)
+        {
+            if (value is Object o) return map.TryGetValue(o, out Object mapped) ? mapped : o;
+            Type type = value?.GetType();
+            if (type == null || type.IsValueType || value is string || value is Delegate || depth > 10) return value;
+            if (value is Array array)
+            {
+                if (type.GetElementType().IsValueType) return array.Clone();
+                var items = (Array)array.Clone();
+                for (int i = 0; i < items.Length; i++) items.SetValue(Serialized(items.GetValue(i), map, depth + 1), i);
+                return items;
+            }
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+            {
+                var list = (IList)Activator.CreateInstance(type);
+                foreach (object item in (IList)value) list.Add(Serialized(item, map, depth + 1));
+                return list;
+            }
+            if (type.Namespace != null && type.Namespace.StartsWith("System")) return value;
+            object copy = ShallowCopy.Invoke(value, null);
+            for (Type t = type; t != typeof(object); t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly))
+                    f.SetValue(copy, Serialized(f.GetValue(copy), map, depth + 1));
+            return copy;
         }
     }
 
