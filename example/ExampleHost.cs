@@ -1,7 +1,8 @@
 // The example host: does what BepInEx and the game do for the plug-in, and no more. It sets the
 // config folder, registers the core plug-in as loaded, sets up a small world (a local player with
-// a cultivator, a hoe and seeds; plant, pickable and beehive prefabs in ZNetScene), adds
-// FarmingPlugin to a GameObject so that Awake starts it, and destroys it as the game shuts down.
+// a cultivator, a hoe and seeds; plant, pickable and beehive prefabs in ZNetScene; the HUD and the
+// build menu), adds FarmingPlugin to a GameObject so that Awake starts it, and destroys it as the
+// game shuts down.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -10,6 +11,7 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using CyriBex.Core;
 using CyriBex.Farming;
+using CyriBex.UI;
 using HarmonyLib;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -23,6 +25,7 @@ namespace CyriBex.Farming.Example
         public static GameObject PluginObject;
         public static FarmingPlugin Plugin;
         public static Player LocalPlayer;
+        public static BuildUi BuildMenu;
         static GameObject Prefabs;
 
         /// <summary>Loads the plug-in as the loader does, with its config in configFolder.</summary>
@@ -140,6 +143,7 @@ namespace CyriBex.Farming.Example
             // The player's body is also the "Player" prefab the host reads place distance and eye height from.
             ZNetScene.instance.AddPrefab(body);
             new GameObject("Main Camera").AddComponent<GameCamera>();
+            MakeHud();
             Player.m_localPlayer = player;
             Inventory bag = player.GetInventory();
             bag.AddItem(Stack(cultivator, 1));
@@ -147,6 +151,39 @@ namespace CyriBex.Farming.Example
             bag.AddItem(Stack(seeds, 20));
             bag.AddItem(Stack(stone, 50));
             return player;
+        }
+
+        /// <summary>The game's HUD: the crosshair's hover label, the build piece info with its requirement rows, the
+        /// centre messages and the build menu (its piece view holding the piece buttons).</summary>
+        static void MakeHud()
+        {
+            var root = new GameObject("Hud");
+            Hud hud = root.AddComponent<Hud>();
+            hud.m_hoverName = Text(root.transform, "HoverName");
+            hud.m_buildSelection = Text(root.transform, "BuildSelection");
+            hud.m_pieceDescription = Text(root.transform, "PieceDescription");
+            hud.m_requirementItems = Enumerable.Range(0, 4).Select(i => Text(root.transform, "Requirement" + i).transform).ToArray();
+            root.AddComponent<MessageHud>();
+            BuildMenu = new GameObject("BuildHud", typeof(RectTransform)).AddComponent<BuildUi>();
+            BuildMenu.transform.SetParent(root.transform, false);
+            BuildMenu.m_pieceView = Rect(BuildMenu.transform, "PieceView", new Vector2(400f, 600f));
+            BuildMenu.m_pieceButtonsContainer = Rect(BuildMenu.m_pieceView, "Buttons", Vector2.zero);
+            BuildMenu.gameObject.SetActive(false);
+        }
+
+        static TMPro.TextMeshProUGUI Text(Transform parent, string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent, false);
+            return go.AddComponent<TMPro.TextMeshProUGUI>();
+        }
+
+        static RectTransform Rect(Transform parent, string name, Vector2 size)
+        {
+            var rect = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+            rect.SetParent(parent, false);
+            rect.sizeDelta = size;
+            return rect;
         }
 
         static GameObject Prefab(string name)

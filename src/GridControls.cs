@@ -43,8 +43,9 @@ namespace CyriBex.Farming
         // first one still holding its listeners.
         static void Open(BuildUi ui)
         {
-            // Only while the held tool's build table is the cultivator's.
-            if (ui == null || Player.m_localPlayer == null ||
+            // Only while the held tool's build table is the cultivator's, and only as the fallback
+            // for the options area's cultivator row (BuildControls), which holds the surface when free.
+            if (ui == null || Player.m_localPlayer == null || PanelOwners.CanUse(PanelSurface.BuildControls) ||
                 Player.m_localPlayer.m_buildPieces != WildPlants.CultivatorTable()) return;
             var old = ui.GetComponent<GridControls>();
             // Destroy is deferred to the end of the frame, so Clear runs now to drop the old

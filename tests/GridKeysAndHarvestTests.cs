@@ -58,15 +58,6 @@ public class GridKeysAndHarvestTests
         finally { rows.Value = rowsWas; grid.Value = true; spread.Value = false; replant.Value = false; }
     }
 
-    static RectTransform Rect(string name, Transform parent, Vector2 size, Vector2 at)
-    {
-        var rect = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
-        rect.SetParent(parent, false);
-        rect.sizeDelta = size;
-        rect.anchoredPosition = at;
-        return rect;
-    }
-
     [Fact]
     public void BuildMenuGridControls_WriteTheSettingsFollowThemAndSitBelowThePieceButtons()
     {
@@ -74,14 +65,17 @@ public class GridKeysAndHarvestTests
         var columns = Find<Setting<float>>("plant_columns");
         var spacing = Find<Setting<float>>("plant_spacing");
         float columnsWas = columns.Value;
-        BuildUi ui = new GameObject("BuildHud", typeof(RectTransform)).AddComponent<BuildUi>();
+        BuildUi ui = ExampleHost.BuildMenu;
+        var button = (RectTransform)new GameObject("Button", typeof(RectTransform)).transform;
+        button.SetParent(ui.m_pieceButtonsContainer, false);
+        button.sizeDelta = new Vector2(100f, 100f);
+        button.anchoredPosition = new Vector2(0f, 200f);
+        // The bar stands in for the options area's cultivator row while another owner holds that surface.
+        PanelOwners.Taken.Add(PanelSurface.BuildControls);
         try
         {
             Planting(Ground(-2300f, 2400f), delegate
             {
-                ui.m_pieceView = Rect("Pieces", ui.transform, new Vector2(400f, 600f), Vector2.zero);
-                ui.m_pieceButtonsContainer = Rect("Buttons", ui.m_pieceView, Vector2.zero, Vector2.zero);
-                Rect("Button", ui.m_pieceButtonsContainer, new Vector2(100f, 100f), new Vector2(0f, 200f));
                 ui.OpenBuildMenu();
                 Assert.True(ui.GetComponentInChildren<KitToggle>().Click());
                 Assert.False(grid.Value);
@@ -102,7 +96,14 @@ public class GridKeysAndHarvestTests
                 Assert.Equal(-304f, panel.position.y, 3);
             });
         }
-        finally { grid.Value = true; columns.Value = columnsWas; spacing.Value = 0f; Object.Destroy(ui.gameObject); }
+        finally
+        {
+            PanelOwners.Taken.Remove(PanelSurface.BuildControls);
+            grid.Value = true; columns.Value = columnsWas; spacing.Value = 0f;
+            ui.m_pieceView.sizeDelta = new Vector2(400f, 600f);
+            ui.CloseBuildMenu();
+            Object.Destroy(button.gameObject);
+        }
     }
 
     static int Seeds() => ExampleHost.LocalPlayer.GetInventory().CountItems("$item_carrotseeds");

@@ -48,10 +48,7 @@ public class GridPlantingTests
     public void CultivatorClick_PlantsTheWholeGridSpacedAsSetPaidASeedACellAndTellsWhyTheAnchorIsRefused()
     {
         Hoe(2100f, 2100f, 4);
-        Hud hud = new GameObject("Hud").AddComponent<Hud>();
-        var row = new GameObject("Requirement");
-        row.AddComponent<TMPro.TextMeshProUGUI>();
-        hud.m_requirementItems = new[] { row.transform };
+        TMPro.TMP_Text cost = Hud.instance.m_requirementItems[0].GetComponent<TMPro.TMP_Text>();
         var roof = new GameObject("Roof");
         roof.AddComponent<BoxCollider>();
         roof.transform.position = Vector3.down * 1000f;
@@ -68,7 +65,7 @@ public class GridPlantingTests
                 Assert.Equal(new[] { "Anchor", "Columns", "Rows" }, Object.FindObjectsByType<LineRenderer>(FindObjectsSortMode.None)
                     .Where(line => line.transform.parent.name == "CyriBex_FarmingGridLines" && line.positionCount > 1).Select(line => line.name).OrderBy(name => name));
                 // The piece info shows what the whole grid costs: a seed for each cell that fits.
-                Assert.StartsWith("$item_carrotseeds 24/", row.GetComponent<TMPro.TextMeshProUGUI>().text);
+                Assert.StartsWith("$item_carrotseeds 24/", cost.text);
             });
             // A frame after the cultivator is put away, the copies and the lines are gone.
             Assert.DoesNotContain(Object.FindObjectsByType<Transform>(FindObjectsSortMode.None), ghost => ghost.name == "FarmingGhost");
@@ -85,12 +82,11 @@ public class GridPlantingTests
             Vector3 roofed = Ground(2120f, 2100f);
             Place("$item_hoe", "cultivate", roofed, 1f);
             roof.transform.position = roofed + Vector3.up * 3f;
-            if (MessageHud.instance == null) new GameObject("MessageHud").AddComponent<MessageHud>();
             Planting(roofed, () => Assert.False(player.TryPlacePiece(player.GetSelectedPiece())));
             Assert.Equal("Center: $piece_plant_nosun", MessageHud.instance.m_messages.Last());
             Assert.Empty(Planted(roofed, 1f));
         }
-        finally { Object.Destroy(hud.gameObject); Object.Destroy(row); Object.Destroy(roof); }
+        finally { Object.Destroy(roof); }
     }
 
     [Fact]

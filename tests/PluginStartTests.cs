@@ -158,13 +158,12 @@ public class PluginStartTests
         tree.AddComponent<ZNetView>();
         tree.AddComponent<TreeBase>().m_health = 100f;
         tree.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_health, 40f);
-        Hud hud = new GameObject("Hud").AddComponent<Hud>();
-        hud.m_hoverName = hud.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
         ExampleHost.LocalPlayer.m_hovering = tree;
         try
         {
-            hud.UpdateCrosshair(ExampleHost.LocalPlayer, 0f);
-            Assert.Equal("40 / 100", hud.m_hoverName.text);
+            // The world's HUD writes the crosshair's label each frame.
+            Frames(1);
+            Assert.Equal("40 / 100", Hud.instance.m_hoverName.text);
         }
         finally { ExampleHost.LocalPlayer.m_hovering = null; }
     }
@@ -355,6 +354,31 @@ public class PluginStartTests
             Assert.True(clear.Value);
         }
         finally { size.Value = 1f; obstacles.Value = true; UnityEngine.Object.Destroy(window.Root.gameObject); }
+    }
+
+    [Fact]
+    public void OpeningTheBuildMenu_ShowsTheHoesBrushAndLevelRowsAndTheCultivatorsGridControlsOnce()
+    {
+        Player player = ExampleHost.LocalPlayer;
+        CyriBex.UI.BuildUi menu = ExampleHost.BuildMenu;
+        ItemDrop.ItemData hoe = player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_hoe");
+        try
+        {
+            player.EquipItem(hoe);
+            hoe.m_shared.m_buildPieces.SetSelectedPiece(hoe.m_shared.m_buildPieces.m_pieces.First(go => go.name == "mud_road").GetComponent<Piece>());
+            Frames(1);
+            menu.OpenBuildMenu();
+            // Brush size and shape and the obstacle switch, then the level row for the levelling piece.
+            Assert.Equal(2, menu.Options.Rows[0].GetComponentsInChildren<CyriBex.UI.KitSegmented>().Length);
+            Assert.Equal("Clear obstacles", menu.Options.Rows[0].GetComponentInChildren<CyriBex.UI.KitToggle>().Label);
+            Assert.Single(menu.Options.Rows[1].GetComponentsInChildren<CyriBex.UI.KitSegmented>());
+            Planting(Ground(1600f, 1600f), () =>
+            {
+                menu.OpenBuildMenu();
+                Assert.Single(menu.GetComponentsInChildren<CyriBex.UI.KitToggle>(), toggle => toggle.Label == "Grid");
+            });
+        }
+        finally { menu.CloseBuildMenu(); player.m_rightItem = null; Frames(1); }
     }
 
     [Fact]

@@ -410,20 +410,33 @@ namespace CyriBex.UI
         }
     }
 
-    /// <summary>The build menu; the host calls OpenBuildMenu when the player opens it.</summary>
+    /// <summary>The build menu; the host calls OpenBuildMenu when the player opens it, and it shows until closed. Each
+    /// opening gives the menu a fresh options area and raises Opening there for the local player's held tool, its
+    /// selected piece chosen.</summary>
     public class BuildUi : MonoBehaviour
     {
         public RectTransform m_pieceView;
         public RectTransform m_pieceButtonsContainer;
         public bool IsOpen;
+        public BuildWindowOptions Options;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OpenBuildMenu()
         {
             IsOpen = true;
+            gameObject.SetActive(true);
+            if (Options != null) Destroy(Options.Root.gameObject);
+            Transform area = new GameObject("Options", typeof(RectTransform)).transform;
+            area.SetParent(transform, false);
+            Options = new BuildWindowOptions(area);
+            Player player = Player.m_localPlayer;
+            ItemDrop.ItemData tool = player == null ? null : player.GetRightItem();
+            if (tool == null) return;
+            Options.Select(player.GetSelectedPiece());
+            Options.RaiseOpening(tool.m_shared.m_name);
         }
 
-        public void CloseBuildMenu() { IsOpen = false; }
+        public void CloseBuildMenu() { IsOpen = false; gameObject.SetActive(false); }
     }
 
     /// <summary>The options area of the build window: rows added by features when it opens.</summary>
