@@ -203,9 +203,7 @@ public class PluginStartTests
         player.UpdatePlacement(false, 0.02f);
         string hover = crop.GetComponent<Plant>().GetHoverText();
         int shown = int.Parse(hover.Substring(hover.IndexOf("Return: ") + 8).Split(' ')[0]);
-        ZInput.Press("Remove");
-        try { player.UpdatePlacement(true, 0.02f); }
-        finally { ZInput.Release("Remove"); ZInput.NextFrame(); }
+        Click(player, "Remove");
         Assert.True(crop == null);
         return (shown, UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
             .Where(drop => drop.m_itemData.m_shared.m_name == "$item_carrotseeds" && Utils.DistanceXZ(drop.transform.position, at) < 0.1f)
@@ -295,12 +293,12 @@ public class PluginStartTests
         finally { size.Value = sizeWas; player.m_aimValid = false; player.m_rightItem = null; player.UpdatePlacement(false, 0.02f); }
     }
 
-    /// <summary>One attack click in build mode, as the game's UpdatePlacement reads it: it places and then pays.</summary>
-    internal static void Click(Player player)
+    /// <summary>One click of the button in build mode, as the game's UpdatePlacement reads it: an attack places and then pays.</summary>
+    internal static void Click(Player player, string button = "Attack")
     {
-        ZInput.Press("Attack");
+        ZInput.Press(button);
         try { player.UpdatePlacement(true, 0.02f); }
-        finally { ZInput.Release("Attack"); ZInput.NextFrame(); }
+        finally { ZInput.Release(button); ZInput.NextFrame(); }
     }
 
     [Fact]
