@@ -31,6 +31,11 @@ public class GridKeysAndHarvestTests
         {
             Planting(Ground(-2300f, 2300f), delegate
             {
+                // With the build menu open, the piece selection shows and the keys leave the grid be.
+                ExampleHost.BuildMenu.OpenBuildMenu();
+                try { Key(KeyCode.RightControl, KeyCode.DownArrow); }
+                finally { ExampleHost.BuildMenu.CloseBuildMenu(); }
+                Assert.Equal(rowsWas, rows.Value);
                 Key(KeyCode.RightControl, KeyCode.DownArrow);
                 Assert.Equal(rowsWas - 1f, rows.Value);
                 // The controller bind raises them again, and the pad button held beside it is swallowed.
@@ -94,6 +99,12 @@ public class GridKeysAndHarvestTests
                 ui.m_pieceView.sizeDelta = new Vector2(400f, 640f);
                 Frames(3);
                 Assert.Equal(-304f, panel.position.y, 3);
+                // Closing the menu clears the bar, so the hoe's menu opens without it.
+                ui.CloseBuildMenu();
+                ExampleHost.LocalPlayer.EquipItem(ExampleHost.LocalPlayer.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_hoe"));
+                Frames(1);
+                ui.OpenBuildMenu();
+                Assert.Empty(ui.GetComponentsInChildren<KitStepper>());
             });
         }
         finally

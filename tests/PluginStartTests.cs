@@ -380,6 +380,33 @@ public class PluginStartTests
     }
 
     [Fact]
+    public void StoppingWithTheHoesBuildMenuOpen_TakesTheRowsHooksOffTheWindow()
+    {
+        Player player = ExampleHost.LocalPlayer;
+        CyriBex.UI.BuildUi menu = ExampleHost.BuildMenu;
+        player.EquipItem(player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_hoe"));
+        try
+        {
+            Frames(1);
+            menu.OpenBuildMenu();
+            CyriBex.UI.BuildWindowOptions window = menu.Options;
+            Assert.NotNull(window.CostQuote);
+            ExampleHost.Stop();
+            Assert.Null(window.SpotCount);
+            Assert.Null(window.CostQuote);
+            Assert.Null(window.CostQuoteAim);
+        }
+        finally
+        {
+            menu.CloseBuildMenu(); player.m_rightItem = null;
+            // The loader starts the plug-in again for the tests that follow.
+            if (ExampleHost.Plugin == null)
+                ExampleHost.Plugin = (ExampleHost.PluginObject = new GameObject("CyriBex.Farming")).AddComponent<FarmingPlugin>();
+            Frames(1);
+        }
+    }
+
+    [Fact]
     public void WildPickables_BecomeCultivatorPiecesUntilTheirGroupIsSwitchedOff()
     {
         PieceTable table = ObjectDB.instance.GetItemPrefab("Cultivator").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;

@@ -424,6 +424,7 @@ namespace CyriBex.UI
         public void OpenBuildMenu()
         {
             IsOpen = true;
+            ShowSelection(true);
             gameObject.SetActive(true);
             if (Options != null) Destroy(Options.Root.gameObject);
             Transform area = new GameObject("Options", typeof(RectTransform)).transform;
@@ -436,7 +437,10 @@ namespace CyriBex.UI
             Options.RaiseOpening(tool.m_shared.m_name);
         }
 
-        public void CloseBuildMenu() { IsOpen = false; gameObject.SetActive(false); }
+        public void CloseBuildMenu() { IsOpen = false; ShowSelection(false); gameObject.SetActive(false); }
+
+        /// <summary>The game's piece selection shows while the menu is open.</summary>
+        static void ShowSelection(bool visible) { if (Hud.instance != null) Hud.instance.m_pieceSelectionVisible = visible; }
     }
 
     /// <summary>The options area of the build window: rows added by features when it opens.</summary>

@@ -124,7 +124,7 @@ namespace UnityEngine
             if (_activeSelf == value) return;
             bool before = activeInHierarchy;
             _activeSelf = value;
-            if (before != activeInHierarchy) Lifecycle.Activation(this, !before);
+            if (before != activeInHierarchy) Lifecycle.Activation(this, !before, true);
         }
 
         void Attach(Component c) { c._gameObject = this; _components.Add(c); c.Attached(); }
@@ -504,10 +504,11 @@ namespace UnityEngine
             if (mb._awoken) Call(mb, "OnDestroy");
         }
 
-        /// <summary>The hierarchy under go became active (true) or inactive (false) in the scene.</summary>
-        internal static void Activation(GameObject go, bool active)
+        /// <summary>The hierarchy under go became active (true) or inactive (false) in the scene; own: go itself was
+        /// set active or inactive, so its components get the message whatever its activeSelf now is.</summary>
+        internal static void Activation(GameObject go, bool active, bool own = false)
         {
-            if (go._destroyed || !go.activeSelf) return;
+            if (go._destroyed || !(own || go.activeSelf)) return;
             foreach (Component c in go._components.ToArray())
                 if (c is MonoBehaviour mb) { if (active) Wake(mb); else Disable(mb); }
             foreach (Transform child in go.transform._children.ToArray()) Activation(child.gameObject, active);
