@@ -101,7 +101,7 @@ public class GridKeysAndHarvestTests
                 Assert.Equal(-304f, panel.position.y, 3);
                 // Closing the menu clears the bar, so the hoe's menu opens without it.
                 ui.CloseBuildMenu();
-                ExampleHost.LocalPlayer.EquipItem(ExampleHost.LocalPlayer.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_hoe"));
+                ExampleHost.LocalPlayer.EquipItem(Item("$item_hoe"));
                 Frames(1);
                 ui.OpenBuildMenu();
                 Assert.Empty(ui.GetComponentsInChildren<KitStepper>());

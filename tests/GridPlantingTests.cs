@@ -109,7 +109,7 @@ public class GridPlantingTests
             Assert.Equal((6, 0), (Planted(new Vector3(2502f, 0f, 2102f), 4f).Length, Seeds()));
             // Seeds to spare, stamina for five crops: five are planted.
             SeedsTo(30);
-            player.m_maxStamina = 5f * player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_cultivator").m_shared.m_attack.m_attackStamina;
+            player.m_maxStamina = 5f * Item("$item_cultivator").m_shared.m_attack.m_attackStamina;
             Place("$item_cultivator", "sapling_carrot", Ground(2520f, 2100f), 1f);
             Assert.Equal(5, Planted(new Vector3(2522f, 0f, 2102f), 4f).Length);
         }

@@ -55,6 +55,10 @@ public class PluginStartTests
         Assert.Equal(before + 1, player.GetInventory().CountItems("$item_carrot"));
     }
 
+    /// <summary>The local player's inventory item of that name.</summary>
+    internal static ItemDrop.ItemData Item(string name) =>
+        ExampleHost.LocalPlayer.GetInventory().GetAllItems().First(item => item.m_shared.m_name == name);
+
     internal static GameObject Spawn(string prefab, Vector3 at) =>
         UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
 
@@ -174,7 +178,7 @@ public class PluginStartTests
         Player player = ExampleHost.LocalPlayer;
         Vector3 at = new Vector3(300f, 0f, -300f);
         player.transform.position = at;
-        player.EquipItem(player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_cultivator"));
+        player.EquipItem(Item("$item_cultivator"));
         try
         {
             // Nobody placed it: of its six seeds a third comes back.
@@ -257,7 +261,7 @@ public class PluginStartTests
     internal static void Planting(Vector3 at, System.Action action)
     {
         Player player = ExampleHost.LocalPlayer;
-        ItemDrop.ItemData tool = player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_cultivator");
+        ItemDrop.ItemData tool = Item("$item_cultivator");
         player.EquipItem(tool);
         tool.m_shared.m_buildPieces.SetSelectedPiece(tool.m_shared.m_buildPieces.m_pieces[0].GetComponent<Piece>());
         player.m_aimValid = true;
@@ -275,7 +279,7 @@ public class PluginStartTests
         Player player = ExampleHost.LocalPlayer;
         var size = (CyriBex.Core.Setting<float>)CyriBex.Core.Settings.Find("farming.terrain_brush_size");
         float sizeWas = size.Value;
-        ItemDrop.ItemData tool = player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == toolName);
+        ItemDrop.ItemData tool = Item(toolName);
         Piece piece = tool.m_shared.m_buildPieces.m_pieces.Select(go => go.GetComponent<Piece>()).First(p => p.name == pieceName);
         player.EquipItem(tool);
         tool.m_shared.m_buildPieces.SetSelectedPiece(piece);
@@ -310,7 +314,7 @@ public class PluginStartTests
         int done = before == null ? 0 : before.m_operations;
         float stamina = player.m_maxStamina;
         // Stamina for exactly nine spots: the anchor's share is charged after the stroke.
-        player.m_maxStamina = 9f * player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_hoe").m_shared.m_attack.m_attackStamina;
+        player.m_maxStamina = 9f * Item("$item_hoe").m_shared.m_attack.m_attackStamina;
         try
         {
             Place("$item_hoe", "mud_road", at, 3f, out int previews);
@@ -359,7 +363,7 @@ public class PluginStartTests
     {
         Player player = ExampleHost.LocalPlayer;
         CyriBex.UI.BuildUi menu = ExampleHost.BuildMenu;
-        ItemDrop.ItemData hoe = player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_hoe");
+        ItemDrop.ItemData hoe = Item("$item_hoe");
         try
         {
             player.EquipItem(hoe);
@@ -384,7 +388,7 @@ public class PluginStartTests
     {
         Player player = ExampleHost.LocalPlayer;
         CyriBex.UI.BuildUi menu = ExampleHost.BuildMenu;
-        player.EquipItem(player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_hoe"));
+        player.EquipItem(Item("$item_hoe"));
         try
         {
             Frames(1);
@@ -480,9 +484,9 @@ public class PluginStartTests
             Pickable planted = UnityEngine.Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None)
                 .Single(pick => pick.GetComponent<WildPlant>() != null && Utils.DistanceXZ(pick.transform.position, at) < 0.1f);
             player.m_hovering = planted.gameObject;
-            player.EquipItem(player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_hoe"));
+            player.EquipItem(Item("$item_hoe"));
             Assert.False(player.RemovePiece());
-            player.EquipItem(player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_cultivator"));
+            player.EquipItem(Item("$item_cultivator"));
             Assert.True(player.RemovePiece());
             Assert.True(planted == null);
         }

@@ -17,7 +17,7 @@ public class TerrainToolTests
     /// <summary>One hoe stroke of the levelling piece aimed lift above the ground at (x, z), as the player's attack makes it.</summary>
     static void Stroke(float x, float z, float lift = 0f)
     {
-        ItemDrop.ItemData hoe = Me.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_hoe");
+        ItemDrop.ItemData hoe = Item("$item_hoe");
         Me.EquipItem(hoe);
         Piece level = hoe.m_shared.m_buildPieces.m_pieces.First(go => go.name == "mud_road").GetComponent<Piece>();
         hoe.m_shared.m_buildPieces.SetSelectedPiece(level);
@@ -128,7 +128,7 @@ public class TerrainToolTests
         {
             Mode.Value = "Lower";
             Stroke(at.x, at.z);
-            ItemDrop.ItemData held = Me.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_stone");
+            ItemDrop.ItemData held = Item("$item_stone");
             // The host applied the edit; the stone stays in the bag, held for the debt.
             Assert.False(Me.DropItem(Me.GetInventory(), held, held.m_stack));
             Assert.Equal((at.y - 0.5f, stone, stone - 1), (Height(at.x, at.z), Stone, Me.GetInventory().CountItems("$item_stone")));

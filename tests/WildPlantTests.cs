@@ -80,7 +80,7 @@ public class WildPlantTests
         Pickable planted = PlantMushroom(2300f, -2300f);
         Set("plant_return_wild", true);
         player.m_hovering = planted.gameObject;
-        player.EquipItem(player.GetInventory().GetAllItems().First(item => item.m_shared.m_name == "$item_cultivator"));
+        player.EquipItem(Item("$item_cultivator"));
         try { Assert.True(player.RemovePiece()); }
         finally { Set("plant_return_wild", false); player.m_hovering = null; player.m_rightItem = null; }
         Assert.Contains(Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None),
