@@ -38,13 +38,19 @@ namespace CyriBex.Farming.Example
             BepInEx.Configuration.KeyboardShortcut.KeyHeld = Input.GetKey;
             BepInEx.Configuration.KeyboardShortcut.KeyDown = Input.GetKeyDown;
             // The loader starts plug-ins before the game loads its world.
-            PluginObject = new GameObject("CyriBex.Farming");
-            Plugin = PluginObject.AddComponent<FarmingPlugin>();
+            Load();
             LocalPlayer = MakeWorld();
             LocalPlayer.OnSpawned();
             // The game's first frame: ZoneSystem.Start and the first updates.
             EngineLoop.Tick();
             return Plugin;
+        }
+
+        /// <summary>Adds the plug-in to a GameObject of its own, as the loader does, so that Awake starts it.</summary>
+        public static FarmingPlugin Load()
+        {
+            PluginObject = new GameObject("CyriBex.Farming");
+            return Plugin = PluginObject.AddComponent<FarmingPlugin>();
         }
 
         /// <summary>Shuts the plug-in down as the game does at exit: OnDisable, then OnDestroy.</summary>

@@ -404,8 +404,7 @@ public class PluginStartTests
         {
             menu.CloseBuildMenu(); player.m_rightItem = null;
             // The loader starts the plug-in again for the tests that follow.
-            if (ExampleHost.Plugin == null)
-                ExampleHost.Plugin = (ExampleHost.PluginObject = new GameObject("CyriBex.Farming")).AddComponent<FarmingPlugin>();
+            if (ExampleHost.Plugin == null) ExampleHost.Load();
             Frames(1);
         }
     }
