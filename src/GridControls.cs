@@ -83,8 +83,9 @@ namespace CyriBex.Farming
         {
             _plank = Plank(_ui);
             if (_plank == null) return;
-            var watch = _plank.GetComponent<WindowWatch>() ?? _plank.gameObject.AddComponent<WindowWatch>();
-            // Assigning replaces any earlier handler, so only the latest copy is told.
+            // A watch of its own: an earlier copy's Clear has already set its watch to be destroyed
+            // at the end of the frame.
+            var watch = _plank.gameObject.AddComponent<WindowWatch>();
             watch.Changed = Again;
         }
 

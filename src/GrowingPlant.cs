@@ -81,7 +81,7 @@ namespace CyriBex.Farming
         }
 
         /// <summary>
-        /// True when the hover name is filled in: the plant is picked and enabled, and is either a wild plant or has a regrowth line.
+        /// True when the hover name is filled in: the plant is picked and enabled, and is either a placed wild plant (one marked WildPlant) or has a regrowth line.
         /// </summary>
         public static bool ShowsName(bool placed, bool picked, bool enabled, bool hasRegrowLine)
         {

@@ -421,7 +421,7 @@ namespace CyriBex.Farming
 				// the entry.
 				toggle.SetValueWithoutNotify(current.HasValue);
 				toggle.Locked = lockedList;
-				float shown = current.HasValue ? current.Value : list == PlantTuning.GrowList ? WildPlants.DebrisRespawnMinutes : fallback;
+				float shown = current.HasValue ? current.Value : list == PlantTuning.GrowList && PlantTimerRules.Timed(name) ? WildPlants.DebrisRespawnMinutes : fallback;
 				slider.Value = Mathf.Clamp(shown, min, max);
 				// The slider only edits a value while this plant's entry is switched on.
 				slider.Locked = lockedList || !current.HasValue;
@@ -632,6 +632,9 @@ namespace CyriBex.Farming
 			private void Update() { if (PlantPicker._pending != null && Time.unscaledTime - PlantPicker._pendingAt > 0.25f) PlantPicker.Flush(); }
 			private void OnDestroy()
 			{
+				// A window opened since this one closed, before its deferred destroy ran, keeps its
+				// listeners, repaints and pending write.
+				if (PlantPicker._window != null && PlantPicker._window.gameObject != gameObject) return;
 				PlantPicker.Unwatch();
 				// Only forgets the window if this Closer belongs to it.
 				if (PlantPicker._window != null && PlantPicker._window.gameObject == gameObject) { PlantPicker._window = null; PlantPicker._detail = null; }

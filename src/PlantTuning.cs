@@ -475,7 +475,8 @@ namespace CyriBex.Farming
 
                 float tunedRegrow;
                 float? asked = null;
-                if (_grows != null && _grows.TryGetValue(go.name, out tunedRegrow))
+                // With plant tuning off a listed regrow time is not asked for, as RegrowFor says.
+                if (On && _grows != null && _grows.TryGetValue(go.name, out tunedRegrow))
                     asked = tunedRegrow;
 
                 float seconds = WildPickableRules.Regrow(

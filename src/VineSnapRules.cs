@@ -25,8 +25,8 @@ namespace CyriBex.Farming
 
     /// <summary>
     /// Snap points for a piece, taken from the centre and face centres of its bounds. Box corners
-    /// are carried through a chain of <see cref="LocalFrame"/> transforms, root first, and
-    /// gathered into one axis-aligned union.
+    /// are carried through a chain of <see cref="LocalFrame"/> transforms, leaf first and up to the
+    /// root, and gathered into one axis-aligned union.
     /// </summary>
     public static class VineSnapRules
     {

@@ -455,6 +455,7 @@ public class PluginStartTests
     public void PlantPickerButton_OpensThePickerWhoseYieldSwitchWritesTheSelectedPlantsEntry()
     {
         var yields = (CyriBex.Core.Setting<string>)CyriBex.Core.Settings.Find("farming.plant_yields");
+        var grows = (CyriBex.Core.Setting<string>)CyriBex.Core.Settings.Find("farming.plant_grow_time");
         Assert.True(((CyriBex.Core.ButtonSetting)CyriBex.Core.Settings.Find("farming.plant_picker")).Press());
         try
         {
@@ -464,8 +465,13 @@ public class PluginStartTests
                 .First(text => text.text == "Harvest yield").transform.parent;
             Assert.True(line.GetComponentsInChildren<CyriBex.UI.KitToggle>()[0].Click());
             Assert.StartsWith("sapling_carrot=", yields.Value);
+            // Switched on, the crop's grow time starts from its own baseline (10 s, one minute), not the wild regrow minutes.
+            line = UnityEngine.Object.FindObjectsByType<TMPro.TextMeshProUGUI>(FindObjectsSortMode.None)
+                .First(text => text.text == "Grow time").transform.parent;
+            Assert.True(line.GetComponentsInChildren<CyriBex.UI.KitToggle>()[0].Click());
+            Assert.Equal("sapling_carrot=1", grows.Value);
         }
-        finally { PlantPicker.Close(); yields.Value = ""; }
+        finally { PlantPicker.Close(); yields.Value = ""; grows.Value = ""; }
         Assert.False(PlantPicker.IsOpen);
     }
 

@@ -54,8 +54,16 @@ public class WildPlantTests
             Assert.True(planted != null && planted.GetPicked());
             Minutes(11);
             Assert.False(planted.GetPicked());
+            // With plant tuning off, a listed regrow time of its own is not used.
+            Set("plant_grow_time", "Pickable_Mushroom=5");
+            Set("plant_tuning", false);
+            Assert.True(planted.Interact(ExampleHost.LocalPlayer, false, false));
+            Minutes(6);
+            Assert.True(planted.GetPicked());
+            Minutes(5);
+            Assert.False(planted.GetPicked());
         }
-        finally { Set("planted_regrow_minutes", was); }
+        finally { Set("planted_regrow_minutes", was); Set("plant_tuning", true); Set("plant_grow_time", ""); }
     }
 
     [Fact]
