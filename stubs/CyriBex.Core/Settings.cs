@@ -87,8 +87,8 @@ namespace CyriBex.Core
 
         public override string Text => ConfigEntry.GetSerializedValue();
 
-        /// <summary>The value as shown: the zero label for zero, else the stored text.</summary>
-        public string ShownLabel => ZeroLabel != null && Convert.ToDouble(Value, CultureInfo.InvariantCulture) == 0 ? ZeroLabel : Text;
+        /// <summary>The label a window shows for this setting: its title.</summary>
+        public string ShownLabel => Title;
 
         public bool TrySetLocal(T value, out string error)
         {
