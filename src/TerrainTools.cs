@@ -908,13 +908,12 @@ namespace CyriBex.Farming
                 }
                 if (receiptBytes != null)
                 {
-                    ZDO data = anchorData;
                     // Setting the receipt raises the anchor's revision again, so the compiler's
                     // seen revision and the first tile's After are updated to match.
-                    data.Set(ReceiptHash, receiptBytes);
-                    anchor.m_lastDataRevision = data.DataRevision;
+                    anchorData.Set(ReceiptHash, receiptBytes);
+                    anchor.m_lastDataRevision = anchorData.DataRevision;
                     edit.Tiles[0].After = Version(anchor);
-                    receipt.Tile = data.m_uid;
+                    receipt.Tile = anchorData.m_uid;
                 }
             }
             catch (Exception error)
@@ -1311,13 +1310,13 @@ namespace CyriBex.Farming
                 {
                     if (TryReadReceipts(zdo.GetByteArray(ReceiptHash), out var records))
                     {
-                        foreach (var @record in records)
+                        foreach (var record in records)
                         {
-                            @record.Tile = zdo.m_uid;
-                            SavedReceipts[@record.Ticket] = @record;
+                            record.Tile = zdo.m_uid;
+                            SavedReceipts[record.Ticket] = record;
                             // Deferred receipts found at load start retiring right away, because
                             // no actor debt exists yet to keep them.
-                            if (@record.Deferred) RetiringReceipts.Add(@record.Ticket);
+                            if (record.Deferred) RetiringReceipts.Add(record.Ticket);
                         }
                     }
                     else _unreadableReceipt = true;
@@ -1364,11 +1363,11 @@ namespace CyriBex.Farming
         private static IEnumerable<GraveCommitRules.Delivery> SavedDeliveries(byte[] bytes)
         {
             if (!TryReadReceipts(bytes, out var records)) return Array.Empty<GraveCommitRules.Delivery>();
-            return records.GroupBy(@record => (@record.Account, @record.Player))
+            return records.GroupBy(record => (record.Account, record.Player))
                 .Select(group => new GraveCommitRules.Delivery
                 {
                     Source = SavedReceiptPrefix + group.Key.Account, Owner = group.Key.Player,
-                    Tokens = group.Select(@record => Ticket(@record.Ticket)).ToArray()
+                    Tokens = group.Select(record => Ticket(record.Ticket)).ToArray()
                 });
         }
 
@@ -1417,9 +1416,9 @@ namespace CyriBex.Farming
         private static byte[] AppendReceipt(ZDO zdo, WorldReceipt receipt)
         {
             if (!TryReadReceipts(zdo.GetByteArray(ReceiptHash), out var records)) return null;
-            records.RemoveAll(@record => RetiringReceipts.Contains(@record.Ticket) &&
-                                        SavedReceipts.TryGetValue(@record.Ticket, out var old) && old.Tile == zdo.m_uid &&
-                                        old.BelongsTo(@record.Account, @record.Player) && old.Undo == @record.Undo);
+            records.RemoveAll(record => RetiringReceipts.Contains(record.Ticket) &&
+                                        SavedReceipts.TryGetValue(record.Ticket, out var old) && old.Tile == zdo.m_uid &&
+                                        old.BelongsTo(record.Account, record.Player) && old.Undo == record.Undo);
             if (records.Count >= MaxTileReceipts) return null;
             records.Add(receipt);
             return WriteReceipts(records);
@@ -1429,13 +1428,13 @@ namespace CyriBex.Farming
             var writer = new ZPackage();
             // The extended format is written only when some record is deferred, so lists without
             // deferred receipts keep the shorter layout.
-            bool extended = records.Any(@record => @record.Deferred);
+            bool extended = records.Any(record => record.Deferred);
             writer.Write(extended ? ~records.Count : records.Count);
-            foreach (var @record in records)
+            foreach (var record in records)
             {
-                writer.Write(@record.Account); writer.Write(@record.Player); writer.Write(@record.Undo);
-                if (extended) writer.Write(@record.Deferred);
-                writer.Write(Ticket(@record.Ticket));
+                writer.Write(record.Account); writer.Write(record.Player); writer.Write(record.Undo);
+                if (extended) writer.Write(record.Deferred);
+                writer.Write(Ticket(record.Ticket));
             }
             return writer.GetArray();
         }
@@ -1447,7 +1446,7 @@ namespace CyriBex.Farming
         internal static bool TryPruneReceipt(byte[] bytes, WorldReceipt receipt, Action<byte[]> write)
         {
             if (!TryReadReceipts(bytes, out var records)) return false;
-            var loaded = records.Find(@record => @record.Ticket == receipt.Ticket);
+            var loaded = records.Find(record => record.Ticket == receipt.Ticket);
             if (loaded == null) return true;
             if (!loaded.BelongsTo(receipt.Account, receipt.Player) || loaded.Undo != receipt.Undo) return false;
             records.Remove(loaded);
@@ -1496,17 +1495,17 @@ namespace CyriBex.Farming
         private static IEnumerable<GraveCommitRules.Delivery> SnapshotPrunedReceipts()
         {
             var retiring = new List<WorldReceipt>();
-            foreach (var group in RetiringReceipts.Select(ticket => SavedReceipts[ticket]).GroupBy(@record => @record.Tile))
+            foreach (var group in RetiringReceipts.Select(ticket => SavedReceipts[ticket]).GroupBy(record => record.Tile))
             {
                 ZDOExtraData.GetSaveData(group.Key, out _, out _, out _, out _, out _, out _,
                     out List<KeyValuePair<int, byte[]>> byteData, out _);
                 byte[] bytes = byteData.FirstOrDefault(pair => pair.Key == ReceiptHash).Value;
                 retiring.AddRange(PrunedInSnapshot(bytes, group));
             }
-            return retiring.GroupBy(@record => @record.Player).Select(group => new GraveCommitRules.Delivery
+            return retiring.GroupBy(record => record.Player).Select(group => new GraveCommitRules.Delivery
             {
                 Source = PrunedReceiptSource, Owner = group.Key,
-                Tokens = group.Select(@record => Ticket(@record.Ticket)).ToArray()
+                Tokens = group.Select(record => Ticket(record.Ticket)).ToArray()
             }).ToArray();
         }
         /// <summary>
@@ -1516,7 +1515,7 @@ namespace CyriBex.Farming
         internal static IEnumerable<WorldReceipt> PrunedInSnapshot(byte[] bytes, IEnumerable<WorldReceipt> retiring)
         {
             if (!TryReadReceipts(bytes, out var loaded)) return Array.Empty<WorldReceipt>();
-            var present = new HashSet<Guid>(loaded.Select(@record => @record.Ticket));
+            var present = new HashSet<Guid>(loaded.Select(record => record.Ticket));
             return retiring.Where(receipt => !present.Contains(receipt.Ticket));
         }
         private static void ClearWorldReceipts()
@@ -1984,7 +1983,7 @@ namespace CyriBex.Farming
             // terrain loaded and accessible, and every tile unchanged since the edit.
             if (mode.Length == 0)
             {
-                TerrainTools.Edit original = History.FindLast(e => e.PlayerId == id && e.Peer == account);
+                Edit original = History.FindLast(e => e.PlayerId == id && e.Peer == account);
                 if (original == null) return TerrainToolRules.Refusal.UndoEmpty;
                 if (Utils.DistanceXZ(referenceBeforePreparation, original.Center) >
                     maxPlaceDistance + original.Radius) return TerrainToolRules.Refusal.Reach;
@@ -3100,7 +3099,7 @@ namespace CyriBex.Farming
                 Location location = source != null ? source.GetComponent<Location>() : null;
                 float placementDistance = PlacementDistance(edit, item.m_position);
                 TerrainToolRules.Refusal locationRefusal = TerrainToolRules.RemoteLocationAccess(
-                    location != null, placementDistance, location == null ? (float?)null : NoBuildReach(location));
+                    location != null, placementDistance, location == null ? null : NoBuildReach(location));
                 if (locationRefusal != TerrainToolRules.Refusal.None)
                     return RefuseRemoteSite(locationRefusal, location != null ? "no-build location" : "location prefab unavailable",
                         definition.m_prefabName, placementDistance);
