@@ -602,7 +602,7 @@ namespace CyriBex.Farming
                 if (oldest == -1) oldest = i;
                 playerEdits++;
             }
-            if (playerEdits == 5) History.RemoveAt(oldest);
+            if (playerEdits == TerrainToolRules.HistoryLimit) History.RemoveAt(oldest);
             History.Add(edit);
             // Only the host's own edits raise the change event; client edits are reported through
             // the count request.
@@ -732,7 +732,7 @@ namespace CyriBex.Farming
             Heightmap.FindHeightmap(edit.Center, edit.Radius, maps);
             maps.RemoveAll(map => map == null || map.m_isDistantLod);
             if (maps.Count < 1) return TerrainToolRules.Refusal.Unavailable;
-            if (maps.Count > 4) return TerrainToolRules.Refusal.Limit;
+            if (maps.Count > TerrainToolRules.MaxCompilers) return TerrainToolRules.Refusal.Limit;
             // All four corners of the square around the circle must lie on some found tile; a gap
             // means a neighbouring tile is not loaded.
             for (int z = -1; z <= 1; z += 2)
@@ -800,7 +800,7 @@ namespace CyriBex.Farming
                 }
                 // The count runs across all tiles, so the 384-cell limit applies to the whole edit
                 // rather than to each tile.
-                if (cells > 384) return TerrainToolRules.Refusal.Limit;
+                if (cells > TerrainToolRules.MaxCells) return TerrainToolRules.Refusal.Limit;
                 if (tile != null && tile.Changes.Count > 0) edit.Tiles.Add(tile);
             }
             return TerrainToolRules.Refusal.None;
@@ -837,7 +837,7 @@ namespace CyriBex.Farming
                     // -8. E.g. level -1 with smoothing 0 becomes -1.5, while a cell already at -8
                     // is left unchanged and is not counted.
                     float old = TerrainToolRules.ClampDelta(cell.Level + cell.Smooth);
-                    if (old > -8f) SetHeight(ref cell, TerrainToolRules.ClampDelta(old - 0.5f));
+                    if (old > -TerrainToolRules.NativeDepth) SetHeight(ref cell, TerrainToolRules.ClampDelta(old - 0.5f));
                 }
                 else SetHeight(ref cell, 0f);
             }
@@ -1605,7 +1605,7 @@ namespace CyriBex.Farming
             internal bool Undo { get { return Mode.Length == 0; } }
         }
         private static readonly Dictionary<(string, long), RemoteActor> Actors = new Dictionary<(string, long), RemoteActor>();
-        private static int _remoteHistory = -1;
+        private static int _remoteHistory = TerrainToolRules.UnknownHistory;
         /// <summary>
         /// Acknowledgements present when player data was last serialised, and those confirmed saved
         /// to disk and ready to send.
@@ -2021,7 +2021,7 @@ namespace CyriBex.Farming
             if (!TerrainPaymentRules.InRange(area.x, area.y, area.z, maxPlaceDistance + 1f))
                 return TerrainToolRules.Refusal.Limit;
             // Ramps longer than 12 m in XZ are refused before any terrain is loaded.
-            if (mode == Ramp && !TerrainPaymentRules.InRange(start.x - end.x, 0f, start.z - end.z, 12f))
+            if (mode == Ramp && !TerrainPaymentRules.InRange(start.x - end.x, 0f, start.z - end.z, TerrainToolRules.MaxRampLength))
                 return TerrainToolRules.Refusal.Limit;
             if (mode != Ramp) start = end;
             TerrainToolRules.Refusal loadRefusal = LoadRemoteTerrain(
@@ -2093,7 +2093,7 @@ namespace CyriBex.Farming
             RemoteActor actor = Actors[(account, id)];
             // No debt is created for undo commits or when the edit's undo receipt is the bare "0;"
             // text.
-            TerrainDebt debt = original.Undo || current.Edit.UndoReceipt == "0;" ? null :
+            TerrainDebt debt = original.Undo || current.Edit.UndoReceipt == TerrainDebt.NoRefund ? null :
                 new TerrainDebt(original.Ticket, current.Edit.UndoReceipt);
             var receipt = new WorldReceipt
             {
@@ -2213,7 +2213,7 @@ namespace CyriBex.Farming
             if (player.m_customData.ContainsKey(PendingKey)) return;
             // Unit counts above the 384-cell maximum are cancelled.
             if (!PanelOwners.CanUse(PanelSurface.Terrain) || !int.TryParse(fields[3], NumberStyles.None, WireCulture, out int units) ||
-                units > TerrainToolRules.WorkUnits(384))
+                units > TerrainToolRules.WorkUnits(TerrainToolRules.MaxCells))
             { CancelQuote(challenge, epoch); return; }
             // A zero-unit quote is handled as an undo: the charge returns the items kept for the
             // edit named in field 4.
@@ -2222,7 +2222,7 @@ namespace CyriBex.Farming
                 TryGuid(fields[4], out Guid redoFor);
                 // When the receipt is the bare "0;" text and the edit's paid marker is still held,
                 // the undo is cancelled.
-                if (fields[6] == "0;" && player.m_customData.ContainsKey(PaidPrefix + Ticket(redoFor))) { CancelQuote(challenge, epoch); return; }
+                if (fields[6] == TerrainDebt.NoRefund && player.m_customData.ContainsKey(PaidPrefix + Ticket(redoFor))) { CancelQuote(challenge, epoch); return; }
                 var owed = InventoryPersistence.Kept(player, HeldSource(redoFor)).Select(item => item.Item).ToList();
                 TerrainCharge undo = TerrainCharge.PrepareUndo(challenge, redoFor, epoch, fields[6], owed);
                 if (undo == null) { CancelQuote(challenge, epoch); Tell(player, Lang.T("farming.terrain_undo_empty", "No terrain edit to undo.")); return; }
@@ -2365,7 +2365,7 @@ namespace CyriBex.Farming
         private static bool BeginPending(Player player, TerrainCharge pending)
         {
             if (!pending.TryBegin(player.m_customData, PendingKey)) return false;
-            _nextCheck = Time.unscaledTime + 2f;
+            _nextCheck = Time.unscaledTime + RetrySeconds;
             return true;
         }
         /// <summary>
@@ -2459,7 +2459,7 @@ namespace CyriBex.Farming
             AcksReady.Clear();
             _ackCursor = _paidCursor = 0;
             _wantedMode = null;
-            _remoteHistory = -1;
+            _remoteHistory = TerrainToolRules.UnknownHistory;
             _historyRequest = Guid.Empty;
         }
         /// <summary>
@@ -2471,7 +2471,7 @@ namespace CyriBex.Farming
             CheckRemotePlayer(player);
             TickQuoteRequest(player);
             if (Time.unscaledTime < _nextCheck) return;
-            _nextCheck = Time.unscaledTime + 2f;
+            _nextCheck = Time.unscaledTime + RetrySeconds;
             // Payment acknowledgements not yet known to be on disk trigger a profile save, so they
             // become ready to send.
             if (AcknowledgementTickets(player, PaymentAckPrefix)
