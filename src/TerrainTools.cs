@@ -360,16 +360,16 @@ namespace CyriBex.Farming
                 if (requirement?.m_resItem == null) continue;
                 ItemDrop.ItemData item = requirement.m_resItem.m_itemData;
                 string name = item?.m_shared?.m_name;
-                if (name == null || !costs.TryGetValue(name, out int terrain)) continue;
+                if (name == null || !costs.TryGetValue(name, out int cost)) continue;
                 // Each material name is handled once; removing it stops a second requirement row
                 // with the same name from adding another line.
                 costs.Remove(name);
-                CostLine terrainLine = TerrainPayment.Line(name, terrain);
+                CostLine terrainLine = TerrainPayment.Line(name, cost);
                 // Units already reserved for an unconfirmed charge are subtracted, so the card
                 // shows only what is still spendable.
                 int local = NearbyCost.Units(bag, terrainLine) - (reservation?.ReservedPayable(name, -1, true) ?? 0);
                 int chests = remoteQuote ? NearbyCost.InChests(player, terrainLine) : 0;
-                rows.Add((item, NearbyCostRules.Total(local, chests), terrain));
+                rows.Add((item, NearbyCostRules.Total(local, chests), cost));
             }
             return (max, rows);
         }
@@ -2013,12 +2013,12 @@ namespace CyriBex.Farming
                 return TerrainToolRules.Refusal.Authority;
             // The eye offset comes from the Player prefab, since the character ZDO holds no eye
             // transform.
-            Vector3 player = referenceBeforePreparation +
+            Vector3 eye = referenceBeforePreparation +
                 (prefab.m_eye.position - prefab.transform.position);
-            Vector3 area = end - player;
+            Vector3 claimedOffset = end - eye;
             // Before grounding, the end's Y is only the client's claim, so one extra metre of
             // slack is allowed; the exact distance is checked after grounding.
-            if (!TerrainPaymentRules.InRange(area.x, area.y, area.z, maxPlaceDistance + 1f))
+            if (!TerrainPaymentRules.InRange(claimedOffset.x, claimedOffset.y, claimedOffset.z, maxPlaceDistance + 1f))
                 return TerrainToolRules.Refusal.Limit;
             // Ramps longer than 12 m in XZ are refused before any terrain is loaded.
             if (mode == Ramp && !TerrainPaymentRules.InRange(start.x - end.x, 0f, start.z - end.z, TerrainToolRules.MaxRampLength))
@@ -2028,8 +2028,8 @@ namespace CyriBex.Farming
                 NewEdit(id, mode, start, end, width), request, footprint);
             if (loadRefusal != TerrainToolRules.Refusal.None) return loadRefusal;
             if (!Ground(ref end)) return TerrainToolRules.Refusal.Unavailable;
-            Vector3 point = end - player;
-            if (!TerrainPaymentRules.InRange(point.x, point.y, point.z, maxPlaceDistance))
+            Vector3 offset = end - eye;
+            if (!TerrainPaymentRules.InRange(offset.x, offset.y, offset.z, maxPlaceDistance))
                 return TerrainToolRules.Refusal.Limit;
             if (mode == Ramp)
             {
@@ -2040,27 +2040,27 @@ namespace CyriBex.Farming
             else start = end;
             Edit edit = NewEdit(id, mode, start, end, width);
             edit.Peer = account;
-            TerrainToolRules.Refusal accessBoundaryRefusal = RemoteSiteAccess(edit);
-            if (accessBoundaryRefusal != TerrainToolRules.Refusal.None)
-                return accessBoundaryRefusal;
-            TerrainToolRules.Refusal preRefusal = BuildEdit(edit, mode, start, end, width, out int cells);
-            if (preRefusal != TerrainToolRules.Refusal.None) return preRefusal;
+            TerrainToolRules.Refusal siteRefusal = RemoteSiteAccess(edit);
+            if (siteRefusal != TerrainToolRules.Refusal.None)
+                return siteRefusal;
+            TerrainToolRules.Refusal planRefusal = BuildEdit(edit, mode, start, end, width, out int cells);
+            if (planRefusal != TerrainToolRules.Refusal.None) return planRefusal;
             int units = TerrainToolRules.WorkUnits(cells);
             Piece level = LevelPiece();
             // Costs are free only through the piece's free-build global key; a client's placement
             // cost setting has no effect here.
-            Dictionary<string, int> costsPreReq = level == null || cells == 0 ? null :
+            Dictionary<string, int> costs = level == null || cells == 0 ? null :
                 TerrainPayment.Quote(level, units, ZoneSystem.instance.GetGlobalKey(level.FreeBuildKey()));
-            if (costsPreReq == null) return TerrainToolRules.Refusal.Limit;
+            if (costs == null) return TerrainToolRules.Refusal.Limit;
             // The zero-unit receipt is kept on the edit as the receipt its undo will quote.
-            edit.UndoReceipt = TerrainPaymentRules.Receipt(0, costsPreReq);
+            edit.UndoReceipt = TerrainPaymentRules.Receipt(0, costs);
             // Before is recorded now so SamePlan can compare it with the plan rebuilt at commit.
             foreach (Tile tile in edit.Tiles)
                 if (tile.Compiler != null) tile.Before = Version(tile.Compiler);
             quote = new Quote
             {
                 Edit = edit, Mode = mode, Width = width, Start = start, End = end, Units = units,
-                Receipt = TerrainPaymentRules.Receipt(units, costsPreReq), Terrain = footprint
+                Receipt = TerrainPaymentRules.Receipt(units, costs), Terrain = footprint
             };
             return TerrainToolRules.Refusal.None;
         }
@@ -2219,12 +2219,12 @@ namespace CyriBex.Farming
             // edit named in field 4.
             if (units == 0)
             {
-                TryGuid(fields[4], out Guid redoFor);
+                TryGuid(fields[4], out Guid undoneEdit);
                 // When the receipt is the bare "0;" text and the edit's paid marker is still held,
                 // the undo is cancelled.
-                if (fields[6] == TerrainDebt.NoRefund && player.m_customData.ContainsKey(PaidPrefix + Ticket(redoFor))) { CancelQuote(challenge, epoch); return; }
-                var owed = InventoryPersistence.Kept(player, HeldSource(redoFor)).Select(item => item.Item).ToList();
-                TerrainCharge undo = TerrainCharge.PrepareUndo(challenge, redoFor, epoch, fields[6], owed);
+                if (fields[6] == TerrainDebt.NoRefund && player.m_customData.ContainsKey(PaidPrefix + Ticket(undoneEdit))) { CancelQuote(challenge, epoch); return; }
+                var owed = InventoryPersistence.Kept(player, HeldSource(undoneEdit)).Select(item => item.Item).ToList();
+                TerrainCharge undo = TerrainCharge.PrepareUndo(challenge, undoneEdit, epoch, fields[6], owed);
                 if (undo == null) { CancelQuote(challenge, epoch); Tell(player, Lang.T("farming.terrain_undo_empty", "No terrain edit to undo.")); return; }
                 if (BeginPending(player, undo)) SendPaid(player, undo);
                 else CancelQuote(challenge, epoch);
@@ -2488,8 +2488,8 @@ namespace CyriBex.Farming
             _ackCursor = ackCount == 0 ? 0 : (_ackCursor + ackCount) % ackKeys.Length;
             // The pending charge is resent every check: a commit once the profile holding it is
             // saved, a status request otherwise.
-            if (TryPending(player, PendingKey, out TerrainCharge confirmed))
-                FarmingTerrainLink.Request(_unwrittenCharge == confirmed.Ticket ? confirmed.Status() : confirmed.Commit());
+            if (TryPending(player, PendingKey, out TerrainCharge pendingCharge))
+                FarmingTerrainLink.Request(_unwrittenCharge == pendingCharge.Ticket ? pendingCharge.Status() : pendingCharge.Commit());
             var inventory = player.GetInventory().GetAllItems();
             foreach (string key in player.m_customData.Keys.Where(key => key.StartsWith(WearPrefix, StringComparison.Ordinal)).ToArray())
                 if (TryPending(player, key, out TerrainCharge pending) &&
@@ -2936,7 +2936,7 @@ namespace CyriBex.Farming
             if ((upper.x - lower.x + 1) * (upper.y - lower.y + 1) > 4) return TerrainToolRules.Refusal.Unavailable;
             bool duplicate = false, loading = false;
             float now = Time.unscaledTime;
-            var hasEligible = new List<ZDO>();
+            var zdos = new List<ZDO>();
             var requiredCustody = new List<(ZDO Zdo, Heightmap Map)>();
             var sectors = new HashSet<ZoneSystem.SectorIndex>();
             for (int x = lower.x; x <= upper.x; x++)
@@ -2948,21 +2948,21 @@ namespace CyriBex.Farming
                         return footprint == null ? TerrainToolRules.Refusal.Unavailable : TerrainToolRules.Refusal.Preparing;
                     if (!zones.IsZoneGenerated(zone)) { loading = true; continue; }
                     zones.PokeLocalZone(zone);
-                    Heightmap seed = Heightmap.FindHeightmap(ZoneSystem.GetZonePos(zone));
-                    if (!zones.IsZoneLoaded(zone) || seed == null || seed.m_isDistantLod || seed.m_buildData == null)
+                    Heightmap map = Heightmap.FindHeightmap(ZoneSystem.GetZonePos(zone));
+                    if (!zones.IsZoneLoaded(zone) || map == null || map.m_isDistantLod || map.m_buildData == null)
                     { loading = true; continue; }
-                    hasEligible.Clear();
+                    zdos.Clear();
                     sectors.Clear();
-                    data.FindObjects(zone, hasEligible, sectors);
-                    int compilerPrefab = scene.GetPrefabHash(seed.m_terrainCompilerPrefab);
+                    data.FindObjects(zone, zdos, sectors);
+                    int compilerPrefab = scene.GetPrefabHash(map.m_terrainCompilerPrefab);
                     // Only compiler ZDOs whose position is in this zone count; two or more mean
                     // duplicated terrain.
-                    List<ZDO> matches = hasEligible.Where(o => o.GetPrefab() == compilerPrefab && ZoneSystem.GetZone(o.GetPosition()) == zone).ToList();
+                    List<ZDO> matches = zdos.Where(o => o.GetPrefab() == compilerPrefab && ZoneSystem.GetZone(o.GetPosition()) == zone).ToList();
                     if (matches.Count > 1) { duplicate = true; continue; }
                     // Zones with no compiler yet are still part of the footprint, so they are
                     // leased too.
                     footprint?.Add(zone);
-                    if (matches.Count == 1) requiredCustody.Add((matches[0], seed));
+                    if (matches.Count == 1) requiredCustody.Add((matches[0], map));
                 }
             }
             TerrainToolRules.Refusal readiness = TerrainToolRules.RemoteTerrainReadiness(duplicate, loading, footprint != null);
@@ -2975,13 +2975,13 @@ namespace CyriBex.Farming
             if (remote && footprint == null) return TerrainToolRules.Refusal.Unavailable;
             if (remote)
             {
-                TerrainToolRules.Refusal accessBoundary = RemoteSiteAccess(edit);
-                if (accessBoundary != TerrainToolRules.Refusal.None) return accessBoundary;
+                TerrainToolRules.Refusal siteRefusal = RemoteSiteAccess(edit);
+                if (siteRefusal != TerrainToolRules.Refusal.None) return siteRefusal;
             }
-            foreach ((ZDO zdo, Heightmap seed) in requiredCustody)
+            foreach ((ZDO zdo, Heightmap map) in requiredCustody)
             {
                 TerrainComp compiler = FindOrCreateCompiler(scene, zdo);
-                if (compiler == null || !compiler.m_initialized || compiler.m_hmap != seed)
+                if (compiler == null || !compiler.m_initialized || compiler.m_hmap != map)
                     return TerrainToolRules.Refusal.Unavailable;
                 // A compiler owned by a connected peer is tracked and that peer is asked to
                 // release it; the result then reports loading until the release arrives.
@@ -3000,8 +3000,8 @@ namespace CyriBex.Farming
                     if (!zdo.HasOwner()) zdo.SetOwner(ZDOMan.GetSessionID());
                     compiler.CheckLoad();
                     if (!OwnedAndCurrent(compiler)) return TerrainToolRules.Refusal.Unavailable;
-                    if (seed.m_doLateUpdate != 0) seed.Poke(0, false);
-                    loading |= seed.m_doLateUpdate != 0;
+                    if (map.m_doLateUpdate != 0) map.Poke(0, false);
+                    loading |= map.m_doLateUpdate != 0;
                 }
             }
             return TerrainToolRules.RemoteTerrainReadiness(false, loading || remote, footprint != null);
