@@ -1638,7 +1638,7 @@ namespace CyriBex.Farming
         /// </summary>
         private static string QuoteRefusal(Guid ticket, TerrainToolRules.Refusal refusal)
         { return "r|" + Ticket(ticket) + "|" + ((int)refusal).ToString(WireCulture); }
-        private static string Result(Guid ticket, TerrainPaymentRules.Outcome outcome)
+        private static string StatusReply(Guid ticket, TerrainPaymentRules.Outcome outcome)
         { return "s|" + Ticket(ticket) + "|" + ((int)outcome).ToString(WireCulture); }
         private static TerrainToolRules.Refusal RefuseRemoteSite(TerrainToolRules.Refusal refusal,
             string reason, string prefab = null, float? distance = null) { return refusal; }
@@ -1818,11 +1818,11 @@ namespace CyriBex.Farming
             // instead of paying.
             if (fields[0] == "d" && fields.Length == 2)
             {
-                TerrainDebt remote = actor?.Debt;
-                if (remote?.Outstanding != true) return "d|" + Ticket(ticket);
-                if (!SavedReceipts.ContainsKey(remote.Ticket) ||
+                TerrainDebt debt = actor?.Debt;
+                if (debt?.Outstanding != true) return "d|" + Ticket(ticket);
+                if (!SavedReceipts.ContainsKey(debt.Ticket) ||
                     actor.Pending?.Undo == true) return null;
-                return "d|" + Ticket(ticket) + "|" + Ticket(remote.Ticket) + "|" + remote.Bill;
+                return "d|" + Ticket(ticket) + "|" + Ticket(debt.Ticket) + "|" + debt.Bill;
             }
             // An h reply tells the client this paid edit is no longer in the host's history, so
             // its kept refund items can be released.
@@ -1843,7 +1843,7 @@ namespace CyriBex.Farming
             // Status reports the outcome known for the ticket; the client's epoch lets a missing
             // receipt be judged.
             if (fields[0] == "s" && fields.Length == 3 && TryGuid(fields[2], out Guid epoch))
-                return Result(ticket, Outcome(actor, ticket, epoch, account, id));
+                return StatusReply(ticket, Outcome(actor, ticket, epoch, account, id));
             // A cancel settles the pending quote as refused only if it is that quote, the epoch
             // matches and it has not expired.
             if (fields[0] == "x" && fields.Length == 3 && TryGuid(fields[2], out epoch))
@@ -1861,7 +1861,7 @@ namespace CyriBex.Farming
                 Quote pending = actor?.Pending;
                 if (pending == null || !TerrainPaymentRules.CanCommit(pending.Ticket, ticket,
                     epoch == _receiptEpoch, Time.unscaledTime, pending.Until))
-                    return Result(ticket, Outcome(actor, ticket, epoch, account, id));
+                    return StatusReply(ticket, Outcome(actor, ticket, epoch, account, id));
                 var outcome = TerrainPaymentRules.Outcome.Refused;
                 try
                 {
@@ -1878,7 +1878,7 @@ namespace CyriBex.Farming
                 catch (Exception error)
                 { MwLog.Warn("Terrain request failed: " + error.GetType().Name); }
                 SettleRemote(actor, ticket, outcome);
-                return Result(ticket, outcome);
+                return StatusReply(ticket, outcome);
             }
             if (fields[0] != "q" || fields.Length != 4) return null;
             // One pending quote per actor and one quote every 0.75 s.
