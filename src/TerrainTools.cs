@@ -315,7 +315,7 @@ namespace CyriBex.Farming
         /// leaves nothing to do. For each priced material a row holds the item, the units available
         /// (bag minus reserved, plus nearby chests on a client) and the quoted cost.
         /// </summary>
-        internal static (int? Max, IReadOnlyList<(ItemDrop.ItemData Item, int Need, int Chests)> Rows)? CardQuote(
+        internal static (int? Max, IReadOnlyList<(ItemDrop.ItemData Item, int Available, int Cost)> Rows)? CardQuote(
             Player player, Piece piece, Vector2? aim)
         {
             if (!Selected(player, piece)) return default;
