@@ -614,7 +614,7 @@ namespace CyriBex.Farming
       Prepare(player);
       _busy = true;
       int placed = 0;
-      int wither = 0;
+      int handled = 0;
       try
       {
         for (int i = 0; i < n; i++)
@@ -625,7 +625,7 @@ namespace CyriBex.Farming
             continue;
 
           // Leave the remaining cells to the paced deferred job.
-          if (GridBatchRules.Defers(usePreview, wither))
+          if (GridBatchRules.Defers(usePreview, handled))
           {
             Defer(player, piece, tool, i, n, facing);
             break;
@@ -650,7 +650,7 @@ namespace CyriBex.Farming
           if (refusal == PlantRefusal.None
             && WildPlants.CanPlace(piece, pos, rot))
           {
-            wither++;
+            handled++;
             // The attack flag is passed only for the first cell actually planted, and only when
             // native code did not place the anchor itself.
             PlantOutcome outcome = PlantOne(player, piece, tool, pos, rot, skipAnchor,
@@ -1876,12 +1876,12 @@ namespace CyriBex.Farming
       int seedCells = SeedCells(player, piece, ghost, n);
       // This counts the fitting cells before cell i, the anchor included. A ghost turns red once
       // the seeds no longer reach that far.
-      int seedless = PreviewFits[0] ? 1 : 0;
+      int fittingBefore = PreviewFits[0] ? 1 : 0;
       for (int i = 1; i < n; i++)
       {
-        bool seeds = PlantFitRules.SeedsReach(seedless, seedCells);
+        bool seeds = PlantFitRules.SeedsReach(fittingBefore, seedCells);
         if (PreviewFits[i])
-          seedless++;
+          fittingBefore++;
         int g = i - 1;
         if (g >= Ghosts.Count)
           continue;
