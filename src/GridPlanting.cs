@@ -773,7 +773,7 @@ namespace CyriBex.Farming
       try
       {
         job.Next = GridBatchRules.Step(job.Next, job.Positions.Length,
-          10, JobFitsCall, JobPlantCall);
+          GridBatchRules.FramePlacements, JobFitsCall, JobPlantCall);
       }
       finally
       {
@@ -997,7 +997,7 @@ namespace CyriBex.Farming
       // A Plant is preferred. A Pickable counts only when no Plant was found, and its piece may
       // come from CropReplant.Source when it has no Piece component of its own.
       Pickable pickable = plant == null ? hit.GetComponentInParent<Pickable>() : null;
-      Component crop = plant != null ? (Component)plant : pickable;
+      Component crop = plant != null ? plant : pickable;
       piece = crop == null
         ? null
         : crop.GetComponent<Piece>() ?? CropReplant.Source(pickable);
@@ -1381,7 +1381,7 @@ namespace CyriBex.Farming
       // For deferred checks the camera may be anywhere by then, so the sight ray starts 1 m above
       // the cell itself.
       Vector3 from = _deferredCheck
-        ? point + Vector3.up * 1f
+        ? point + Vector3.up * GridBatchRules.ProbeHeight
         : GameCamera.instance != null
           ? GameCamera.instance.transform.position
           : player.m_eye != null
