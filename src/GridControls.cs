@@ -136,8 +136,8 @@ namespace CyriBex.Farming
                 {
                     var child = buttons.GetChild(i) as RectTransform;
                     if (child == null || !child.gameObject.activeSelf) continue;
-                    child.GetWorldCorners(Corners2);
-                    top = float.IsNaN(top) ? Corners2[0].y : Mathf.Min(top, Corners2[0].y);
+                    child.GetWorldCorners(ButtonCorners);
+                    top = float.IsNaN(top) ? ButtonCorners[0].y : Mathf.Min(top, ButtonCorners[0].y);
                 }
             var bottom = Corners[0].y;
             // With the bottom at y 100, the lowest button at 400 and scale 2, there are 150 units
@@ -170,12 +170,12 @@ namespace CyriBex.Farming
 
             Kit.Label(_row.transform, "Rows", FarmWords.Get("Rows"));
             // Rows and columns step from 1 to 10.
-            _rows = Kit.Stepper(_row.transform, GridPlanting.Rows, 1, 10,
+            _rows = Kit.Stepper(_row.transform, GridPlanting.Rows, PlantGrid.Min, PlantGrid.Max,
                                 (int n) => SettingsWindow.Write(GridPlanting.RowsSetting,
                                   n.ToString(CultureInfo.InvariantCulture)));
 
             Kit.Label(_row.transform, "Columns", FarmWords.Get("Columns"));
-            _columns = Kit.Stepper(_row.transform, GridPlanting.Columns, 1, 10,
+            _columns = Kit.Stepper(_row.transform, GridPlanting.Columns, PlantGrid.Min, PlantGrid.Max,
                                 (int n) => SettingsWindow.Write(GridPlanting.ColumnsSetting,
                                   n.ToString(CultureInfo.InvariantCulture)));
 
@@ -278,7 +278,7 @@ namespace CyriBex.Farming
         /// Shared buffers, so placing does not allocate corner arrays each time.
         /// </summary>
         static readonly Vector3[] Corners = new Vector3[4];
-        static readonly Vector3[] Corners2 = new Vector3[4];
+        static readonly Vector3[] ButtonCorners = new Vector3[4];
 
         static class Patches
         {
