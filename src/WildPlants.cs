@@ -545,12 +545,12 @@ namespace CyriBex.Farming
         internal static float RespawnMinutes(Pickable pick)
         {
             string prefab = WildReloadRules.PrefabOf(pick.name);
-            ZNetView watchdogSource = pick.GetComponent<ZNetView>();
-            ZDO zdo = watchdogSource == null ? null : watchdogSource.GetZDO();
+            ZNetView view = pick.GetComponent<ZNetView>();
+            ZDO zdo = view == null ? null : view.GetZDO();
             // Reads the PlantedKey marker written by Mark.
-            bool plantedSmall = zdo != null && zdo.GetInt(PlantedKey, 0) == 1;
+            bool planted = zdo != null && zdo.GetInt(PlantedKey, 0) == 1;
             return PlantTuning.Durations.PickMinutes(ModuleSetParity.ServerLacksCyriBex,
-                plantedSmall, prefab, pick.m_respawnTimeMinutes);
+                planted, prefab, pick.m_respawnTimeMinutes);
         }
 
         private static HeldRespawn HoldRespawn(Pickable pick)
@@ -667,10 +667,10 @@ namespace CyriBex.Farming
             // The source is switched off before Instantiate so the clone's Awake methods
             // (ZNetView, Pickable and our Awake patches) never run on it. The source's own state
             // is put back afterwards. A source that was already inactive is not touched.
-            bool was = src.activeSelf;
-            if (was) src.SetActive(false);
+            bool wasActive = src.activeSelf;
+            if (wasActive) src.SetActive(false);
             GameObject go = UnityEngine.Object.Instantiate(src);
-            if (was) src.SetActive(true);
+            if (wasActive) src.SetActive(true);
             // Instantiate copies activeSelf, so the clone is already inactive; this keeps it that
             // way whichever branch ran.
             go.SetActive(false);
