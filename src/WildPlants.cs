@@ -65,7 +65,7 @@ namespace CyriBex.Farming
         // Whether placed plants start picked.
         public static bool StartPicked { get { return _startPicked != null && _startPicked.Value; } }
         // Game minutes a planted plant takes to regrow.
-        public static float DebrisRespawnMinutes { get { return _debrisRespawn != null ? _debrisRespawn.Value : 60f; } }
+        public static float DebrisRespawnMinutes { get { return _debrisRespawn != null ? _debrisRespawn.Value : WildPickableRules.RegrowDefault; } }
 
         internal static Setting RegrowSetting { get { return _debrisRespawn; } }
 
@@ -74,7 +74,7 @@ namespace CyriBex.Farming
             _on = page.Toggle("plant_everything", "Plant wild plants", true, SettingPolicy.Synced, false);
             _startPicked = page.Toggle("plant_regrow", "Placed plants start picked", true, SettingPolicy.Synced, true);
             // Default 60, range 1 to 240 minutes, step 1.
-            _debrisRespawn = page.Slider("planted_regrow_minutes", "Planted regrow minutes", 60f, 1f, 240f, 1f, SettingPolicy.Synced, true);
+            _debrisRespawn = page.Slider("planted_regrow_minutes", "Planted regrow minutes", WildPickableRules.RegrowDefault, 1f, 240f, 1f, SettingPolicy.Synced, true);
             PlantSpacing.Init(page);
             page.Depends(PlantSpacing.Setting, _on);
             _on.Changed += SyncTable;
