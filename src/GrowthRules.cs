@@ -84,9 +84,9 @@ namespace CyriBex.Farming
             }
             // Fractions are dropped: 59.9 reads 59s. 4,777,200 gives 55d 7h, and 3661 gives 1h 1m
             // 1s.
-            long safe = (long)Math.Floor(seconds);
-            long days = safe / 86400L;
-            long remDay = safe % 86400L;
+            long whole = (long)Math.Floor(seconds);
+            long days = whole / 86400L;
+            long remDay = whole % 86400L;
             long hrs = remDay / 3600L;
             long remHr = remDay % 3600L;
             long mins = remHr / 60L;
