@@ -146,11 +146,11 @@ namespace CyriBex.Farming
             float hx = sx * 0.5f, hy = sy * 0.5f, hz = sz * 0.5f;
             // Bit 0 picks the X side, bit 1 the Y side and bit 2 the Z side. For example, 5
             // (binary 101) is (+hx, -hy, +hz).
-            for (int bit = 0; bit < 8; bit++)
+            for (int corner = 0; corner < 8; corner++)
             {
-                float x = cx + ((bit & 1) == 0 ? -hx : hx);
-                float y = cy + ((bit & 2) == 0 ? -hy : hy);
-                float z = cz + ((bit & 4) == 0 ? -hz : hz);
+                float x = cx + ((corner & 1) == 0 ? -hx : hx);
+                float y = cy + ((corner & 2) == 0 ? -hy : hy);
+                float z = cz + ((corner & 4) == 0 ? -hz : hz);
                 if (frames != null)
                 {
                     // frames[0] is applied first to each corner.
