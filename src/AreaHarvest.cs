@@ -26,7 +26,7 @@ namespace CyriBex.Farming
         /// <summary>
         /// False until Init has created the setting, so the patches do nothing before then.
         /// </summary>
-        public static bool On { get { return (object)_on != null && _on.Value; } }
+        public static bool On { get { return _on != null && _on.Value; } }
 
         /// <summary>
         /// Falls back to 5 when Init has not run; otherwise the slider value is clamped by
@@ -34,14 +34,14 @@ namespace CyriBex.Farming
         /// </summary>
         public static float Radius
         {
-            get { return (object)_radius != null ? AreaHarvestRules.ClampRadius(_radius.Value) : 5f; }
+            get { return _radius != null ? AreaHarvestRules.ClampRadius(_radius.Value) : 5f; }
         }
 
         public static HarvestStyle Style
         {
             // A null value is passed to ParseStyle when the setting does not exist yet, so the
             // default style is left to that parser.
-            get { return AreaHarvestRules.ParseStyle((object)_style == null ? null : _style.Value); }
+            get { return AreaHarvestRules.ParseStyle(_style == null ? null : _style.Value); }
         }
 
         /// <summary>
@@ -99,7 +99,7 @@ namespace CyriBex.Farming
         public static Survey Look(Vector3 point)
         {
             Pickable source = NearestReadyPickable(point, Radius);
-            if ((UnityEngine.Object)source == (UnityEngine.Object)null)
+            if (source == null)
                 return new Survey { Ready = 0, Prefab = "none" };
             return new Survey { Ready = Count(source), Prefab = PrefabName(source) };
         }
@@ -109,7 +109,7 @@ namespace CyriBex.Farming
         /// </summary>
         public static int Count(Pickable source)
         {
-            return (UnityEngine.Object)source != (UnityEngine.Object)null ? Fill(source) : 0;
+            return source != null ? Fill(source) : 0;
         }
 
         /// <summary>
@@ -136,7 +136,7 @@ namespace CyriBex.Farming
                     }
                 }
             }
-            if ((UnityEngine.Object)source == (UnityEngine.Object)null)
+            if (source == null)
                 return new Survey { Ready = 0, Prefab = "none" };
             return new Survey { Ready = Fill(source), Prefab = PrefabName(source) };
         }
@@ -155,9 +155,9 @@ namespace CyriBex.Farming
         /// </summary>
         private static void Begin(Component source, Humanoid who, AreaHarvestRules.Summary summary)
         {
-            if (!On || _busy || (UnityEngine.Object)who != (UnityEngine.Object)Player.m_localPlayer || (UnityEngine.Object)source == (UnityEngine.Object)null)
+            if (!On || _busy || who != Player.m_localPlayer || source == null)
                 return;
-            if ((UnityEngine.Object)_batchPlayer != (UnityEngine.Object)who)
+            if (_batchPlayer != who)
                 DiscardBatches();
             FinishBatch();
             _batchPlayer = (Player)who;
@@ -169,7 +169,7 @@ namespace CyriBex.Farming
             for (int i = 0; i < count && _count < Queue.Length; i++)
             {
                 Component target = _things[Chosen[i]];
-                if ((UnityEngine.Object)target != (UnityEngine.Object)null && (UnityEngine.Object)target != (UnityEngine.Object)source)
+                if (target != null && target != source)
                     Queue[_count++] = target;
             }
             // With no neighbours queued, the summary is sealed at once, so only the source's own
@@ -184,14 +184,14 @@ namespace CyriBex.Farming
         /// </summary>
         internal static void Drain(Player player)
         {
-            if ((UnityEngine.Object)player != (UnityEngine.Object)Player.m_localPlayer)
+            if (player != Player.m_localPlayer)
                 return;
             AreaHarvestPickup.Drain(player);
             if (Sent.Count > 0)
                 Forget();
             // Turning the feature off, dying, teleporting or a player mismatch throws away queued
             // and unsettled batches without reporting them.
-            if (!On || player.IsDead() || player.IsTeleporting() || (UnityEngine.Object)_batchPlayer != (UnityEngine.Object)player)
+            if (!On || player.IsDead() || player.IsTeleporting() || _batchPlayer != player)
             {
                 if (_batch != null || Settling.Count > 0) DiscardBatches();
                 return;
@@ -220,7 +220,7 @@ namespace CyriBex.Farming
                     Component thing = Queue[_head];
                     Queue[_head++] = null;
                     Pickable pick = thing as Pickable;
-                    if ((UnityEngine.Object)pick != (UnityEngine.Object)null)
+                    if (pick != null)
                     {
                         // Targets that stopped being ready are skipped without counting against
                         // PerFrame. For example, 20 ready targets are interacted with over three
@@ -235,7 +235,7 @@ namespace CyriBex.Farming
                     else
                     {
                         Beehive hive = thing as Beehive;
-                        if (!((UnityEngine.Object)hive != (UnityEngine.Object)null) || !HiveReady(hive)) continue;
+                        if (hive == null || !HiveReady(hive)) continue;
                         Sent[hive] = Time.time;
                         AreaHarvestPickup.Expect(hive, player, _batch);
                         hive.Interact(player, false, false);
@@ -260,7 +260,7 @@ namespace CyriBex.Farming
         {
             Stale.Clear();
             foreach (KeyValuePair<Component, float> item in Sent)
-                if ((UnityEngine.Object)item.Key == (UnityEngine.Object)null || Answered(item.Key) || !AreaHarvestRules.Pending(item.Value, Time.time))
+                if (item.Key == null || Answered(item.Key) || !AreaHarvestRules.Pending(item.Value, Time.time))
                     Stale.Add(item.Key);
             for (int i = 0; i < Stale.Count; i++)
                 Sent.Remove(Stale[i]);
@@ -274,9 +274,9 @@ namespace CyriBex.Farming
         private static bool Answered(Component thing)
         {
             Pickable pick = thing as Pickable;
-            if ((UnityEngine.Object)pick != (UnityEngine.Object)null) return pick.GetPicked();
+            if (pick != null) return pick.GetPicked();
             Beehive hive = thing as Beehive;
-            return (UnityEngine.Object)hive != (UnityEngine.Object)null && !(hive.GetHoneyLevel() > 0);
+            return hive != null && !(hive.GetHoneyLevel() > 0);
         }
 
         /// <summary>
@@ -335,11 +335,11 @@ namespace CyriBex.Farming
         /// </summary>
         private static bool Crop(Pickable pick)
         {
-            if ((UnityEngine.Object)pick == (UnityEngine.Object)null)
+            if (pick == null)
                 return false;
             Piece piece = pick.GetComponent<Piece>();
             string name = PrefabName(pick);
-            return AreaHarvestRules.IsCrop(IsStorage(pick), (UnityEngine.Object)pick.GetComponent<Plant>() != (UnityEngine.Object)null || GrownFromPlant(name), (UnityEngine.Object)piece != (UnityEngine.Object)null && piece.m_cultivatedGroundOnly, AreaHarvestRules.IsWildPrefab(name));
+            return AreaHarvestRules.IsCrop(IsStorage(pick), pick.GetComponent<Plant>() != null || GrownFromPlant(name), piece != null && piece.m_cultivatedGroundOnly, AreaHarvestRules.IsWildPrefab(name));
         }
 
         /// <summary>
@@ -350,19 +350,19 @@ namespace CyriBex.Farming
         private static bool GrownFromPlant(string prefab)
         {
             ZNetScene scene = ZNetScene.instance;
-            if ((UnityEngine.Object)scene == (UnityEngine.Object)null || string.IsNullOrEmpty(prefab))
+            if (scene == null || string.IsNullOrEmpty(prefab))
                 return false;
-            if ((UnityEngine.Object)_grownScene != (UnityEngine.Object)scene)
+            if (_grownScene != scene)
             {
                 _grownScene = scene;
                 Grown.Clear();
                 foreach (GameObject entry in scene.m_prefabs)
                 {
-                    Plant plant = (UnityEngine.Object)entry == (UnityEngine.Object)null ? null : entry.GetComponent<Plant>();
-                    if ((UnityEngine.Object)plant == (UnityEngine.Object)null || plant.m_grownPrefabs == null)
+                    Plant plant = entry == null ? null : entry.GetComponent<Plant>();
+                    if (plant == null || plant.m_grownPrefabs == null)
                         continue;
                     foreach (GameObject grown in plant.m_grownPrefabs)
-                        if ((UnityEngine.Object)grown != (UnityEngine.Object)null && (UnityEngine.Object)grown.GetComponent<Pickable>() != (UnityEngine.Object)null)
+                        if (grown != null && grown.GetComponent<Pickable>() != null)
                             Grown.Add(grown.name);
                 }
             }
@@ -408,18 +408,18 @@ namespace CyriBex.Farming
             for (int i = 0; i < Pieces.Count; i++)
             {
                 Piece piece = Pieces[i];
-                if ((UnityEngine.Object)piece == (UnityEngine.Object)null)
+                if (piece == null)
                     continue;
                 Add(piece.GetComponent<Pickable>());
                 Add(piece.GetComponent<Beehive>());
             }
             Pieces.Clear();
             Player player = Player.m_localPlayer;
-            if ((UnityEngine.Object)player != (UnityEngine.Object)null)
+            if (player != null)
             {
                 Collider[] hits = Physics.OverlapSphere(point, radius, player.m_interactMask);
                 for (int i = 0; i < hits.Length; i++)
-                    if ((UnityEngine.Object)hits[i] != (UnityEngine.Object)null)
+                    if (hits[i] != null)
                     {
                         Add(hits[i].GetComponentInParent<Pickable>());
                         Add(hits[i].GetComponentInParent<Beehive>());
@@ -434,7 +434,7 @@ namespace CyriBex.Farming
         /// </summary>
         private static void Add(Component thing)
         {
-            if ((UnityEngine.Object)thing != (UnityEngine.Object)null && Seen.Add(thing))
+            if (thing != null && Seen.Add(thing))
                 Found.Add(thing);
         }
 
@@ -466,13 +466,13 @@ namespace CyriBex.Farming
                     X = position.x,
                     Y = position.y,
                     Z = position.z,
-                    Ready = (UnityEngine.Object)pick != (UnityEngine.Object)null ? Ready(pick) : HiveReady(hive),
+                    Ready = pick != null ? Ready(pick) : HiveReady(hive),
                     Container = IsStorage(thing),
-                    Planted = (UnityEngine.Object)pick != (UnityEngine.Object)null && ((UnityEngine.Object)pick.GetComponent<Plant>() != (UnityEngine.Object)null || GrownFromPlant(prefab)),
-                    Cultivated = (UnityEngine.Object)pick != (UnityEngine.Object)null && (UnityEngine.Object)piece != (UnityEngine.Object)null && piece.m_cultivatedGroundOnly,
-                    Wild = (UnityEngine.Object)pick != (UnityEngine.Object)null && AreaHarvestRules.IsWildPrefab(prefab),
-                    Hive = (UnityEngine.Object)hive != (UnityEngine.Object)null,
-                    Self = (UnityEngine.Object)thing == (UnityEngine.Object)source
+                    Planted = pick != null && (pick.GetComponent<Plant>() != null || GrownFromPlant(prefab)),
+                    Cultivated = pick != null && piece != null && piece.m_cultivatedGroundOnly,
+                    Wild = pick != null && AreaHarvestRules.IsWildPrefab(prefab),
+                    Hive = hive != null,
+                    Self = thing == source
                 };
                 _things[count] = thing;
                 count++;
@@ -489,10 +489,10 @@ namespace CyriBex.Farming
         /// </summary>
         private static bool Ready(Pickable pick)
         {
-            if ((UnityEngine.Object)pick == (UnityEngine.Object)null || !pick.isActiveAndEnabled || pick.GetPicked() || pick.GetEnabled != 1 || !pick.CanBePicked() || Waiting(pick) || Stuck(pick) || IsStorage(pick))
+            if (pick == null || !pick.isActiveAndEnabled || pick.GetPicked() || pick.GetEnabled != 1 || !pick.CanBePicked() || Waiting(pick) || Stuck(pick) || IsStorage(pick))
                 return false;
             ZNetView view = pick.GetComponent<ZNetView>();
-            return (UnityEngine.Object)view != (UnityEngine.Object)null && view.IsValid() && PrivateArea.CheckAccess(pick.transform.position, 0f, false, false);
+            return view != null && view.IsValid() && PrivateArea.CheckAccess(pick.transform.position, 0f, false, false);
         }
 
         /// <summary>
@@ -504,7 +504,7 @@ namespace CyriBex.Farming
             if (!pick.m_tarPreventsPicking)
                 return false;
             Floating floating = pick.GetComponent<Floating>();
-            return (UnityEngine.Object)floating != (UnityEngine.Object)null && floating.IsInTar();
+            return floating != null && floating.IsInTar();
         }
 
         /// <summary>
@@ -513,7 +513,7 @@ namespace CyriBex.Farming
         /// </summary>
         private static bool HiveReady(Beehive hive)
         {
-            if ((UnityEngine.Object)hive == (UnityEngine.Object)null || !hive.isActiveAndEnabled || IsStorage(hive))
+            if (hive == null || !hive.isActiveAndEnabled || IsStorage(hive))
                 return false;
             return AreaHarvestRules.HiveReady(hive.GetHoneyLevel(), PrivateArea.CheckAccess(hive.transform.position, 0f, false, false), Waiting(hive));
         }
@@ -524,7 +524,7 @@ namespace CyriBex.Farming
         /// </summary>
         private static bool IsStorage(Component thing)
         {
-            return (UnityEngine.Object)thing.GetComponentInParent<Container>() != (UnityEngine.Object)null || (UnityEngine.Object)thing.GetComponentInParent<ItemStand>() != (UnityEngine.Object)null;
+            return thing.GetComponentInParent<Container>() != null || thing.GetComponentInParent<ItemStand>() != null;
         }
 
         /// <summary>
@@ -553,7 +553,7 @@ namespace CyriBex.Farming
         /// </summary>
         private static void Hover(Component target, ref string text)
         {
-            if (!On || (UnityEngine.Object)target == (UnityEngine.Object)null || string.IsNullOrEmpty(text) || ZInput.instance == null || Localization.instance == null)
+            if (!On || target == null || string.IsNullOrEmpty(text) || ZInput.instance == null || Localization.instance == null)
                 return;
             bool gamepad = ZInput.IsGamepadActive();
             Localization localization = Localization.instance;
@@ -567,11 +567,11 @@ namespace CyriBex.Farming
                 hint.Use = use;
                 hint.Until = Time.unscaledTime + 0.25f;
                 Pickable pick = target as Pickable;
-                bool ready = (UnityEngine.Object)pick != (UnityEngine.Object)null ? Ready(pick) : HiveReady(target as Beehive);
+                bool ready = pick != null ? Ready(pick) : HiveReady(target as Beehive);
                 int count = ready ? AreaHarvestRules.TargetCount(Fill(target)) : 0;
                 // Not-ready targets show the game's text unchanged. The radius prints with at most
                 // one decimal, so 5 shows as "5" and 7.5 as "7.5".
-                hint.Text = ready ? text + "\n[<color=yellow><b>" + alt + "+" + use + "</b></color>] " + ((UnityEngine.Object)pick != (UnityEngine.Object)null ? FarmWords.Get("Pick nearby") : FarmWords.Get("Take nearby honey")) + " (" + count + "/" + 51 + ", " + Radius.ToString("0.#") + " m)" : text;
+                hint.Text = ready ? text + "\n[<color=yellow><b>" + alt + "+" + use + "</b></color>] " + (pick != null ? FarmWords.Get("Pick nearby") : FarmWords.Get("Take nearby honey")) + " (" + count + "/" + 51 + ", " + Radius.ToString("0.#") + " m)" : text;
             }
             text = hint.Text;
         }
@@ -583,13 +583,13 @@ namespace CyriBex.Farming
         private static string PrefabName(Component thing)
         {
             ZNetView view = thing.GetComponent<ZNetView>();
-            if ((UnityEngine.Object)view != (UnityEngine.Object)null && view.IsValid() && (UnityEngine.Object)ZNetScene.instance != (UnityEngine.Object)null)
+            if (view != null && view.IsValid() && ZNetScene.instance != null)
             {
                 ZDO zdo = view.GetZDO();
                 if (zdo != null)
                 {
                     GameObject prefab = ZNetScene.instance.GetPrefab(zdo.GetPrefab());
-                    if ((UnityEngine.Object)prefab != (UnityEngine.Object)null)
+                    if (prefab != null)
                         return prefab.name;
                 }
             }
@@ -662,7 +662,7 @@ namespace CyriBex.Farming
                 // Very high priority lets the prefix check readiness before other prefixes run.
                 // The source is registered with the new summary before the game's Interact runs so
                 // that its own harvest is counted.
-                if (!AreaHarvestRules.Starts(On, alt) || _busy || (UnityEngine.Object)character != (UnityEngine.Object)Player.m_localPlayer || !Ready(__instance))
+                if (!AreaHarvestRules.Starts(On, alt) || _busy || character != Player.m_localPlayer || !Ready(__instance))
                     return;
                 __state = new AreaHarvestRules.Summary();
                 AreaHarvestPickup.Expect(__instance, character as Player, __state);
@@ -681,7 +681,7 @@ namespace CyriBex.Farming
             {
                 // Repeat interactions from holding the use input never start a batch; only a
                 // single press does.
-                if (AreaHarvestRules.Starts(On, alt) && !_busy && !repeat && (UnityEngine.Object)character == (UnityEngine.Object)Player.m_localPlayer && HiveReady(__instance))
+                if (AreaHarvestRules.Starts(On, alt) && !_busy && !repeat && character == Player.m_localPlayer && HiveReady(__instance))
                 {
                     __state = new AreaHarvestRules.Summary();
                     AreaHarvestPickup.Expect(__instance, character as Player, __state);
