@@ -34,7 +34,7 @@ namespace CyriBex.Farming
         /// </summary>
         public static float Radius
         {
-            get { return _radius != null ? AreaHarvestRules.ClampRadius(_radius.Value) : 5f; }
+            get { return _radius != null ? AreaHarvestRules.ClampRadius(_radius.Value) : AreaHarvestRules.DefaultRadius; }
         }
 
         public static HarvestStyle Style
@@ -53,7 +53,7 @@ namespace CyriBex.Farming
         public static void Init(SettingsPage page)
         {
             _on = page.Toggle("area_harvest", "Area harvest", true, SettingPolicy.ClientPreferred, false);
-            _radius = page.Slider("harvest_radius", "Harvest radius", 5f, 1f, 10f, 1f, SettingPolicy.ClientPreferred, true);
+            _radius = page.Slider("harvest_radius", "Harvest radius", AreaHarvestRules.DefaultRadius, AreaHarvestRules.MinRadius, AreaHarvestRules.MaxRadius, 1f, SettingPolicy.ClientPreferred, true);
             _style = page.Choice("harvest_style", "Harvest style", "Same kind", AreaHarvestRules.StyleNames, SettingPolicy.ClientPreferred, true);
             page.Depends(_radius, _on);
             page.Depends(_style, _on);
@@ -624,8 +624,8 @@ namespace CyriBex.Farming
         /// Chosen and Queue share a capacity of 50, which bounds the number of neighbours a single
         /// batch can queue.
         /// </summary>
-        private static readonly int[] Chosen = new int[50];
-        private static readonly Component[] Queue = new Component[50];
+        private static readonly int[] Chosen = new int[AreaHarvestRules.Cap];
+        private static readonly Component[] Queue = new Component[AreaHarvestRules.Cap];
         private static readonly List<Piece> Pieces = new List<Piece>();
         private static readonly HashSet<Component> Seen = new HashSet<Component>();
         private static readonly List<Component> Found = new List<Component>();
