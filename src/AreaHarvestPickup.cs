@@ -198,9 +198,9 @@ internal static class AreaHarvestPickup
         var view = source.GetComponent<ZNetView>();
         _scope = default;
         if (view == null || !view.IsValid() || !view.IsOwner()) return previous;
-        var source2 = view.GetZDO().m_uid;
-        if (Markers.Take(Tuple.Create(source2, peer), peer, Time.time, out long token))
-            _scope = new SpawnScope { Source = source2, Peer = peer, Token = token };
+        var sourceId = view.GetZDO().m_uid;
+        if (Markers.Take(Tuple.Create(sourceId, peer), peer, Time.time, out long token))
+            _scope = new SpawnScope { Source = sourceId, Peer = peer, Token = token };
         return previous;
     }
 
