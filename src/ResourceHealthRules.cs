@@ -25,9 +25,9 @@ namespace CyriBex.Farming
                 return hover;
             if (string.IsNullOrEmpty(hover))
                 return health; // no label: just the health
-            int break1 = hover.IndexOf('\n');
+            int lineBreak = hover.IndexOf('\n');
             // Example: "Rock\n[E] Mine" becomes "Rock 80 / 120\n[E] Mine".
-            return break1 >= 0 ? hover.Insert(break1, " " + health) : hover + " " + health;
+            return lineBreak >= 0 ? hover.Insert(lineBreak, " " + health) : hover + " " + health;
         }
 
         static string Num(float value)
