@@ -29,21 +29,21 @@ namespace CyriBex.Farming
             // stops the search even when binding fails.
             for (int i = assemblies.Length - 1; i >= 0; i--)
             {
-                Assembly a = assemblies[i];
-                if (!a.GetName().Name.StartsWith("cyribex.crafting", StringComparison.Ordinal))
+                Assembly assembly = assemblies[i];
+                if (!assembly.GetName().Name.StartsWith("cyribex.crafting", StringComparison.Ordinal))
                     continue;
-                Type t = a.GetType("CyriBex.Crafting.ChestSupply", false);
-                if (t == null)
+                Type supply = assembly.GetType("CyriBex.Crafting.ChestSupply", false);
+                if (supply == null)
                     continue;
                 try
                 {
                     // Everything is bound before anything is stored, so a failed bind leaves all
                     // delegates null.
-                    var count = SeedRules.Bind<Func<Player, string, int>>(t, "Count");
-                    var direct = SeedRules.Bind<Func<Player, string, int>>(t, "CountDirect");
-                    var secure = SeedRules.Bind<Func<Player, Piece, int, Action, object, Func<object[]>, int>>(t, "Secure");
-                    var again = SeedRules.Bind<Action<Player, Piece>>(t, "PlaceAgain");
-                    var bind = SeedRules.Bind<Action<Func<Player, Piece, bool>>>(t, "BindPlanting");
+                    var count = SeedRules.Bind<Func<Player, string, int>>(supply, "Count");
+                    var direct = SeedRules.Bind<Func<Player, string, int>>(supply, "CountDirect");
+                    var secure = SeedRules.Bind<Func<Player, Piece, int, Action, object, Func<object[]>, int>>(supply, "Secure");
+                    var again = SeedRules.Bind<Action<Player, Piece>>(supply, "PlaceAgain");
+                    var bind = SeedRules.Bind<Action<Func<Player, Piece, bool>>>(supply, "BindPlanting");
                     bind(delegate(Player player, Piece piece)
                     {
                         return GridPlanting.On && GridPlanting.IsCrop(piece) && player.m_placementGhost != null;
