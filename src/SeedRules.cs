@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 
 namespace CyriBex.Farming
@@ -48,7 +49,7 @@ namespace CyriBex.Farming
             // The method must match the delegate's parameter types and return type exactly, or
             // MissingMethodException is thrown. A null provider yields null.
             MethodInfo invoke = typeof(TDelegate).GetMethod("Invoke");
-            Type[] parameters = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(invoke.GetParameters(), p => p.ParameterType));
+            Type[] parameters = invoke.GetParameters().Select(p => p.ParameterType).ToArray();
             MethodInfo impl = provider.GetMethod(method, BindingFlags.Public | BindingFlags.Static, null, parameters, null);
             if (impl == null || impl.ReturnType != invoke.ReturnType)
                 throw new MissingMethodException(provider.FullName, method);
