@@ -190,7 +190,7 @@ namespace CyriBex.Farming
             foreach (ZDOID id in Expired) Pending.Remove(id);
             // The count is fixed before the loop, so requests put back on the queue are not
             // retried in the same frame.
-            int count = Math.Min(Math.Max(0, 8), Ready.Count);
+            int count = Math.Min(8, Ready.Count);
             for (int i = 0; i < count; i++)
             {
                 Request request = Ready.Dequeue();
