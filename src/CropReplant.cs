@@ -80,13 +80,13 @@ namespace CyriBex.Farming
                 || player.m_buildPieces != WildPlants.CultivatorTable()) return;
             Piece selected = player.GetSelectedPiece();
             Plant target = selected == null ? null : selected.GetComponent<Plant>();
-            bool picks = false;
+            bool growsPickable = false;
             // The chosen plant counts as pickable if any of its grown prefabs carries a Pickable.
             if (target != null && target.m_grownPrefabs != null)
-                for (int i = 0; i < target.m_grownPrefabs.Length && !picks; i++)
-                    picks = target.m_grownPrefabs[i] != null && target.m_grownPrefabs[i].GetComponent<Pickable>() != null;
+                for (int i = 0; i < target.m_grownPrefabs.Length && !growsPickable; i++)
+                    growsPickable = target.m_grownPrefabs[i] != null && target.m_grownPrefabs[i].GetComponent<Pickable>() != null;
             if (ReplantRules.Selectable(target != null, selected != null && selected.GetComponent<WildPlant>() != null,
-                target != null && target.m_attachDistance > 0f, picks))
+                target != null && target.m_attachDistance > 0f, growsPickable))
                 _selected = selected;
         }
 
