@@ -109,7 +109,7 @@ namespace CyriBex.Farming
         /// <summary>The allowed footprint width, from one to five.</summary>
         public static bool ValidWidth(int width)
         {
-            return width >= 1 && width <= 5;
+            return width >= 1 && width <= TerrainBrushRules.MaxSize;
         }
     }
 }
