@@ -81,10 +81,10 @@ namespace CyriBex.Farming
         {
             pending = null;
             bool batch = encoded.StartsWith("3|", StringComparison.Ordinal);
-            bool confirmed = encoded.StartsWith("4|", StringComparison.Ordinal);
+            bool payOnConfirm = encoded.StartsWith("4|", StringComparison.Ordinal);
             // Only one of the two markers can lead, and it is stripped before the wear section is
             // read.
-            if (batch || confirmed) encoded = encoded.Substring(2);
+            if (batch || payOnConfirm) encoded = encoded.Substring(2);
             float before = 0f, charged = 0f;
             if (encoded.StartsWith("2|", StringComparison.Ordinal))
             {
@@ -104,10 +104,10 @@ namespace CyriBex.Farming
                 || !int.TryParse(fields[3], NumberStyles.None, WireCulture, out var records)
                 || !Enum.TryParse(fields[4], out TerrainPaymentRules.Outcome outcome)
                 || batch && (edit == Guid.Empty || records == 0)
-                || confirmed && (edit != Guid.Empty || records != 0)) return false;
+                || payOnConfirm && (edit != Guid.Empty || records != 0)) return false;
             pending = new TerrainCharge { Ticket = ticket, Edit = edit, Epoch = epoch, Records = records,
                 Outcome = outcome, Receipt = fields[5], BeforeWear = before, ChargedWear = charged,
-                UsesPaidBatch = batch, PayOnConfirm = confirmed };
+                UsesPaidBatch = batch, PayOnConfirm = payOnConfirm };
             return true;
         }
 
@@ -135,19 +135,19 @@ namespace CyriBex.Farming
             var hoes = items.Where(item => item.m_customData.ContainsKey(WearMark)).Take(2).ToArray();
             if (hoes.Length != 1) return false;
             var hoe = hoes[0];
-            float restored = PendingDurability;
+            float pending = PendingDurability;
             // A refused edit gives back the wear; any other outcome keeps it.
             float accountedAfter = Outcome == TerrainPaymentRules.Outcome.Refused ? BeforeWear : AfterWear;
-            float correction = accountedAfter - restored;
+            float correction = accountedAfter - pending;
             if (correction != 0f)
             {
                 // The target is the pending value truncated to hundredths. Example: before 5,
                 // charged 5, pending 0.01; a tool still at 0.01 drops to exactly 0.
-                float target = (int)(restored * 100f) * 0.01f;
+                float target = (int)(pending * 100f) * 0.01f;
                 // A tool untouched since WearHoe gets the accounted value exactly. A tool used
                 // since then is shifted by the correction and clamped to [0, maximum]. Example:
                 // refused, before 40, charged 5, tool now at 33, giving 38.
-                if (hoe.m_durability == restored || hoe.m_durability == target)
+                if (hoe.m_durability == pending || hoe.m_durability == target)
                     hoe.m_durability = accountedAfter;
                 else hoe.m_durability = Math.Max(0f, Math.Min(maximum(hoe), hoe.m_durability + correction));
             }
