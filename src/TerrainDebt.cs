@@ -98,18 +98,18 @@ namespace CyriBex.Farming
                 if (colon < 0 || !int.TryParse(receipt.Substring(index, colon - index),
                     NumberStyles.None, CultureInfo.InvariantCulture, out length) || length < 1 || colon >= receipt.Length - length - 1)
                     return false;
-                // Example: in "0;4:Wood:3;" the first colon is at 3 and the length is 4, so value
+                // Example: in "0;4:Wood:3;" the first colon is at 3 and the length is 4, so nameEnd
                 // is 8, the next ';' is at 10, and the entry reads Wood = 3.
-                int value = colon + 1 + length;
-                if (receipt[value] != ':') return false;
-                int end = receipt.IndexOf(';', value + 1);
-                int per;
-                if (end < 0 || !int.TryParse(receipt.Substring(value + 1, end - value - 1),
-                    NumberStyles.None, CultureInfo.InvariantCulture, out per) || per < 1) return false;
+                int nameEnd = colon + 1 + length;
+                if (receipt[nameEnd] != ':') return false;
+                int end = receipt.IndexOf(';', nameEnd + 1);
+                int amount;
+                if (end < 0 || !int.TryParse(receipt.Substring(nameEnd + 1, end - nameEnd - 1),
+                    NumberStyles.None, CultureInfo.InvariantCulture, out amount) || amount < 1) return false;
                 string name = receipt.Substring(colon + 1, length);
                 // Duplicate names are refused rather than summed.
                 if (bill.ContainsKey(name)) return false;
-                bill.Add(name, per);
+                bill.Add(name, amount);
                 index = end + 1;
             }
             // Serialising the bill again and comparing it rejects anything Receipt would not
