@@ -42,8 +42,8 @@ namespace CyriBex.Farming
         internal static int Sweep(Player player, TerrainOp op, IList<Vector3> spots)
         {
             if (!On || player == null || op == null || op.m_settings == null || spots == null) return 0;
-            var s = op.m_settings;
-            if (!DebrisClearRules.ClearsOnOperation(s.m_level, s.m_raise, s.m_smooth)) return 0;
+            var settings = op.m_settings;
+            if (!DebrisClearRules.ClearsOnOperation(settings.m_level, settings.m_raise, settings.m_smooth)) return 0;
 
             var radius = DebrisClearRules.SweepRadius(op.GetRadius());
             if (!(radius > 0f)) return 0;
@@ -56,10 +56,10 @@ namespace CyriBex.Farming
             var cleared = 0;
             // RoomLeft is tested in both loops so the cap stops mid-spot instead of finishing the
             // spot's hits.
-            for (var s2 = 0; s2 < spots.Count && DebrisClearRules.RoomLeft(cleared); ++s2)
-                for (int n = Physics.OverlapSphereNonAlloc(spots[s2], radius, Hits, _mask), i = 0;
+            for (var spotIndex = 0; spotIndex < spots.Count && DebrisClearRules.RoomLeft(cleared); ++spotIndex)
+                for (int n = Physics.OverlapSphereNonAlloc(spots[spotIndex], radius, Hits, _mask), i = 0;
                     i < n && DebrisClearRules.RoomLeft(cleared); ++i)
-                    if (Hits[i] != null && Clear(player, Hits[i], spots[s2], radius)) ++cleared;
+                    if (Hits[i] != null && Clear(player, Hits[i], spots[spotIndex], radius)) ++cleared;
             return cleared;
         }
 
@@ -69,40 +69,39 @@ namespace CyriBex.Farming
             var plainTree = false;
             // The first match wins, in the order tree, log, destructible, and that component
             // supplies the tier.
-            Component c = hit.GetComponentInParent<TreeBase>();
-            if (c != null) { tier = ((TreeBase)c).m_minToolTier; plainTree = true; }
+            Component obstacle = hit.GetComponentInParent<TreeBase>();
+            if (obstacle != null) { tier = ((TreeBase)obstacle).m_minToolTier; plainTree = true; }
             else
             {
                 var log = hit.GetComponentInParent<TreeLog>();
-                c = log;
+                obstacle = log;
                 if (log != null) { tier = log.m_minToolTier; plainTree = true; }
                 else
                 {
-                    var found = hit.GetComponentInParent<Destructible>();
-                    c = found;
-                    if (found != null)
+                    var destructible = hit.GetComponentInParent<Destructible>();
+                    obstacle = destructible;
+                    if (destructible != null)
                     {
-                        var destructible = found;
                         tier = destructible.m_minToolTier;
                         plainTree = destructible.m_destructibleType == DestructibleType.Tree
                             && destructible.m_spawnWhenDestroyed == null;
                     }
                 }
             }
-            if (c == null || Seen.Contains(c)) return false;
+            if (obstacle == null || Seen.Contains(obstacle)) return false;
 
-            var view = c.GetComponent<ZNetView>();
+            var view = obstacle.GetComponent<ZNetView>();
             // Distance is taken on X and Z only. The sphere can catch a collider whose root lies
             // outside the circle, and this test refuses it. Only an obstacle within the circle is
             // marked Seen, so a later spot whose circle holds it can still strike it.
-            var flat = new Vector2(c.transform.position.x - spot.x, c.transform.position.z - spot.z);
-            if (flat.sqrMagnitude > radius * radius || view == null || !view.IsValid() || !Seen.Add(c)) return false;
+            var flat = new Vector2(obstacle.transform.position.x - spot.x, obstacle.transform.position.z - spot.z);
+            if (flat.sqrMagnitude > radius * radius || view == null || !view.IsValid() || !Seen.Add(obstacle)) return false;
 
-            if (!DebrisClearRules.IsObstacle(plainTree, c.GetComponentInParent<Piece>() != null,
+            if (!DebrisClearRules.IsObstacle(plainTree, obstacle.GetComponentInParent<Piece>() != null,
                 view.IsOwner(), tier)) return false;
 
             // With a zero radius, only wards covering the obstacle's own position deny it.
-            if (!PrivateArea.CheckAccess(c.transform.position, 0f, false, false)) return false;
+            if (!PrivateArea.CheckAccess(obstacle.transform.position, 0f, false, false)) return false;
 
             var tool = player.GetRightItem();
             var level = Game.m_worldLevel;
@@ -112,7 +111,7 @@ namespace CyriBex.Farming
             if (!DebrisClearRules.TierAllows(0, tier, hitLevel, level, lockedTools, true)) return false;
 
             var data = new HitData();
-            data.m_point = c.transform.position;
+            data.m_point = obstacle.transform.position;
             data.m_dir = Vector3.up;
             // The hit carries tool tier 0; tier was judged above through TierAllows with hitLevel.
             data.m_toolTier = 0;
@@ -121,7 +120,7 @@ namespace CyriBex.Farming
             // Every damage kind is set to the same large value, whichever kinds the target reads.
             data.m_damage.m_chop = data.m_damage.m_pickaxe = data.m_damage.m_blunt = 100000f;
             data.m_damage.m_slash = data.m_damage.m_pierce = data.m_damage.m_damage = 100000f;
-            ((IDestructible)c).Damage(data);
+            ((IDestructible)obstacle).Damage(data);
             return true;
         }
     }
