@@ -96,15 +96,15 @@ namespace CyriBex.Farming
             Kit.Label(transform, "Rows", FarmWords.Get("Rows"));
             // Both steppers are limited to 1 through 10 and write whole numbers using the
             // invariant culture.
-            KitStepper rows = Kit.Stepper(transform, GridPlanting.Rows, 1, 10,
+            KitStepper rows = Kit.Stepper(transform, GridPlanting.Rows, PlantGrid.Min, PlantGrid.Max,
                 value => Write(rowsSetting, value.ToString(CultureInfo.InvariantCulture)));
             Kit.Label(transform, "Columns", FarmWords.Get("Columns"));
-            KitStepper columns = Kit.Stepper(transform, GridPlanting.Columns, 1, 10,
+            KitStepper columns = Kit.Stepper(transform, GridPlanting.Columns, PlantGrid.Min, PlantGrid.Max,
                 value => Write(columnsSetting, value.ToString(CultureInfo.InvariantCulture)));
             TextMeshProUGUI spacingLabel = Kit.Label(transform, "Spacing", FarmWords.Get("Wild plant spacing"));
             // The slider runs from 0 to 3 in 0.25 steps. The format "0.##" drops trailing zeros,
             // so 1.25 is stored as "1.25" and 2 as "2", whatever the player's locale.
-            KitSlider spacing = Kit.Slider(transform, 0f, 3f, PlantSpacing.Value, .25f,
+            KitSlider spacing = Kit.Slider(transform, 0f, PlantSpacingRules.Max, PlantSpacing.Value, PlantSpacingRules.Step,
                 value => Write(spacingSetting, value.ToString("0.##", CultureInfo.InvariantCulture)));
             spacing.ZeroLabel = FarmWords.Get("Auto");
             spacing.Unit = "m";
@@ -137,7 +137,7 @@ namespace CyriBex.Farming
             TextMeshProUGUI brushLabel = Kit.Label(transform, "Brush", FarmWords.Get("Brush"));
             // Index i is shown as i + 1, so the five segments map to sizes 1 to 5. Labels use the
             // current culture, but the written value uses the invariant culture.
-            string[] sizes = new string[5];
+            string[] sizes = new string[TerrainBrushRules.MaxSize];
             for (int i = 0; i < sizes.Length; i++)
             {
                 sizes[i] = (i + 1).ToString(CultureInfo.CurrentCulture);
@@ -237,10 +237,9 @@ namespace CyriBex.Farming
                 level.Index = index;
                 level.Interactable = modeSetting.Editable;
                 undo.Interactable = editable;
-                // With history 3 this reads "3 of 5" in the fallback format. The 5 is passed as a
-                // fixed number.
+                // With history 3 this reads "3 of 5" in the fallback format.
                 string text = undoAvailable
-                    ? Lang.T("farming.terrain_undo_count", "{0} of {1}", history, 5) : "";
+                    ? Lang.T("farming.terrain_undo_count", "{0} of {1}", history, TerrainToolRules.HistoryLimit) : "";
                 if (count.text != text)
                 {
                     count.text = text;
@@ -256,9 +255,9 @@ namespace CyriBex.Farming
         /// </summary>
         private void Selected(Piece piece)
         {
-            bool terrain = _level.activeSelf;
+            bool wasShown = _level.activeSelf;
             _refresh();
-            if (_level.activeSelf != terrain)
+            if (_level.activeSelf != wasShown)
             {
                 _window.Changed();
             }

@@ -22,7 +22,7 @@ namespace CyriBex.Farming {
         public static void Init(SettingsPage page) {
             // Zero is shown as Auto, and Resolve reads zero as each plant's own block; otherwise
             // the slider moves in steps of 0.25 up to 3.
-            _spacing = page.LabelZero(page.Slider("plant_spacing", "Wild plant spacing", 0f, 0f, 3f, 0.25f, SettingPolicy.Restart, false),
+            _spacing = page.LabelZero(page.Slider("plant_spacing", "Wild plant spacing", 0f, 0f, PlantSpacingRules.Max, PlantSpacingRules.Step, SettingPolicy.Restart, false),
                 "Auto");
 
             // Spacing is applied again whenever the setting moves.
@@ -60,8 +60,8 @@ namespace CyriBex.Farming {
             if (string.IsNullOrEmpty(prefab) || root == null || Widths.ContainsKey(prefab)) return;
             float known;
             if (PlantSpacingRules.Known(prefab, out known)) return;
-            Transform below = root.transform;
-            Vector3 lossy = below.lossyScale;
+            Transform rootTransform = root.transform;
+            Vector3 lossy = rootTransform.lossyScale;
             bool any = false;
             float minX = 0, maxX = 0, minZ = 0, maxZ = 0;
             foreach (Renderer r in root.GetComponentsInChildren<Renderer>(true)) {
@@ -78,7 +78,7 @@ namespace CyriBex.Farming {
                 for (int corner = 0; corner < 8; corner++) {
                     Vector3 point = b.center + Vector3.Scale(b.extents,
                         new Vector3((corner & 1) == 0 ? -1 : 1, (corner & 2) == 0 ? -1 : 1, (corner & 4) == 0 ? -1 : 1));
-                    Vector3 p = Vector3.Scale(below.InverseTransformPoint(r.transform.TransformPoint(point)), lossy);
+                    Vector3 p = Vector3.Scale(rootTransform.InverseTransformPoint(r.transform.TransformPoint(point)), lossy);
                     // The first corner seeds the bounds, so a model away from the origin is not
                     // stretched to reach zero.
                     if (!any) { minX = maxX = p.x; minZ = maxZ = p.z; any = true; continue; }
