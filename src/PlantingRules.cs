@@ -40,7 +40,7 @@ public static class PlantingRules
         float[] takenX, float[] takenZ, int taken, float clearance, out float sx, out float sz)
     {
         // No heading means axis-aligned.
-        var magnitude = (float)Math.Sqrt((double)(fx * fx + fz * fz));
+        var magnitude = (float)Math.Sqrt(fx * fx + fz * fz);
         // Normalising keeps the neighbour steps exactly one spacing apart, and a near-zero heading
         // falls back to +z.
         if (magnitude < 1e-06f)
@@ -111,7 +111,7 @@ public static class PlantingRules
     {
         var dx = aimX - px;
         var dz = aimZ - pz;
-        var length = (float)Math.Sqrt((double)(dx * dx + dz * dz));
+        var length = (float)Math.Sqrt(dx * dx + dz * dz);
         x = aimX;
         z = aimZ;
         fx = 0f;
@@ -232,7 +232,7 @@ public static class PlantingRules
     // direction too short to read keeps the heading.
     public static void Heading(float fx, float fz, float dx, float dz, out float x, out float z)
     {
-        var length = (float)Math.Sqrt((double)(dx * dx + dz * dz));
+        var length = (float)Math.Sqrt(dx * dx + dz * dz);
         if (length < 0.0001f)
         {
             x = fx;
