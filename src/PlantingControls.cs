@@ -5,7 +5,6 @@ using CyriBex.UI;
 using UnityEngine;
 using Ledger = CyriBex.Core.Ledger;
 using Setting = CyriBex.Core.Setting;
-using FarmingShortcutSetting = CyriBex.Core.ShortcutSetting;
 
 namespace CyriBex.Farming
 {
@@ -32,10 +31,10 @@ namespace CyriBex.Farming
         internal static Setting<bool> WorldGrid;
         internal static Setting<string> ReplantStyle;
 
-        static FarmingShortcutSetting _padRowsUp;
-        static FarmingShortcutSetting _padRowsDown;
-        static FarmingShortcutSetting _padColumnsUp;
-        static FarmingShortcutSetting _padColumnsDown;
+        static ShortcutSetting _padRowsUp;
+        static ShortcutSetting _padRowsDown;
+        static ShortcutSetting _padColumnsUp;
+        static ShortcutSetting _padColumnsDown;
 
         internal static void Init(SettingsPage page, Harmony harmony)
         {
