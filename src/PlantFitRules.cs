@@ -186,7 +186,7 @@ namespace CyriBex.Farming
             return hit && !hitIsGround;
         }
 
-        /// <summary>Whether the held seeds fall short of the grid: <c>fittingBefore &lt; seedCells</c>.</summary>
+        /// <summary>Whether the held seeds reach the next fitting cell: <c>fittingBefore &lt; seedCells</c>.</summary>
         public static bool SeedsReach(int fittingBefore, int seedCells)
         {
             return fittingBefore < seedCells;
