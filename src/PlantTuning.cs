@@ -15,7 +15,7 @@ namespace CyriBex.Farming
         private static Setting<bool>   _on;
         private static Setting<string> _cost;
         private static Setting<string> _yield;
-        private static Setting<string> _space;
+        private static Setting<string> _radius;
         private static Setting<string> _scale;
         private static Setting<string> _grow;
         private static Setting<string> _biomeList;
@@ -34,7 +34,7 @@ namespace CyriBex.Farming
         /// </summary>
         private static Dictionary<string, int> _costs;
         private static Dictionary<string, int> _yields;
-        private static Dictionary<string, float> _spaces;
+        private static Dictionary<string, float> _radii;
         private static Dictionary<string, PlantScale> _scales;
         private static Dictionary<string, float> _grows;
         private static Dictionary<string, int> _biomes;
@@ -193,7 +193,7 @@ namespace CyriBex.Farming
                                   SettingPolicy.ServerOwned, true);
             _yield    = page.Text("plant_yields",  "Per-plant yields", "",
                                   SettingPolicy.ServerOwned, true);
-            _space    = page.Text("plant_grow_radius", "Per-plant grow radius", "",
+            _radius   = page.Text("plant_grow_radius", "Per-plant grow radius", "",
                                   SettingPolicy.ServerOwned, true);
             _scale    = page.Text("plant_grown_scale", "Per-plant grown scale", "",
                                   SettingPolicy.ServerOwned, true);
@@ -224,7 +224,7 @@ namespace CyriBex.Farming
             // The raw lists are edited only through the picker.
             page.Hide(_cost);
             page.Hide(_yield);
-            page.Hide(_space);
+            page.Hide(_radius);
             page.Hide(_scale);
             page.Hide(_grow);
             page.Hide(_biomeList);
@@ -244,7 +244,7 @@ namespace CyriBex.Farming
             _on.Changed   += ApplyAll;
             _cost.Changed += ApplyAll;
             _yield.Changed += ApplyAll;
-            _space.Changed += ApplyAll;
+            _radius.Changed += ApplyAll;
             _scale.Changed += ApplyAll;
             _grow.Changed  += ApplyAll;
             _biomeList.Changed  += ApplyAll;
@@ -273,7 +273,7 @@ namespace CyriBex.Farming
         // Settings the picker shows beside each tuned value.
         internal static Setting<string> CostList  => _cost;
         internal static Setting<string> YieldList => _yield;
-        internal static Setting<string> RadiusList  => _space;
+        internal static Setting<string> RadiusList  => _radius;
         internal static Setting<string> ScaleList   => _scale;
         internal static Setting<string> GrowList    => _grow;
         internal static Setting<string> BiomeList   => _biomeList;
@@ -328,7 +328,7 @@ namespace CyriBex.Farming
             if (_on != null)         _on.Changed   -= ApplyAll;
             if (_cost != null)       _cost.Changed -= ApplyAll;
             if (_yield != null)      _yield.Changed -= ApplyAll;
-            if (_space != null)      _space.Changed -= ApplyAll;
+            if (_radius != null)     _radius.Changed -= ApplyAll;
             if (_scale != null)      _scale.Changed -= ApplyAll;
             if (_grow != null)       _grow.Changed  -= ApplyAll;
             if (_biomeList != null)  _biomeList.Changed  -= ApplyAll;
@@ -358,14 +358,14 @@ namespace CyriBex.Farming
             PickOwners.Clear();
             Warned.Clear();
             _costs = _yields = null;
-            _spaces = null;
+            _radii = null;
             _scales = null;
             _grows = null;
             _biomes = null;
             _grounds = _suns = _spacing = null;
             _on = null;
             _cost = _yield = null;
-            _space = _scale = null;
+            _radius = _scale = null;
             _grow = null;
             _biomeList = _groundList = _sunList = _spaceList = null;
             _anyBiome = _anyGround = _anySun = _anySpace = null;
@@ -568,11 +568,11 @@ namespace CyriBex.Farming
             {
                 Plant grower = state.Plant;
                 bool tuned = On;
-                float space;
+                float radius;
                 PlantScale scale;
 
                 grower.m_growRadius = PlantTuningRules.Radius(tuned,
-                    _spaces.TryGetValue(name, out space) ? space : (float?)null, state.Radius);
+                    _radii.TryGetValue(name, out radius) ? radius : (float?)null, state.Radius);
 
                 PlantScale asked = PlantTuningRules.Scale(tuned,
                     _scales.TryGetValue(name, out scale) ? scale : (PlantScale?)null,
@@ -837,7 +837,7 @@ namespace CyriBex.Farming
             List<string> ignored = new List<string>();
             _costs  = PlantTuningRules.Ints(_cost  == null ? null : _cost.Value,  ignored);
             _yields = PlantTuningRules.Ints(_yield == null ? null : _yield.Value, ignored);
-            _spaces = PlantTuningRules.Floats(_space == null ? null : _space.Value,     ignored);
+            _radii  = PlantTuningRules.Floats(_radius == null ? null : _radius.Value,   ignored);
             _scales = PlantTuningRules.Scales(_scale == null ? null : _scale.Value,     ignored);
             _grows  = PlantTuningRules.Floats(_grow   == null ? null : _grow.Value,     ignored);
             _biomes = PlantTuningRules.BiomeFlags(_biomeList == null ? null : _biomeList.Value,
@@ -860,8 +860,8 @@ namespace CyriBex.Farming
                 foreach (string name in _costs.Keys) touched.Add(name);
             if (_yields != null)
                 foreach (string name in _yields.Keys) touched.Add(name);
-            if (_spaces != null)
-                foreach (string name in _spaces.Keys) touched.Add(name);
+            if (_radii != null)
+                foreach (string name in _radii.Keys) touched.Add(name);
             if (_scales != null)
                 foreach (string name in _scales.Keys) touched.Add(name);
             if (_grows != null)
@@ -900,7 +900,7 @@ namespace CyriBex.Farming
         {
             return (_costs  != null && _costs.ContainsKey(name))
                 || (_yields != null && _yields.ContainsKey(name))
-                || (_spaces != null && _spaces.ContainsKey(name))
+                || (_radii  != null && _radii.ContainsKey(name))
                 || (_scales != null && _scales.ContainsKey(name))
                 || (_grows  != null && _grows.ContainsKey(name))
                 || (_biomes != null && _biomes.ContainsKey(name))
@@ -939,7 +939,7 @@ namespace CyriBex.Farming
 
             Parse();
             lines.Add("tuning " + (On ? "on" : "off") + " costs=" + _costs.Count + " yields=" + _yields.Count
-                      + " radius=" + _spaces.Count + " scale=" + _scales.Count + " grow=" + _grows.Count
+                      + " radius=" + _radii.Count + " scale=" + _scales.Count + " grow=" + _grows.Count
                       + " biomes=" + _biomes.Count + " ground=" + _grounds.Count + " sun=" + _suns.Count
                       + " space=" + _spacing.Count
                       + (_anyBiome != null && _anyBiome.Value ? " anyBiome=yes" : "")
