@@ -75,7 +75,7 @@ namespace CyriBex.Farming
 
         internal static Setting<bool> Master => _on;
 
-        internal static UnityEngine.GameObject Prefab(string name)
+        internal static GameObject Prefab(string name)
         {
             ZNetScene scene = ZNetScene.instance;
             if (scene == null)
@@ -125,13 +125,13 @@ namespace CyriBex.Farming
                 };
             }
 
-            Piece plant = go.GetComponent<Piece>();
+            Piece piece = go.GetComponent<Piece>();
             Plant grower = go.GetComponent<Plant>();
 
             List<int> costs = new List<int>();
             // No piece or no resource array gives an empty cost list.
-            Piece.Requirement[] requirements = plant == null || plant.m_resources == null
-                ? new Piece.Requirement[0] : plant.m_resources;
+            Piece.Requirement[] requirements = piece == null || piece.m_resources == null
+                ? new Piece.Requirement[0] : piece.m_resources;
             foreach (Piece.Requirement requirement in requirements)
             {
                 if (requirement != null)
@@ -157,7 +157,7 @@ namespace CyriBex.Farming
 
             return new Baseline
             {
-                Piece       = plant,
+                Piece       = piece,
                 Plant       = grower,
                 Costs       = costs.ToArray(),
                 Yields      = yields.ToArray(),
