@@ -85,10 +85,10 @@ namespace CyriBex.Farming
 
 			GameObject footer = new GameObject("Footer", typeof(RectTransform));
 			footer.transform.SetParent(_window.Content, false);
-			HorizontalLayoutGroup strip2 = footer.AddComponent<HorizontalLayoutGroup>();
-			strip2.childAlignment = TextAnchor.MiddleRight;
-			strip2.childControlWidth = true; strip2.childControlHeight = true;
-			strip2.childForceExpandWidth = false; strip2.childForceExpandHeight = false;
+			HorizontalLayoutGroup footerStrip = footer.AddComponent<HorizontalLayoutGroup>();
+			footerStrip.childAlignment = TextAnchor.MiddleRight;
+			footerStrip.childControlWidth = true; footerStrip.childControlHeight = true;
+			footerStrip.childForceExpandWidth = false; footerStrip.childForceExpandHeight = false;
 			LayoutElement close = Kit.Button(footer.transform, L("Close"), Close, false).GetComponent<LayoutElement>();
 			close.flexibleWidth = 0; close.preferredWidth = 144;
 
@@ -294,10 +294,10 @@ namespace CyriBex.Farming
 				// appears once.
 				if (shown.Contains(list)) continue;
 				Setting<string> captured = list;
-				Transform cell2; GameObject row = Line(list.ShownLabel, out cell2);
-				TextMeshProUGUI status = Kit.Label(cell2, "Unsupported", L("Unsupported override"));
+				Transform cell; GameObject row = Line(list.ShownLabel, out cell);
+				TextMeshProUGUI status = Kit.Label(cell, "Unsupported", L("Unsupported override"));
 				status.richText = false; status.color = Theme.Bad;
-				KitButton clear = Kit.Button(cell2, L("Clear"), delegate { Write(captured, PlantPickerRules.Remove(captured.Value, name)); }, false);
+				KitButton clear = Kit.Button(cell, L("Clear"), delegate { Write(captured, PlantPickerRules.Remove(captured.Value, name)); }, false);
 				Refreshers.Add(delegate
 				{
 					string raw = PlantPickerRules.Get(captured.Value, name);
@@ -393,7 +393,7 @@ namespace CyriBex.Farming
 			// step 1 and unit "min", so a stored 2.5 is accepted.
 			Validate(line, name, list, delegate(string raw) { return PlantPickerRules.ValidNumber(raw, step == 1 && unit == null, min, max); });
 
-			Transform byteCell = Cell(cell, SwitchWidth);
+			Transform switchCell = Cell(cell, SwitchWidth);
 			Transform valueCell = Cell(cell, ControlWidth);
 
 			// A baseline outside the range is clamped. For example, a 900-minute grow time starts
@@ -401,7 +401,7 @@ namespace CyriBex.Farming
 			float start = Mathf.Clamp(fallback, min, max);
 			KitSlider slider = null;
 			KitToggle toggle = null;
-			toggle = Kit.Toggle(byteCell, null, false, delegate(bool on)
+			toggle = Kit.Toggle(switchCell, null, false, delegate(bool on)
 			{
 				// Off removes this plant's entry.
 				if (on) Write(list, PlantPickerRules.Set(list.Value, name, format(slider.Value)));
