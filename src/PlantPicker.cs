@@ -231,7 +231,7 @@ namespace CyriBex.Farming
 				wild != null)
 			{
 				shown.Add(PlantTuning.CostList);
-				Number(name, L("Planting cost"), PlantTuning.CostList, 1, 25, 1, cost,
+				Number(name, L("Planting cost"), PlantTuning.CostList, PlantTuningRules.MinCost, PlantTuningRules.MaxCost, 1, cost,
 					delegate(string text, string entry) { return ReadWhole(text, entry); },
 					delegate(float value) { return PlantPickerRules.CostValue((int)Mathf.Round(value)); });
 			}
@@ -240,10 +240,10 @@ namespace CyriBex.Farming
 			int? uniform = baseline != null ? PlantPickerRules.UniformYield(baseline.Yields) : null;
 			// A uniform yield above 25 cannot fit the slider, so it falls through to the read-only
 			// line.
-			if (uniform.HasValue && uniform.Value <= 25)
+			if (uniform.HasValue && uniform.Value <= PlantTuningRules.MaxYield)
 			{
 				shown.Add(PlantTuning.YieldList);
-				Number(name, L("Harvest yield"), PlantTuning.YieldList, 1, 25, 1, uniform.Value,
+				Number(name, L("Harvest yield"), PlantTuning.YieldList, PlantTuningRules.MinYield, PlantTuningRules.MaxYield, 1, uniform.Value,
 					delegate(string text, string entry) { return ReadWhole(text, entry); },
 					delegate(float value) { return PlantPickerRules.YieldValue((int)Mathf.Round(value)); });
 			}
@@ -254,7 +254,7 @@ namespace CyriBex.Farming
 			if (baseline != null && baseline.GrowMinutes > 0 && (baseline.Plant != null || wild != null))
 			{
 				shown.Add(PlantTuning.GrowList);
-				Number(name, baseline.Plant != null ? L("Grow time") : L("Regrow time"), PlantTuning.GrowList, 1, 600, 1, baseline.GrowMinutes,
+				Number(name, baseline.Plant != null ? L("Grow time") : L("Regrow time"), PlantTuning.GrowList, PlantTuningRules.MinGrowMinutes, PlantTuningRules.MaxGrowMinutes, 1, baseline.GrowMinutes,
 					delegate(string text, string entry) { float value = PlantPickerRules.ReadFloat(text, entry, float.NaN); return float.IsNaN(value) ? (float?)null : value; },
 					delegate(float value) { return PlantPickerRules.GrowValue(value); }, "min", PlantPickerRules.TimeTip(baseline.Plant != null));
 			}
@@ -268,7 +268,7 @@ namespace CyriBex.Farming
 				shown.Add(PlantTuning.GroundList);
 				shown.Add(PlantTuning.SunList);
 				shown.Add(PlantTuning.SpaceList);
-				Number(name, L("Grow radius"), PlantTuning.RadiusList, 0.1f, 10, 0.1f, baseline.Radius,
+				Number(name, L("Grow radius"), PlantTuning.RadiusList, PlantTuningRules.MinRadius, PlantTuningRules.MaxRadius, 0.1f, baseline.Radius,
 					delegate(string text, string entry) { float value = PlantPickerRules.ReadFloat(text, entry, float.NaN); return float.IsNaN(value) ? (float?)null : value; },
 					delegate(float value) { return PlantPickerRules.RadiusValue(value); });
 				Scale(name, new PlantScale(baseline.MinScale, baseline.MaxScale));
@@ -456,7 +456,7 @@ namespace CyriBex.Farming
 				if (on) Write(list, PlantPickerRules.Set(list.Value, name, PlantPickerRules.ScaleValue(new PlantScale(minimum.Value, maximum.Value))));
 				else Write(list, PlantPickerRules.Remove(list.Value, name));
 			});
-			minimum = Kit.Slider(minimumCell, 0.1f, 3, start.Min, 0.05f, delegate(float value)
+			minimum = Kit.Slider(minimumCell, PlantTuningRules.MinScale, PlantTuningRules.MaxScale, start.Min, 0.05f, delegate(float value)
 			{
 				// While the entry is off, slider moves are never written.
 				if (!toggle.Value) return;
@@ -465,7 +465,7 @@ namespace CyriBex.Farming
 				if (maximum.Value < value) maximum.Value = value;
 				write();
 			});
-			maximum = Kit.Slider(maximumCell, 0.1f, 3, start.Max, 0.05f, delegate(float value)
+			maximum = Kit.Slider(maximumCell, PlantTuningRules.MinScale, PlantTuningRules.MaxScale, start.Max, 0.05f, delegate(float value)
 			{
 				if (!toggle.Value) return;
 				if (minimum.Value > value) minimum.Value = value;

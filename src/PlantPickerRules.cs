@@ -198,7 +198,7 @@ namespace CyriBex.Farming {
             string[] ends = raw.Split(':');
             // At most two ends, as "low:high"; "0.5:1:2" fails.
             if (ends.Length < 1 || ends.Length > 2) return false;
-            for (int i = 0; i < ends.Length; i++) if (!ValidNumber(ends[i], false, 0.1f, 3f)) return false;
+            for (int i = 0; i < ends.Length; i++) if (!ValidNumber(ends[i], false, PlantTuningRules.MinScale, PlantTuningRules.MaxScale)) return false;
             // Both ends already read as numbers above, so Parse cannot throw here. The low end may
             // equal the high end but not pass it: "0.5:1.5" and "1:1" pass, "1.5:0.5" fails.
             return ends.Length == 1 || float.Parse(ends[0], CultureInfo.InvariantCulture) <= float.Parse(ends[1], CultureInfo.InvariantCulture);
