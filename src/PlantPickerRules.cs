@@ -230,8 +230,7 @@ namespace CyriBex.Farming {
         }
 
         public static string ScaleValue(PlantScale value) {
-            PlantScale clamped = PlantTuningRules.ClampScale(value);
-            return PlantTuningRules.FormatScale(clamped);
+            return PlantTuningRules.FormatScale(PlantTuningRules.ClampScale(value));
         }
 
         public static string BiomeValue(IList<string> names) {
