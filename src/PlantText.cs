@@ -299,10 +299,10 @@ namespace CyriBex.Farming {
                       + " names=" + _nameOverrides.Count + " descriptions=" + _descOverrides.Count);
 
             // Every plant either list names, once
-            SortedSet<string> tundra = new SortedSet<string>(StringComparer.Ordinal);
-            foreach (KeyValuePair<string, string> entry in _nameOverrides) tundra.Add(entry.Key);
-            foreach (KeyValuePair<string, string> entry in _descOverrides) tundra.Add(entry.Key);
-            foreach (string name in tundra) {
+            SortedSet<string> names = new SortedSet<string>(StringComparer.Ordinal);
+            foreach (KeyValuePair<string, string> entry in _nameOverrides) names.Add(entry.Key);
+            foreach (KeyValuePair<string, string> entry in _descOverrides) names.Add(entry.Key);
+            foreach (string name in names) {
                 string word;
                 Piece piece = WildPlants.PieceFor(name);
                 lines.Add(name
