@@ -119,7 +119,7 @@ namespace CyriBex.Farming {
             // A description token is given only when the description list names the plant, else
             // the description is emptied.
             string desc = On && _descOverrides != null && _descOverrides.TryGetValue(pickable, out overridden)
-                ? PlantTextRules.Token("mwfarm_desc_", pickable, problems)
+                ? PlantTextRules.Token(PlantTextRules.DescPrefix, pickable, problems)
                 : null;
             piece.m_description = desc ?? "";
             // Each bad name is warned about once, however often the pieces are dressed.
@@ -179,12 +179,12 @@ namespace CyriBex.Farming {
             // With no override and no built-in name the word is withdrawn, which puts back
             // whatever the table held before this wrote it.
             string value = PlantTextRules.PieceWord(pickable, overriding, overridden);
-            if (value != null) Register("mwfarm_name_" + pickable, value);
-            else Withdraw("mwfarm_name_" + pickable);
+            if (value != null) Register(PlantTextRules.NamePrefix + pickable, value);
+            else Withdraw(PlantTextRules.NamePrefix + pickable);
 
             // The description word exists only while the list names the plant.
-            if (On && _descOverrides.TryGetValue(pickable, out overridden)) Register("mwfarm_desc_" + pickable, overridden);
-            else Withdraw("mwfarm_desc_" + pickable);
+            if (On && _descOverrides.TryGetValue(pickable, out overridden)) Register(PlantTextRules.DescPrefix + pickable, overridden);
+            else Withdraw(PlantTextRules.DescPrefix + pickable);
         }
 
         /// <summary>
