@@ -7,8 +7,8 @@ using System;
 namespace CyriBex.Farming
 {
     /// <summary>
-    /// Pure rules under plant timing: the edible pickable prefab list and the timed-blob check.
-    /// Lives beside <see cref="WildPickableRules"/> (wild blob rules) and
+    /// Pure rules under plant timing: the edible pickable prefab list and the timed-pickable check.
+    /// Lives beside <see cref="WildPickableRules"/> (wild pickable rules) and
     /// <see cref="PlantTuningRules"/> (configured clamps).
     /// </summary>
     public static class PlantTimerRules
